@@ -155,11 +155,11 @@ public sealed class JsonlRecorder : IDisposable
         Directory.CreateDirectory(SessionDirectory);
         _protected = new ProtectedSessionStore(SessionDirectory, sessionId, AppVersion);
         // AutoFlush is off, so lines reach disk only on Flush, StopRecordingAndSeal or Dispose.
-        _samples = new StreamWriter(new FileStream(Path.Combine(SessionDirectory, "samples.jsonl"), FileMode.Create, FileAccess.Write, FileShare.Read), leaveOpen: false)
+        _samples = new StreamWriter(new FileStream(Path.Combine(SessionDirectory, "samples.jsonl"), FileMode.Create, FileAccess.Write, FileShare.Read), new System.Text.UTF8Encoding(false), 1024, leaveOpen: false)
         {
             AutoFlush = false
         };
-        _events = new StreamWriter(new FileStream(Path.Combine(SessionDirectory, "events.jsonl"), FileMode.Create, FileAccess.Write, FileShare.Read), leaveOpen: false)
+        _events = new StreamWriter(new FileStream(Path.Combine(SessionDirectory, "events.jsonl"), FileMode.Create, FileAccess.Write, FileShare.Read), new System.Text.UTF8Encoding(false), 1024, leaveOpen: false)
         {
             AutoFlush = false
         };

@@ -9,13 +9,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using Microsoft.FlightSimulator.SimConnect;
-using JetTrack.Dashboard;
-using JetTrack.UI;
 using JetTrack.Models;
-using JetTrack.FlightPhase;
-using JetTrack.Guards;
-using JetTrack.Remote;
-using JetTrack.POI;
 
 namespace JetTrack.Recording
 {
