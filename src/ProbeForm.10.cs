@@ -14,7 +14,9 @@ public sealed partial class ProbeForm : Form
     {
         var l = new List<BlueSkyLogItem>();
         long seq = 0; var samples = SelectScopedPirepSamplesForLog(LoadPirepRawSamples(), summary);
-        if (ShouldLogPushbackLines(summary, samples))
+        var emitted = new HashSet<string>();
+        void Add(List<BlueSkyLogItem> lines, DateTime? utc, string text, string key) => AddBlueSkyEvent(lines, utc, text, key, emitted, fallbackUtc, ref seq);
+        if (IsGenuinePushback(summary, samples))
         {
             Add(l, summary?.PushbackStartedUtc, "NOTE: Pushback started", "pushback_started");
             Add(l, summary?.PushbackCompletedUtc, "NOTE: Pushback complete", "pushback_complete");
@@ -244,7 +246,7 @@ public sealed partial class ProbeForm : Form
         {
             var prev = ordered[i - 1];
             var s = ordered[i];
-            if (!ShouldDetailSample(s))
+            if (!IsStableTrackingSample(s, trackingStableUtc))
                 continue;
             if (IsGroundLoadNoise(s))
                 continue;
@@ -285,7 +287,7 @@ public sealed partial class ProbeForm : Form
                     && summary?.GoAroundStartedUtc == null;
 
                 if (!takeoffHighDragGearDrop && !postLandingFlapSideEffectGearRetract)
-                    Add(s, $"{GearLabel(s, i)}: {GearText(s)}{SpeedContext(s)}{AttitudeContext(s)}");
+                    Add(s, $"{GearLabel(s, i, summary, ordered.Count)}: {GearText(s)}{SpeedContext(s)}{AttitudeContext(s)}");
             }
             if (prev.FlapsHandleIndex != s.FlapsHandleIndex)
             {
@@ -310,10 +312,10 @@ public sealed partial class ProbeForm : Form
                 }
             }
             bool postLandingDetail = touchdownUtc != null && s.Utc >= touchdownUtc.Value && s.OnGround;
-            if (prev.BeaconLight != s.BeaconLight && ShouldLogLightChange(ref lastBeaconLightUtc, s, postLandingDetail)) Add(s, "Light Data: Beacon lights " + OnOff(s.BeaconLight));
-            if (prev.TaxiLight != s.TaxiLight && ShouldLogLightChange(ref lastTaxiLightUtc, s, postLandingDetail)) Add(s, "Light Data: Taxi lights " + OnOff(s.TaxiLight));
-            if (prev.LandingLight != s.LandingLight && ShouldLogLightChange(ref lastLandingLightUtc, s, postLandingDetail)) Add(s, "Light Data: " + LandingLightLabel(s, i) + " " + OnOff(s.LandingLight));
-            if (prev.StrobeLight != s.StrobeLight && ShouldLogLightChange(ref lastStrobeLightUtc, s, postLandingDetail)) Add(s, "Light Data: Strobe lights " + OnOff(s.StrobeLight));
+            if (prev.BeaconLight != s.BeaconLight && LocalBlueSkyShouldEmitSnapshot(ref lastBeaconLightUtc, s, postLandingDetail)) Add(s, "Light Data: Beacon lights " + OnOff(s.BeaconLight));
+            if (prev.TaxiLight != s.TaxiLight && LocalBlueSkyShouldEmitSnapshot(ref lastTaxiLightUtc, s, postLandingDetail)) Add(s, "Light Data: Taxi lights " + OnOff(s.TaxiLight));
+            if (prev.LandingLight != s.LandingLight && LocalBlueSkyShouldEmitSnapshot(ref lastLandingLightUtc, s, postLandingDetail)) Add(s, "Light Data: " + LandingLightsLabel(s, i, summary, ordered.Count) + " " + OnOff(s.LandingLight));
+            if (prev.StrobeLight != s.StrobeLight && LocalBlueSkyShouldEmitSnapshot(ref lastStrobeLightUtc, s, postLandingDetail)) Add(s, "Light Data: Strobe lights " + OnOff(s.StrobeLight));
             if (prev.SeatbeltSign != s.SeatbeltSign) Add(s, "Seatbelts: " + OnOff(s.SeatbeltSign));
             if (prev.NoSmokingSign != s.NoSmokingSign) Add(s, "No Smoking: " + OnOff(s.NoSmokingSign));
             bool reverseNow = s.ReverseThrust1Engaged || s.ReverseThrust2Engaged;

@@ -13,7 +13,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows.Forms;
-using JetTrack.Adapters.SimConnect;
 using JetTrack.Models;
 using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
@@ -246,10 +245,10 @@ public sealed partial class ProbeForm : Form
     {
         if (sample == null) return;
         var ts = sample.Utc;
-        EmitBlueSkyInfoHeaderUtc($"NOTE: {label}", ts, lines);
+        AddBlueSkyRawNoSample($"NOTE: {label}", lines, ts);
         if (IsUsableCoordinate(sample.LatitudeDeg, sample.LongitudeDeg))
         {
-            EmitBlueSkyInfoHeaderUtc($"Aircraft Position: {sample.LatitudeDeg.ToString("0.000000", CultureInfo.InvariantCulture)}, {sample.LongitudeDeg.ToString("0.000000", CultureInfo.InvariantCulture)}", ts, lines);
+            AddBlueSkyRawNoSample($"Aircraft Position: {sample.LatitudeDeg.ToString("0.000000", CultureInfo.InvariantCulture)}, {sample.LongitudeDeg.ToString("0.000000", CultureInfo.InvariantCulture)}", lines, ts);
         }
         // The landing rate is keyed off the label prefix. It only appears for "Landing…" blocks
         // with a recorded touchdown VS.
@@ -257,53 +256,53 @@ public sealed partial class ProbeForm : Form
             && summary != null
             && summary.TouchdownVsFpm != null)
         {
-            EmitBlueSkyInfoHeaderUtc($"Landing Rate: {FormatLandingRateForLog(summary.TouchdownVsFpm.Value)}", ts, lines);
+            AddBlueSkyRawNoSample($"Landing Rate: {FormatLandingRateForLog(summary.TouchdownVsFpm.Value)}", lines, ts);
         }
-        EmitBlueSkyInfoHeaderUtc($"GS: {Math.Max(0, (int)Math.Round(sample.GroundSpeedKt)).ToString(CultureInfo.InvariantCulture)} knots", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"TAS: {Math.Max(0, (int)Math.Round(sample.TrueAirspeedKt)).ToString(CultureInfo.InvariantCulture)} knots", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"IAS: {Math.Max(0, (int)Math.Round(sample.IndicatedAirspeedKt)).ToString(CultureInfo.InvariantCulture)} knots", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"VS: {FormatDisplayFpm(sample.VerticalSpeedFpm)}", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"AGL: {Math.Max(0, (int)Math.Round(sample.RadioAltitudeFt)).ToString(CultureInfo.InvariantCulture)} ft", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"AMSL: {((int)Math.Round(sample.AltitudeAmslFt)).ToString(CultureInfo.InvariantCulture)} ft", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"FOB: {Math.Max(0, (int)Math.Round(sample.FuelTotalKg)).ToString(CultureInfo.InvariantCulture)} kgs", ts, lines);
+        AddBlueSkyRawNoSample($"GS: {Math.Max(0, (int)Math.Round(sample.GroundSpeedKt)).ToString(CultureInfo.InvariantCulture)} knots", lines, ts);
+        AddBlueSkyRawNoSample($"TAS: {Math.Max(0, (int)Math.Round(sample.TrueAirspeedKt)).ToString(CultureInfo.InvariantCulture)} knots", lines, ts);
+        AddBlueSkyRawNoSample($"IAS: {Math.Max(0, (int)Math.Round(sample.IndicatedAirspeedKt)).ToString(CultureInfo.InvariantCulture)} knots", lines, ts);
+        AddBlueSkyRawNoSample($"VS: {FormatDisplayFpm(sample.VerticalSpeedFpm)}", lines, ts);
+        AddBlueSkyRawNoSample($"AGL: {Math.Max(0, (int)Math.Round(sample.RadioAltitudeFt)).ToString(CultureInfo.InvariantCulture)} ft", lines, ts);
+        AddBlueSkyRawNoSample($"AMSL: {((int)Math.Round(sample.AltitudeAmslFt)).ToString(CultureInfo.InvariantCulture)} ft", lines, ts);
+        AddBlueSkyRawNoSample($"FOB: {Math.Max(0, (int)Math.Round(sample.FuelTotalKg)).ToString(CultureInfo.InvariantCulture)} kgs", lines, ts);
         // Fuel used is printed only when current fuel is positive and not above the departure
         // anchor. A refuel or a zero reading would otherwise give a misleading figure.
         if (summary?.DepartureFuelAnchorKg is double fuelUsedAnchor && sample.FuelTotalKg > 0 && sample.FuelTotalKg <= fuelUsedAnchor)
         {
-            EmitBlueSkyInfoHeaderUtc(
+            AddBlueSkyRawNoSample(
                 $"Fuel Used: {Math.Max(0, (int)Math.Round(fuelUsedAnchor - sample.FuelTotalKg)).ToString(CultureInfo.InvariantCulture)} kgs",
-                ts,
-                lines);
+                lines,
+                ts);
         }
-        EmitBlueSkyInfoHeaderUtc($"Heading: {Math.Max(0, (int)Math.Round(sample.HeadingMagDeg)).ToString(CultureInfo.InvariantCulture)}°", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"Pitch: {FormatDisplayDeg(sample.PitchDeg)}", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"Bank: {FormatDisplayDeg(sample.BankDeg)}", ts, lines);
-        EmitBlueSkyInfoHeaderUtc($"Flaps: Position {sample.FlapsHandleIndex.ToString(CultureInfo.InvariantCulture)}", ts, lines);
+        AddBlueSkyRawNoSample($"Heading: {Math.Max(0, (int)Math.Round(sample.HeadingMagDeg)).ToString(CultureInfo.InvariantCulture)}°", lines, ts);
+        AddBlueSkyRawNoSample($"Pitch: {FormatDisplayDeg(sample.PitchDeg)}", lines, ts);
+        AddBlueSkyRawNoSample($"Bank: {FormatDisplayDeg(sample.BankDeg)}", lines, ts);
+        AddBlueSkyRawNoSample($"Flaps: Position {sample.FlapsHandleIndex.ToString(CultureInfo.InvariantCulture)}", lines, ts);
         // Approach, final and landing blocks call the same handle state "Landing Gear". Other
         // blocks call it "Gear Handle".
         var gearLabel = label.StartsWith("Approach", StringComparison.OrdinalIgnoreCase)
             || label.StartsWith("Final", StringComparison.OrdinalIgnoreCase)
             || label.StartsWith("Landing", StringComparison.OrdinalIgnoreCase)
             ? "Landing Gear" : "Gear Handle";
-        EmitBlueSkyInfoHeaderUtc($"Snapshot State - {gearLabel}: {(sample.GearHandleDown ? "Extended" : "Retracted")}", ts, lines);
+        AddBlueSkyRawNoSample($"Snapshot State - {gearLabel}: {(sample.GearHandleDown ? "Extended" : "Retracted")}", lines, ts);
         if (sample.OnGround
             || label.StartsWith("Taxi", StringComparison.OrdinalIgnoreCase)
             || label.StartsWith("Parked", StringComparison.OrdinalIgnoreCase)
             || label.StartsWith("Landing", StringComparison.OrdinalIgnoreCase))
         {
-            EmitBlueSkyInfoHeaderUtc($"Snapshot State - Parking Brake: {(sample.ParkingBrakeSet ? "Engaged" : "Released")}", ts, lines);
+            AddBlueSkyRawNoSample($"Snapshot State - Parking Brake: {(sample.ParkingBrakeSet ? "Engaged" : "Released")}", lines, ts);
         }
         var spoilerPercent = Math.Max(0, (int)Math.Round(sample.SpoilersPercent));
         // A speedbrake reading of 1% or less is treated as retracted and omitted.
         if (spoilerPercent > 1)
         {
-            EmitBlueSkyInfoHeaderUtc($"Speedbrake: {spoilerPercent.ToString(CultureInfo.InvariantCulture)}%", ts, lines);
+            AddBlueSkyRawNoSample($"Speedbrake: {spoilerPercent.ToString(CultureInfo.InvariantCulture)}%", lines, ts);
         }
         if (sample.ReverseThrust1Engaged || sample.ReverseThrust2Engaged)
         {
-            EmitBlueSkyInfoHeaderUtc("Reverse Thrust: Active", ts, lines);
+            AddBlueSkyRawNoSample("Reverse Thrust: Active", lines, ts);
         }
-        EmitBlueSkyInfoHeaderUtc($"Aircraft Weight: {EstimateAircraftWeightKg(sample, summary).ToString("0.##", CultureInfo.InvariantCulture)} kgs", ts, lines);
+        AddBlueSkyRawNoSample($"Aircraft Weight: {EstimateAircraftWeightKg(sample, summary).ToString("0.##", CultureInfo.InvariantCulture)} kgs", lines, ts);
 
         if (includeAirportBlock)
         {
@@ -334,22 +333,22 @@ public sealed partial class ProbeForm : Form
             var nearestAirport = NearestKnownAirport(sample, _velratecDepIcao);
             var depAirport = nearestAirport.Icao;
             var runway = InferDepartureRunwayDesignator(sample, depAirport);
-            EmitBlueSkyInfoHeaderUtc($"Nearest Airport: {depAirport}", ts, lines);
-            EmitBlueSkyInfoHeaderUtc($"Distance: {nearestAirport.DistanceKm.ToString("0.00", CultureInfo.InvariantCulture)} kms", ts, lines);
-            EmitBlueSkyInfoHeaderUtc($"Runway: {runway} - {depAirport}", ts, lines);
-            EmitBlueSkyInfoHeaderUtc($"Ground Surface: {DecodeSurfaceType(sample.SurfaceType)}", ts, lines);
-            EmitBlueSkyInfoHeaderUtc("Ground Condition: Normal", ts, lines);
-            EmitBlueSkyInfoHeaderUtc("NOTE: Weather Report", ts, lines);
-            EmitBlueSkyInfoHeaderUtc($"Wind Heading: {Math.Max(0, (int)Math.Round(sample.AmbientWindDirectionDeg)).ToString(CultureInfo.InvariantCulture)}°", ts, lines);
-            EmitBlueSkyInfoHeaderUtc($"Wind Speed: {Math.Max(0, (int)Math.Round(sample.AmbientWindVelocityKt)).ToString(CultureInfo.InvariantCulture)} knots", ts, lines);
-            EmitBlueSkyInfoHeaderUtc($"OAT: {((int)Math.Round(sample.AmbientTemperatureC)).ToString(CultureInfo.InvariantCulture)}° C", ts, lines);
-            EmitBlueSkyInfoHeaderUtc($"TAT: {((int)Math.Round(sample.TotalAirTemperatureC)).ToString(CultureInfo.InvariantCulture)}° C", ts, lines);
+            AddBlueSkyRawNoSample($"Nearest Airport: {depAirport}", lines, ts);
+            AddBlueSkyRawNoSample($"Distance: {nearestAirport.DistanceKm.ToString("0.00", CultureInfo.InvariantCulture)} kms", lines, ts);
+            AddBlueSkyRawNoSample($"Runway: {runway} - {depAirport}", lines, ts);
+            AddBlueSkyRawNoSample($"Ground Surface: {DecodeSurfaceType(sample.SurfaceType)}", lines, ts);
+            AddBlueSkyRawNoSample("Ground Condition: Normal", lines, ts);
+            AddBlueSkyRawNoSample("NOTE: Weather Report", lines, ts);
+            AddBlueSkyRawNoSample($"Wind Heading: {Math.Max(0, (int)Math.Round(sample.AmbientWindDirectionDeg)).ToString(CultureInfo.InvariantCulture)}°", lines, ts);
+            AddBlueSkyRawNoSample($"Wind Speed: {Math.Max(0, (int)Math.Round(sample.AmbientWindVelocityKt)).ToString(CultureInfo.InvariantCulture)} knots", lines, ts);
+            AddBlueSkyRawNoSample($"OAT: {((int)Math.Round(sample.AmbientTemperatureC)).ToString(CultureInfo.InvariantCulture)}° C", lines, ts);
+            AddBlueSkyRawNoSample($"TAT: {((int)Math.Round(sample.TotalAirTemperatureC)).ToString(CultureInfo.InvariantCulture)}° C", lines, ts);
             // The altimeter setting is preferred. Sea-level pressure is used when the Kohlsman
             // value is 0 or less.
-            EmitBlueSkyInfoHeaderUtc($"QNH: {Math.Max(0, (int)Math.Round(sample.KohlsmanSettingMb > 0 ? sample.KohlsmanSettingMb : sample.SeaLevelPressureMb)).ToString(CultureInfo.InvariantCulture)} mb", ts, lines);
-            EmitBlueSkyInfoHeaderUtc("Precipitation: None", ts, lines);
-            EmitBlueSkyInfoHeaderUtc("Dew Point: 0° C", ts, lines);
-            EmitBlueSkyInfoHeaderUtc("Visibility: 10 kms", ts, lines);
+            AddBlueSkyRawNoSample($"QNH: {Math.Max(0, (int)Math.Round(sample.KohlsmanSettingMb > 0 ? sample.KohlsmanSettingMb : sample.SeaLevelPressureMb)).ToString(CultureInfo.InvariantCulture)} mb", lines, ts);
+            AddBlueSkyRawNoSample("Precipitation: None", lines, ts);
+            AddBlueSkyRawNoSample("Dew Point: 0° C", lines, ts);
+            AddBlueSkyRawNoSample("Visibility: 10 kms", lines, ts);
         }
         else
         {
@@ -396,11 +395,11 @@ public sealed partial class ProbeForm : Form
         {
             // This value is still in nautical miles despite the name. It becomes kilometres only
             // after the loop, so comparisons inside the loop are all in the same unit.
-            var km = DistanceNm(sample.LatitudeDeg, sample.LongitudeDeg, item.Lat, item.Lon);
+            var km = DistanceNm(sample.LatitudeDeg, sample.LongitudeDeg, item.lat, item.lon);
             if (km < bestKm)
             {
                 bestKm = km;
-                best = item.Icao;
+                best = item.icao;
             }
         }
         // An empty airport table leaves bestKm at MaxValue. In that case the fallback ICAO is

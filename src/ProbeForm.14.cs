@@ -438,7 +438,7 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
 
             SetMainStatusText(BuildStatusPanel(snapshot, _lastStatus, note));
 
-            UpdateOptionCMapAircraftAsync(snapshot);
+            RefreshOptionCMapViewOnlyAsync(snapshot);
         }
 
         private async Task CollapseOptionCFlightCardAsync()

@@ -75,7 +75,7 @@ namespace JetTrack
 
         private void BuildUI()
         {
-            BackColor = BgDark;
+            BackColor = JetBg;
             StartPosition = FormStartPosition.CenterScreen;
             AutoScaleMode = AutoScaleMode.Dpi;
             FormBorderStyle = FormBorderStyle.Sizable;
@@ -85,9 +85,9 @@ namespace JetTrack
             // rounded-panel paint handlers on resize.
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
             DoubleBuffered = true;
-            Icon = TryLoadAppIcon();
+            Icon = LoadAppIcon();
 
-            var panel = new Panel { Dock = DockStyle.Fill, BackColor = BgDark, Padding = new Padding(14) };
+            var panel = new Panel { Dock = DockStyle.Fill, BackColor = JetBg, Padding = new Padding(14) };
             Controls.Add(panel);
             // Summary values are kept in invisible 1×1 labels parked off-screen; they hold text
             // for _summaryValueByKey lookups but are never shown.
@@ -226,7 +226,7 @@ namespace JetTrack
 
             {
                 var web = new WebView2 { Dock = DockStyle.Fill };
-                _webMap = web;
+                _optionCMapWebView = web;
                 mapHost.Controls.Clear();
                 mapHost.Controls.Add(web);
                 // The WebView2 setup waits for Load because EnsureCoreWebView2Async needs a window
@@ -245,10 +245,10 @@ namespace JetTrack
                         // cannot be reloaded or inspected with browser shortcuts.
                         web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                         web.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
-                        web.CoreWebView2.WebMessageReceived += OnMapMessage;
+                        web.CoreWebView2.WebMessageReceived += WebMessageReceived;
                         // The map is pushed again after each navigation completes, so state is
                         // resent whenever the page reloads.
-                        web.CoreWebView2.NavigationCompleted += async (_, _) => await PushToMapAsync();
+                        web.CoreWebView2.NavigationCompleted += (_, _) => PopulateOptionCAircraft(web);
                         web.CoreWebView2.Navigate("https://www.velratec.example/action.php/JetTrack/map");
                     }
                     catch (Exception ex)

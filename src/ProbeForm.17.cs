@@ -59,14 +59,14 @@ if(!document.getElementById('velratec-map-legend')){
                 // The order matters: the bridge is installed before the route and overlay are
                 // pushed, and the aircraft is drawn last on top of them.
                 await InstallOptionCMapBridgeAsync();
-                await UpdateOptionCMapRouteAsync();
+                await RefreshOptionCMapRouteAsync();
                 await SyncOptionCFlightOverlayAsync();
 
                 // Redraws the latest known aircraft right away instead of waiting for the next
                 // snapshot.
                 if (_lastSnapshot != null)
                 {
-                    await UpdateOptionCMapAircraftAsync(_lastSnapshot);
+                    await RefreshOptionCMapViewOnlyAsync(_lastSnapshot);
                 }
             }
             catch {}
@@ -356,9 +356,9 @@ if(!document.getElementById('velratec-map-legend')){
                         {
                             lat = pt.Lat,
                             lng = pt.Lng,
-                            head = double.IsFinite(pt.Heading) ? pt.Heading : 0,
-                            gs = double.IsFinite(pt.Gs) ? pt.Gs : 0,
-                            alt = double.IsFinite(pt.Alt) ? pt.Alt : 0,
+                            head = !double.IsNaN(pt.Heading) && !double.IsInfinity(pt.Heading) ? pt.Heading : 0,
+                            gs = !double.IsNaN(pt.Gs) && !double.IsInfinity(pt.Gs) ? pt.Gs : 0,
+                            alt = !double.IsNaN(pt.Alt) && !double.IsInfinity(pt.Alt) ? pt.Alt : 0,
                             phase = pt.Phase ?? "",
                             t = pt.Time ?? ""
                         })

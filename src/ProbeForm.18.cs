@@ -13,11 +13,11 @@ namespace JetTrack;
 
 public sealed partial class ProbeForm : Form
 {
-    private sealed partial class cp
+    private sealed partial class LogbookViewScope
     {
         internal void UpdateLogbookDetails()
         {
-            var record = afr();
+            var record = SelectedRecord();
             // With no row selected, every card and text box is reset and resend is disabled.
             // Otherwise values from the last selected row would stay on screen.
             if (record == null)
@@ -89,7 +89,7 @@ public sealed partial class ProbeForm : Form
             logText.Text = FormatPirepLogForDisplay(record.LogText ?? "");
             // The returned task is discarded on purpose so the details pane fills in without
             // blocking the UI thread. Exceptions from it are not observed here.
-            _ = afu(record);
+            _ = ShowRouteOnMapAsync(record);
 
             routeText.Text =
                 "ROUTE BRIEF" + System.Environment.NewLine + System.Environment.NewLine +
@@ -108,7 +108,7 @@ public sealed partial class ProbeForm : Form
             var canResend = CanSendLocalOnlyLogbookRecord(record);
             // Sending needs both a positive pilot id and a non-empty session key. The button stays
             // disabled for a resendable row while either is missing.
-            var canSend = afp._velratecPilotId > 0 && afp._velratecSessionKey.Length > 0;
+            var canSend = owner._velratecPilotId > 0 && owner._velratecSessionKey.Length > 0;
             resendLocal.Enabled = canResend && canSend;
 
             // The button state depends on whether the rows were merged with server data. With
@@ -147,13 +147,13 @@ public sealed partial class ProbeForm : Form
         {
             try
             {
-                if (afp._velratecPilotId <= 0 || afp._velratecSessionKey.Length <= 0)
+                if (owner._velratecPilotId <= 0 || owner._velratecSessionKey.Length <= 0)
                 {
-                    MessageBox.Show(afp, "Log in first to refresh the official VelraTec logbook.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(owner, "Log in first to refresh the official VelraTec logbook.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
 
-                var serverRecords = await afp.FetchServerLogbookRecordsAsync();
+                var serverRecords = await owner.FetchServerLogbookRecordsAsync();
                 // Server rows are merged with the local store so local-only flights stay visible
                 // next to official PIREPs.
                 records = MergeLogbookRecords(serverRecords, LocalLogbookStore.Load());
@@ -162,28 +162,28 @@ public sealed partial class ProbeForm : Form
                 grid.DataSource = null;
                 grid.DataSource = records;
                 loadedFromServer = true;
-                statusPill.Text = afp.FormatServerLogbookStatus(serverRecords.Count);
+                statusPill.Text = owner.FormatServerLogbookStatus(serverRecords.Count);
                 statusPill.ForeColor = Color.FromArgb(187, 247, 208);
                 statusPill.BackColor = Color.FromArgb(20, 83, 45);
                 UpdateLogbookDetails();
             }
             catch (Exception ex)
             {
-                MessageBox.Show(afp, TrimForStatus(ex.Message, 240), "VelraTec logbook refresh failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(owner, TrimForStatus(ex.Message, 240), "VelraTec logbook refresh failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
         internal async void OnResendLocalClick(object? sender, EventArgs e)
         {
-            var selectedRow = afr();
+            var selectedRow = SelectedRecord();
             if (selectedRow == null || !CanSendLocalOnlyLogbookRecord(selectedRow))
             {
                 return;
             }
 
-            if (afp._velratecPilotId <= 0 || afp._velratecSessionKey.Length == 0)
+            if (owner._velratecPilotId <= 0 || owner._velratecSessionKey.Length == 0)
             {
-                MessageBox.Show(afp, "Log in first so Jet Track can send this local flight to VelraTec.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(owner, "Log in first so Jet Track can send this local flight to VelraTec.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
@@ -197,12 +197,12 @@ public sealed partial class ProbeForm : Form
                 {
                     resendLocal.Enabled = false;
                     resendLocal.Text = "Checking VelraTec...";
-                    var serverRecords = await afp.FetchServerLogbookRecordsAsync();
+                    var serverRecords = await owner.FetchServerLogbookRecordsAsync();
                     records = MergeLogbookRecords(serverRecords, LocalLogbookStore.Load());
                     grid.DataSource = null;
                     grid.DataSource = records;
                     loadedFromServer = true;
-                    statusPill.Text = afp.FormatServerLogbookStatus(serverRecords.Count);
+                    statusPill.Text = owner.FormatServerLogbookStatus(serverRecords.Count);
                     statusPill.ForeColor = Color.FromArgb(187, 247, 208);
                     statusPill.BackColor = Color.FromArgb(20, 83, 45);
 
@@ -213,13 +213,13 @@ public sealed partial class ProbeForm : Form
                     if (selectedRow == null || !CanSendLocalOnlyLogbookRecord(selectedRow))
                     {
                         UpdateLogbookDetails();
-                        MessageBox.Show(afp, "Jet Track refreshed VelraTec and this local row is no longer resendable. It may already be filed on the server.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(owner, "Jet Track refreshed VelraTec and this local row is no longer resendable. It may already be filed on the server.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
                     }
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(afp, "VelraTec refresh failed, so Jet Track will not risk a duplicate resend. " + TrimForStatus(ex.Message, 200), "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(owner, "VelraTec refresh failed, so Jet Track will not risk a duplicate resend. " + TrimForStatus(ex.Message, 200), "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     UpdateLogbookDetails();
                     return;
                 }
@@ -245,7 +245,7 @@ public sealed partial class ProbeForm : Form
                 var isActiveSession = false;
                 try
                 {
-                    var activeDirectory = afp._recorder?.SessionDirectory ?? string.Empty;
+                    var activeDirectory = owner._recorder?.SessionDirectory ?? string.Empty;
                     var recordDirectory = selectedRow.SessionDirectory ?? string.Empty;
                     if (!string.IsNullOrWhiteSpace(activeDirectory) && !string.IsNullOrWhiteSpace(recordDirectory))
                     {
@@ -262,24 +262,24 @@ public sealed partial class ProbeForm : Form
                     isActiveSession = false;
                 }
 
-                var result = await afp.SubmitLocalLogbookRecordAsync(selectedRow);
+                var result = await owner.SubmitLocalLogbookRecordAsync(selectedRow);
                 // The submit result is stored locally before the server refetch. If the refetch
                 // throws, the local store still records the flight as sent, so it is not offered
                 // for resend again.
                 LocalLogbookStore.Upsert(result);
 
-                var refreshed = await afp.FetchServerLogbookRecordsAsync();
+                var refreshed = await owner.FetchServerLogbookRecordsAsync();
                 records = MergeLogbookRecords(refreshed, LocalLogbookStore.Load());
                 grid.DataSource = null;
                 grid.DataSource = records;
                 loadedFromServer = true;
-                statusPill.Text = afp.FormatServerLogbookStatus(refreshed.Count);
+                statusPill.Text = owner.FormatServerLogbookStatus(refreshed.Count);
                 statusPill.ForeColor = Color.FromArgb(187, 247, 208);
                 statusPill.BackColor = Color.FromArgb(20, 83, 45);
                 UpdateLogbookDetails();
 
                 MessageBox.Show(
-                    afp,
+                    owner,
                     result.PirepId <= 0
                         ? "Local flight sent to VelraTec."
                         : "Local flight sent to VelraTec as PIREP #" + result.PirepId.ToString(CultureInfo.InvariantCulture) + ".",
@@ -292,7 +292,7 @@ public sealed partial class ProbeForm : Form
                 // rows leave the live recording untouched.
                 if (isActiveSession)
                 {
-                    await afp.ClearSubmittedSessionForNextFlightAsync(result.PirepId);
+                    await owner.ClearSubmittedSessionForNextFlightAsync(result.PirepId);
                     // Clearing the session is awaited, and the form may have been disposed in the
                     // meantime, so Close is guarded.
                     if (!form.IsDisposed)
@@ -303,23 +303,23 @@ public sealed partial class ProbeForm : Form
             }
             catch (Exception ex)
             {
-                MessageBox.Show(afp, TrimForStatus(ex.Message, 260), "Send Selected Flight failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(owner, TrimForStatus(ex.Message, 260), "Send Selected Flight failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 UpdateLogbookDetails();
             }
         }
 
         internal void OnOpenFolderClick(object? sender, EventArgs e)
         {
-            var record = afr();
+            var record = SelectedRecord();
             if (record is null)
             {
-                MessageBox.Show(afp, "No logbook row is selected.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(owner, "No logbook row is selected.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
             if (string.IsNullOrWhiteSpace(record.SessionDirectory) || !Directory.Exists(record.SessionDirectory))
             {
-                MessageBox.Show(afp, "This row does not have a local session folder. Official server PIREPs may not have local files on this PC.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(owner, "This row does not have a local session folder. Official server PIREPs may not have local files on this PC.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
@@ -337,7 +337,7 @@ public sealed partial class ProbeForm : Form
                 return;
             }
 
-            MessageBox.Show(afp, "No log text is available for the selected row.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(owner, "No log text is available for the selected row.", "Jet Track Logbook", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         internal void OnCloseClick(object? sender, EventArgs e)
@@ -365,8 +365,8 @@ public sealed partial class ProbeForm : Form
                 }
 
                 UpdateLogbookDetails();
-                await afs();
-                await afu(afr());
+                await EnsureRouteMapAsync();
+                await ShowRouteOnMapAsync(SelectedRecord());
             }
             catch
             {

@@ -1,5 +1,4 @@
 using System.Drawing;
-using JetTrack.Logs;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Globalization;
@@ -14,7 +13,6 @@ using MapEnvironment = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
 using MapEnvironmentOptions = Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions;
 using MapNavigation = Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs;
 using MapWebMessage = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
-using JetTrack.Api;
 using JetTrack.Detection;
 using JetTrack.Models;
 using JetTrack.Providers;
@@ -215,7 +213,7 @@ public sealed partial class ProbeForm : Form
         _mapWrap.Controls.Add(_flightCard);
         _flightCard.Visible = false;
 
-        var flightCardTitle = Label("VelraTec flight", 18, 14, 220, 24, 9, FontStyle.Bold, Color.White);
+        var flightCardTitle = MakeLabel("VelraTec flight", 18, 14, 220, 24, 9, FontStyle.Bold, Color.White);
         _flightCard.Controls.Add(flightCardTitle);
         _flightCombo = new ComboBox { Left = 18, Top = 52, Width = 226, Height = 24, DropDownStyle = ComboBoxStyle.DropDownList, DrawMode = DrawMode.OwnerDrawFixed, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9f, FontStyle.Bold), BackColor = Color.FromArgb(18, 31, 51), ForeColor = Color.White };
         _flightCombo.DrawItem += (_, e) =>
@@ -275,18 +273,18 @@ public sealed partial class ProbeForm : Form
         };
         _flightCard.Controls.Add(_refreshBookedFlightsButton);
         _flightCard.Controls.Add(_refreshFlightButton);
-        _flightCard.Controls.Add(Label("DEP", 18, 174, 42, 20, 8.8f, FontStyle.Bold, Color.FromArgb(56, 189, 248)));
-        var depValue = Label("----", 208, 174, 38, 20, 9, FontStyle.Bold, JetText);
+        _flightCard.Controls.Add(MakeLabel("DEP", 18, 174, 42, 20, 8.8f, FontStyle.Bold, Color.FromArgb(56, 189, 248)));
+        var depValue = MakeLabel("----", 208, 174, 38, 20, 9, FontStyle.Bold, JetText);
         _flightCard.Controls.Add(depValue);
-        _flightCard.Controls.Add(Label("ARR", 18, 220, 42, 20, 8.8f, FontStyle.Bold, Color.FromArgb(56, 189, 248)));
-        var arrValue = Label("----", 208, 220, 38, 20, 9, FontStyle.Bold, JetText);
+        _flightCard.Controls.Add(MakeLabel("ARR", 18, 220, 42, 20, 8.8f, FontStyle.Bold, Color.FromArgb(56, 189, 248)));
+        var arrValue = MakeLabel("----", 208, 220, 38, 20, 9, FontStyle.Bold, JetText);
         _flightCard.Controls.Add(arrValue);
-        _flightCard.Controls.Add(Label("ROUTE", 18, 266, 60, 20, 8.8f, FontStyle.Bold, Color.FromArgb(56, 189, 248)));
-        var routeValue = Label("----", 208, 266, 38, 20, 9, FontStyle.Bold, JetText);
+        _flightCard.Controls.Add(MakeLabel("ROUTE", 18, 266, 60, 20, 8.8f, FontStyle.Bold, Color.FromArgb(56, 189, 248)));
+        var routeValue = MakeLabel("----", 208, 266, 38, 20, 9, FontStyle.Bold, JetText);
         _flightCard.Controls.Add(routeValue);
-        _loginStatusLabel = Label("SimBrief", 18, 312, 70, 20, 8.8f, FontStyle.Bold, Color.FromArgb(56, 189, 248));
+        _loginStatusLabel = MakeLabel("SimBrief", 18, 312, 70, 20, 8.8f, FontStyle.Bold, Color.FromArgb(56, 189, 248));
         _flightCard.Controls.Add(_loginStatusLabel);
-        _simbriefStatusLabel = Label("SimBrief waiting", 18, 380, 220, 22, 8.6f, FontStyle.Regular, Color.FromArgb(200, 203, 213, 225));
+        _simbriefStatusLabel = MakeLabel("SimBrief waiting", 18, 380, 220, 22, 8.6f, FontStyle.Regular, Color.FromArgb(200, 203, 213, 225));
         _flightCard.Controls.Add(_simbriefStatusLabel);
 
         _mapHost = new Panel { Left = 10, Top = 10, Width = _mapWrap.Width - 20, Height = dashboardH - 20, BackColor = Color.Black };
@@ -541,7 +539,7 @@ public sealed partial class ProbeForm : Form
                 RenderCurrentStatus();
 
                 if (_flightCombo.Items.Count == 0 && _velratecSessionKey.Length > 0)
-                    await LoadFlightListAsync(forceRefresh: true);
+                    await LoadFlightListAsync(preserveSelection: true);
 
                 return;
             }
@@ -580,7 +578,7 @@ public sealed partial class ProbeForm : Form
                 await LoadFlightContextAsync();
             }
         };
-        _simbriefSaveButton.Click += (_, _) => SaveSimBriefLookupFromField(showMessage: true);
+        _simbriefSaveButton.Click += (_, _) => SaveSimBriefLookupFromField(showStatus: true);
         _simbriefButton.Click += async (_, _) => await FetchSimBriefAsync();
         _simbriefSettingsButton.Click += (_, _) => ShowSimBriefSettingsDialog();
         _sayIntentionsButton.Click += (_, _) => ShowSayIntentionsSettingsDialog();
@@ -650,7 +648,7 @@ public sealed partial class ProbeForm : Form
                     }));
                     // The map is fed the raw sample even when it is rejected, so the aircraft
                     // marker keeps moving while recording waits.
-                    _ = UpdateOptionCMapAircraftAsync(snapshot);
+                    _ = RefreshOptionCMapViewOnlyAsync(snapshot);
                     return;
                 }
 
@@ -665,7 +663,7 @@ public sealed partial class ProbeForm : Form
                         {
                             RenderWaitingStatus();
                         }));
-                        _ = UpdateOptionCMapAircraftAsync(snapshot);
+                        _ = RefreshOptionCMapViewOnlyAsync(snapshot);
                         return;
                     }
                 }
@@ -681,7 +679,7 @@ public sealed partial class ProbeForm : Form
                     }));
                     // Option C map must keep working while the dashboard/provider is still
                     // in preflight, even if the snapshot does not pass the recording gate yet.
-                    _ = UpdateOptionCMapAircraftAsync(snapshot);
+                    _ = RefreshOptionCMapViewOnlyAsync(snapshot);
                     return;
                 }
 
@@ -729,12 +727,13 @@ public sealed partial class ProbeForm : Form
             _flushTimer.Tick += (_, _) => _recorder.Flush();
             _flushTimer.Start();
             ApplyLoginContext(_loginContext);
+            LoadSavedSimBriefLookup();
             RenderWaitingStatus();
             // Simulator polling starts only after the login context is applied, and before the
             // booked flight list is awaited, so a slow server does not hold up the simulator
             // connection.
             StartSimulatorPollingAfterLogin();
-            await LoadFlightListAsync(forceRefresh: false);
+            await LoadFlightListAsync(preserveSelection: false);
         };
 
         FormClosing += (_, e) =>

@@ -1,12 +1,11 @@
+using System.Net.Http;
 using JetTrack.Detection;
 using JetTrack.Models;
 using JetTrack.Recording;
-using JetTrack.Simulator;
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
-using JetTrack.Pirep;
 
 namespace JetTrack
 {
@@ -64,58 +63,18 @@ namespace JetTrack
 
             try
             {
-                var url = site + "/index.php/JetTrack/login";
-                var body = JsonSerializer.Serialize(new
+                var (context, failure) = await RequestLoginAsync(site, pilot, password);
+                if (context is null)
                 {
-                    username = pilot,
-                    password = password,
-                    client_version = AppVersion,
-                    build_channel = BuildChannel,
-                    build_id = BuildId
-                });
-
-                using var response = await Http.PostAsync(url,
-                    new StringContent(body, Encoding.UTF8, "application/json"));
-
-                var responseText = await response.Content.ReadAsStringAsync();
-
-                using var doc = JsonDocument.Parse(responseText);
-                var root = doc.RootElement;
-
-                // Success needs both an HTTP success code and a status of exactly 1; a missing
-                // status reads as 0 and fails.
-                var status = root.TryGetProperty("status", out var statusEl) ? statusEl.GetInt32() : 0;
-                if (!response.IsSuccessStatusCode || status != 1)
-                {
-                    // The server's message is shown when present, otherwise the HTTP code, e.g.
-                    // "HTTP 500".
-                    var msg = root.TryGetProperty("message", out var msgEl)
-                        ? msgEl.GetString()
-                        : "HTTP " + ((int)response.StatusCode);
-                    _loginStatusLabel.Text = "Login failed: " + msg;
+                    _loginStatusLabel.Text = failure;
                     return;
                 }
 
-                _velratecSessionKey = root.TryGetProperty("session_key", out var keyEl)
-                    ? keyEl.GetString() ?? ""
-                    : "";
-
-                _velratecPilotId = root.TryGetProperty("pilotid", out var idEl)
-                    ? idEl.GetInt32()
-                    : 0;
-
-                // A missing or null pilot code falls back to the name the pilot typed.
-                _velratecPilotCode = root.TryGetProperty("pilotcode", out var codeEl)
-                    ? (codeEl.GetString() ?? pilot)
-                    : pilot;
-
-                _velratecFirstName = root.TryGetProperty("firstname", out var fnEl)
-                    ? fnEl.GetString() ?? ""
-                    : "";
-
-                _velratecLastName = root.TryGetProperty("lastname", out var lnEl)
-                    ? lnEl.GetString() ?? ""
-                    : "";
+                _velratecSessionKey = context.SessionKey;
+                _velratecPilotId = context.PilotId;
+                _velratecPilotCode = context.PilotCode;
+                _velratecFirstName = context.FirstName;
+                _velratecLastName = context.LastName;
 
                 // The password is cleared only after a successful login, so a failed attempt can
                 // be retried without retyping.
@@ -140,6 +99,67 @@ namespace JetTrack
                 // logins.
                 _loginButton.Enabled = true;
             }
+        }
+
+        /// <summary>
+        /// Posts the pilot's login to the site; the login window and LoginAsync share it. Returns
+        /// the context, or null with the text to show.
+        /// </summary>
+        internal static async Task<(JetTrackLoginContext? Context, string Failure)> RequestLoginAsync(string site, string pilot, string password)
+        {
+            var url = site + "/index.php/JetTrack/login";
+            var body = JsonSerializer.Serialize(new
+            {
+                username = pilot,
+                password = password,
+                client_version = AppVersion,
+                build_channel = BuildChannel,
+                build_id = BuildId
+            });
+
+            using var response = await Http.PostAsync(url,
+                new StringContent(body, Encoding.UTF8, "application/json"));
+
+            var responseText = await response.Content.ReadAsStringAsync();
+
+            using var doc = JsonDocument.Parse(responseText);
+            var root = doc.RootElement;
+
+            // Success needs both an HTTP success code and a status of exactly 1; a missing
+            // status reads as 0 and fails.
+            var status = root.TryGetProperty("status", out var statusEl) ? statusEl.GetInt32() : 0;
+            if (!response.IsSuccessStatusCode || status != 1)
+            {
+                // The server's message is shown when present, otherwise the HTTP code, e.g.
+                // "HTTP 500".
+                var msg = root.TryGetProperty("message", out var msgEl)
+                    ? msgEl.GetString()
+                    : "HTTP " + ((int)response.StatusCode);
+                return (null, "Login failed: " + msg);
+            }
+
+            var sessionKey = root.TryGetProperty("session_key", out var keyEl)
+                ? keyEl.GetString() ?? ""
+                : "";
+
+            var pilotId = root.TryGetProperty("pilotid", out var idEl)
+                ? idEl.GetInt32()
+                : 0;
+
+            // A missing or null pilot code falls back to the name the pilot typed.
+            var pilotCode = root.TryGetProperty("pilotcode", out var codeEl)
+                ? (codeEl.GetString() ?? pilot)
+                : pilot;
+
+            var firstName = root.TryGetProperty("firstname", out var fnEl)
+                ? fnEl.GetString() ?? ""
+                : "";
+
+            var lastName = root.TryGetProperty("lastname", out var lnEl)
+                ? lnEl.GetString() ?? ""
+                : "";
+
+            return (new JetTrackLoginContext { SessionKey = sessionKey, PilotId = pilotId, PilotCode = pilotCode, FirstName = firstName, LastName = lastName }, "");
         }
 
         private async Task RefreshBookedFlightsFromUiAsync()
@@ -610,7 +630,7 @@ namespace JetTrack
                 _loginStatusLabel.Text = "Flight locked: " + _velratecFlightCode + _velratecFlightNum + " " + _velratecDepIcao + " -> " + _velratecArrIcao;
                 SetFlightPanelLocked(_loginStatusLabel.Text);
                 UpdateFlightSummaryCard(_velratecFlightCode + _velratecFlightNum, _lastSnapshot);
-                await UpdateOptionCMapRouteAsync();
+                await RefreshOptionCMapRouteAsync();
                 await SyncOptionCFlightOverlayAsync();
                 StartSimulatorPollingAfterLogin();
                 RenderCurrentStatus();

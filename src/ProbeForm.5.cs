@@ -589,7 +589,7 @@ namespace JetTrack
                 // username. For example, "123456" becomes userid=123456 and "pilot1" becomes
                 // username=pilot1. The lookup cannot be empty here.
                 var param = lookup.All(char.IsDigit) ? "userid" : "username";
-                var url = "https://www.simbrief.com/api/xml.fetcher.php?" + param + "=" + Uri.EscapeDataString(lookup) + "&json=v2";
+                var url = SimBriefFetcherUrl + "?" + param + "=" + Uri.EscapeDataString(lookup) + "&json=v2";
                 var json = await Http.GetStringAsync(url);
                 // The raw response is written before parsing, so it is kept for inspection even
                 // when the JSON parse below throws.

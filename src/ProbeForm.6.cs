@@ -265,11 +265,11 @@ namespace JetTrack
             HashSet<string> seenKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             void MarkSeen(LocalLogbookRecord r, bool includeLooseServerWinKey)
             {
-                foreach (string key in GetLogbookIdentityKeys(r, includeLooseServerWinKey)) seenKeys.Add(key);
+                foreach (string key in LogbookDedupKeys(r, includeLooseServerWinKey)) seenKeys.Add(key);
             }
             bool AlreadySeen(LocalLogbookRecord r, bool includeLooseServerWinKey)
             {
-                foreach (string key in GetLogbookIdentityKeys(r, includeLooseServerWinKey)) if (seenKeys.Contains(key)) return true;
+                foreach (string key in LogbookDedupKeys(r, includeLooseServerWinKey)) if (seenKeys.Contains(key)) return true;
                 return false;
             }
             // Server rows are merged first, so when a server row and a local row share an identity

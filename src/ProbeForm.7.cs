@@ -1,13 +1,12 @@
 #pragma warning disable WFO1000
 
+using System.Net.Http;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using JetTrack.Models;
-using JetTrack.SimConnectInterop;
-using JetTrack.Storage;
 using Microsoft.Web.WebView2.Core;
 
 namespace JetTrack;
@@ -185,7 +184,7 @@ public sealed partial class ProbeForm : Form
                 UpdateTrackingStrip();
                 RenderCurrentStatus();
 
-                    (bool verified, int verifiedPirepId, string verifiedMessage, string verifiedScoringText) verification = await VerifyCurrentSubmittedPirepOnServerAsync().ConfigureAwait(true);
+                    (bool verified, int verifiedPirepId, string verifiedMessage, string verifiedScoringText) verification = await FindVelraTecPirepOutcomeAfterUncertainSubmitAsync().ConfigureAwait(true);
                 // A non-success response is treated as filed only if the logbook check finds a
                 // matching PIREP. Otherwise the throw sends control to the catch block, which
                 // saves the flight locally.

@@ -98,7 +98,7 @@ public sealed partial class ProbeForm : Form
 
     private static IEnumerable<(string icao,double lat,double lon)> KnownAirportPositions()
     {
-        yield break;
+        return KnownAirportTable.Value;
     }
 
     private static bool TryKnownAirportPosition(string icao,out double lat,out double lon)

@@ -9,8 +9,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using JetTrack.Models;
-using JetTrack.Map;
-using JetTrack.Sim;
 
 namespace JetTrack;
 

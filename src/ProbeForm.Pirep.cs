@@ -563,6 +563,8 @@ public partial class ProbeForm
         _autoStartedAfterEngineMovement = false;
         _engineStartBlockedAutoTracking = false;
         _activeTrackingStartedUtc = null;
+        _sessionRouteFlightLevelLocked = false;
+        _sayIntentionsAutoSyncAttemptedThisSession = false;
         _lastFlightPanelRenderKey = string.Empty;
         _lastSnapshot = null;
         _lastSnapshotUtc = DateTime.MinValue;

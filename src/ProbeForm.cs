@@ -16,7 +16,7 @@ namespace JetTrack
         /// telemetry lines stack at set Top values, so moving or adding one means shifting
         /// everything below it.
         /// </summary>
-        private void BuildModeCard(Control card)
+        private void BuildModeCard(TableLayoutPanel card)
         {
             var statusIcon = LoadSvgIcon("mode.png", 30, 30);
             // When the icon cannot be loaded, a green dot label is drawn in its place. It is a few
@@ -74,13 +74,13 @@ namespace JetTrack
 
             // Rows are 30 px apart, from 66 to 216. Each row hands back its value label through an
             // out field, and later status updates write to those fields.
-            AddModeStatusRow(66, "status-tracking.png", "Tracking", "Armed", out _topModeStatusValueLabel);
-            AddModeStatusRow(96, "status-flight-phase.png", "Phase", "Preflight", out _topModePhaseValueLabel);
-            AddModeStatusRow(126, "status-simulator.png", "Simulator", "Waiting", out _topModeSimValueLabel);
+            AddInfoRow(card, 66, "status-tracking.png", "Tracking", "Armed", out _topModeStatusValueLabel);
+            AddInfoRow(card, 96, "status-flight-phase.png", "Phase", "Preflight", out _topModePhaseValueLabel);
+            AddInfoRow(card, 126, "status-simulator.png", "Simulator", "Waiting", out _topModeSimValueLabel);
             // This text is only a placeholder and gets replaced when the label is updated.
-            AddModeStatusRow(156, "status-live-acars.png", "Live ACARS", "ON · 600/900s", out _topModeAcarsValueLabel);
-            AddModeStatusRow(186, "status-session.png", "Session", "Not logged in", out _topModeSessionValueLabel);
-            AddModeStatusRow(216, "status-eta.png", "Timer / ETA", "-", out _topModeEtaValueLabel);
+            AddInfoRow(card, 156, "status-live-acars.png", "Live ACARS", "ON · 600/900s", out _topModeAcarsValueLabel);
+            AddInfoRow(card, 186, "status-session.png", "Session", "Not logged in", out _topModeSessionValueLabel);
+            AddInfoRow(card, 216, "status-eta.png", "Timer / ETA", "-", out _topModeEtaValueLabel);
 
             // A 1 px divider at Top 244 sits just below the last row at 216. Its colour uses an
             // alpha of 55, so it blends with the card background.

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -5,11 +6,8 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Drawing.Drawing2D;
 using JetTrack.Detection;
-using JetTrack.Logging;
-using JetTrack.Logging.Reports;
 using JetTrack.Models;
 using JetTrack.Recording;
-using JetTrack.Utilities;
 using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.WinForms;
 

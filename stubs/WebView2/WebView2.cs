@@ -27,15 +27,13 @@ public class WebView2 : Control
     {
         _display = new TextBox
         {
-            Dock = DockStyle.Fill,
             Multiline = true,
             ReadOnly = true,
             ScrollBars = ScrollBars.Vertical,
             Font = new Font(FontFamily.GenericMonospace, 9f),
         };
-        _messageBox = new TextBox { Dock = DockStyle.Bottom };
+        _messageBox = new TextBox();
         _messageBox.KeyDown += OnMessageBoxKeyDown;
-        // The fill box is added first so the bottom box is docked before it.
         Controls.Add(_display);
         Controls.Add(_messageBox);
         DefaultBackgroundColor = Color.FromArgb(2, 6, 23);
@@ -43,6 +41,14 @@ public class WebView2 : Control
     }
 
     public CoreWebView2? CoreWebView2 { get; private set; }
+
+    // Laid out by hand: under Mono a docked multi-line box keeps a one-line height until resized.
+    protected override void OnLayout(LayoutEventArgs e)
+    {
+        base.OnLayout(e);
+        _messageBox.SetBounds(0, Math.Max(0, Height - _messageBox.Height), Width, _messageBox.Height);
+        _display.SetBounds(0, 0, Width, Math.Max(0, Height - _messageBox.Height));
+    }
 
     public Color DefaultBackgroundColor
     {
