@@ -83,10 +83,13 @@ public class SimConnect : IDisposable
     /// <summary>Queues one reply with the values at the current time and posts the window message.</summary>
     public void RequestDataOnSimObject(Enum RequestID, Enum DefineID, uint ObjectID, SIMCONNECT_PERIOD Period, SIMCONNECT_DATA_REQUEST_FLAG Flags, uint origin, uint interval, uint limit)
     {
-        if (QueueQuitIfDue() || _quitQueued) { Post(); return; }
-        var requestId = Convert.ToUInt32(RequestID);
-        var data = BuildData(Convert.ToUInt32(DefineID), Now);
-        _pending.Enqueue(() => OnRecvSimobjectData?.Invoke(this, new SIMCONNECT_RECV_SIMOBJECT_DATA { dwRequestID = requestId, dwData = data }));
+        QueueQuitIfDue();
+        if (!_quitQueued)
+        {
+            var requestId = Convert.ToUInt32(RequestID);
+            var data = BuildData(Convert.ToUInt32(DefineID), Now);
+            _pending.Enqueue(() => OnRecvSimobjectData?.Invoke(this, new SIMCONNECT_RECV_SIMOBJECT_DATA { dwRequestID = requestId, dwData = data }));
+        }
         Post();
     }
 
@@ -104,20 +107,19 @@ public class SimConnect : IDisposable
     }
 
     /// <summary>Queues OnRecvQuit once the clock has reached the next quit keyframe.</summary>
-    private bool QueueQuitIfDue()
+    private void QueueQuitIfDue()
     {
-        if (_quitQueued) return false;
+        if (_quitQueued) return;
         lock (s_gate)
         {
             var keyframes = s_feed!.Keyframes;
             int q = s_resumeIndex;
             while (q < keyframes.Count && !keyframes[q].Quit) q++;
-            if (q >= keyframes.Count || keyframes[q].T > Now) return false;
+            if (q >= keyframes.Count || keyframes[q].T > Now) return;
             s_resumeIndex = q + 1;
         }
         _quitQueued = true;
         _pending.Enqueue(() => OnRecvQuit?.Invoke(this, new SIMCONNECT_RECV()));
-        return true;
     }
 
     /// <summary>
