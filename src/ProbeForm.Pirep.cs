@@ -228,8 +228,8 @@ public partial class ProbeForm
         {
             ShowFlightLogDialog();
             // The first viewing after a preview is accepted is what unlocks filing. Later viewings
-            // only reopen the dialog.
-            if (!_pirepPreviewShown)
+            // only reopen the dialog, and a PIREP filed from it has already cleared the session.
+            if (_pirepPreviewAccepted && !_pirepPreviewShown)
             {
                 _pirepPreviewShown = true;
                 _pirepSubmitEnabled = true;

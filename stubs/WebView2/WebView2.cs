@@ -1,6 +1,6 @@
 // Stand-in for the WebView2 browser control (Microsoft.Web.WebView2.WinForms.WebView2), used because
 // the real control needs a browser runtime these machines cannot run (it crashes under Mono).
-// It renders no page: it shows as plain text the address it was sent to and the start of the last
+// It renders no page: it shows as plain text the address it was sent to and the start and end of the last
 // scripts it was asked to run, and a one-line box at the bottom posts its text as the page's web
 // message when Enter is pressed.
 
@@ -71,7 +71,9 @@ public class WebView2 : Control
     public Task<string> ExecuteScriptAsync(string javaScript)
     {
         var oneLine = (javaScript ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
-        _scripts.Enqueue(oneLine.Length > ScriptChars ? oneLine.Substring(0, ScriptChars) + "..." : oneLine);
+        // The start says which script it is; its end holds the data a call passes in (the overlay's
+        // flight list, the route's airports), so both are shown.
+        _scripts.Enqueue(oneLine.Length > 2 * ScriptChars ? oneLine.Substring(0, ScriptChars) + " ... " + oneLine.Substring(oneLine.Length - ScriptChars) : oneLine);
         while (_scripts.Count > ScriptsKept) _scripts.Dequeue();
         UpdateDisplay();
         return Task.FromResult("null");

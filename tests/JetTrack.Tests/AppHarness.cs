@@ -55,7 +55,7 @@ internal sealed class App : IDisposable
     public App(string pilot = "VTC1001", string password = "letmein")
     {
         TestSite.Start();
-        var (context, failure) = ProbeForm.RequestLoginAsync(ProbeForm.GetVelraTecBaseUrl(), pilot, password).Result;
+        var (context, failure) = ((JetTrackLoginContext?, string))Run(ProbeForm.RequestLoginAsync(ProbeForm.GetVelraTecBaseUrl(), pilot, password))!;
         Assert.True(context is not null, failure);
         Form = new ProbeForm(context!);
         Form.Show();

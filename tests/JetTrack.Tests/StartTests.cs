@@ -33,7 +33,8 @@ public class StartTests
     public void MainWindowOpensWithTheBookedFlightsAndItsButtonsLaidOut()
     {
         using var app = new App();
-        Assert.Equal(3, app.Get<System.Collections.IList>("_flightOptions").Count);
+        var site = TestSite.Post("/index.php/JetTrack/flightcontext", new { pilot_id = 1001, session_key = app.Get<string>("_velratecSessionKey"), list_only = true });
+        Assert.Equal(site.GetProperty("bids").GetArrayLength(), app.Get<System.Collections.IList>("_flightOptions").Count);
         var bar = app.Get<Panel>("_actionBar");
         var lefts = bar.Controls.OfType<JetButton>().Select(b => b.Left).ToList();
         Assert.Equal(5, lefts.Distinct().Count());
