@@ -59,6 +59,7 @@ internal sealed class App : IDisposable
         Assert.True(context is not null, failure);
         Form = new ProbeForm(context!);
         Form.Show();
+        Watchdog.Start();
         WaitUntil(() => !Get<bool>("_flightListLoading") && Get<System.Collections.IList>("_flightOptions").Count > 0 || context!.PilotCode != "VTC1001");
     }
 
@@ -129,6 +130,26 @@ internal sealed class App : IDisposable
         };
         timer.Start();
         return seen;
+    }
+
+    /// <summary>
+    /// Closes a modal dialog that nobody answers within 30 s, so a test that does not expect it
+    /// fails instead of hanging the run.
+    /// </summary>
+    private static readonly System.Windows.Forms.Timer Watchdog = CreateWatchdog();
+
+    private static System.Windows.Forms.Timer CreateWatchdog()
+    {
+        Form? seen = null;
+        var since = DateTime.UtcNow;
+        var timer = new System.Windows.Forms.Timer { Interval = 1000 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
+            if (dialog != seen) (seen, since) = (dialog, DateTime.UtcNow);
+            else if (dialog is not null && DateTime.UtcNow - since > TimeSpan.FromSeconds(30)) dialog.Close();
+        };
+        return timer;
     }
 
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
