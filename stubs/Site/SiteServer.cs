@@ -277,8 +277,8 @@ public sealed class SiteServer : IDisposable
         return (200, reply);
     }
 
-    // liveupdate. The payload builder is not written yet, so any fields are accepted and stored as
-    // sent. The names read here are:
+    // liveupdate. The report is stored as sent; the names read here are (the program sends the
+    // first of each):
     //   pilot:        pilot_id | pilotid
     //   session:      session_key | sesskey | session
     //   latitude:     lat | latitude
