@@ -1,8 +1,8 @@
 // Stand-in for the WebView2 browser control (Microsoft.Web.WebView2.WinForms.WebView2), used because
 // the real control needs a browser runtime these machines cannot run (it crashes under Mono).
-// It renders no page: it shows as plain text the address it was sent to and the start and end of the last
-// scripts it was asked to run, and a one-line box at the bottom posts its text as the page's web
-// message when Enter is pressed.
+// It renders no page: it shows as plain text the address it was sent to and the start of the last
+// scripts it was asked to run (with the data a function is called with), and a one-line box at the
+// bottom posts its text as the page's web message when Enter is pressed.
 
 using System.Drawing;
 using System.Text;
@@ -71,9 +71,11 @@ public class WebView2 : Control
     public Task<string> ExecuteScriptAsync(string javaScript)
     {
         var oneLine = (javaScript ?? "").Replace("\r", " ").Replace("\n", " ").Trim();
-        // The start says which script it is; its end holds the data a call passes in (the overlay's
-        // flight list, the route's airports), so both are shown.
-        _scripts.Enqueue(oneLine.Length > 2 * ScriptChars ? oneLine.Substring(0, ScriptChars) + " ... " + oneLine.Substring(oneLine.Length - ScriptChars) : oneLine);
+        // The start says which script it is. A function called with data, "(function(data){...})({...})",
+        // also shows the data it is called with (the overlay's flight list), else the script's end.
+        var call = oneLine.LastIndexOf("})(", StringComparison.Ordinal);
+        var tail = call > 0 ? oneLine.Substring(call) : oneLine.Substring(Math.Max(0, oneLine.Length - ScriptChars));
+        _scripts.Enqueue(oneLine.Length > ScriptChars + tail.Length ? oneLine.Substring(0, ScriptChars) + " ... " + tail : oneLine);
         while (_scripts.Count > ScriptsKept) _scripts.Dequeue();
         UpdateDisplay();
         return Task.FromResult("null");
