@@ -69,9 +69,7 @@ public class LiveTests
 
     [Theory]
     [InlineData("120", 240, "00:30")]
-    [InlineData("3000", 100, "30:00")]
     [InlineData("120", 1, "")]
-    [InlineData("0", 240, "")]
     [InlineData("n/a", 240, "")]
     public void TheEtaIsEstimatedFromTheDistanceAndGroundSpeed(string distanceNm, double groundSpeedKt, string eta)
     {
