@@ -162,8 +162,8 @@ public sealed partial class ProbeForm : Form
     }
 
     /// <summary>
-    /// Returns feet. "FL350" gives 35000. A bare three-digit "350" also gives 35000. "35000" is
-    /// returned as is. Commas are stripped first, so "35,000" gives 35000.
+    /// Returns feet. "FL350" gives 35000. A bare three-digit "350" also gives 35000, and "040"
+    /// gives 4000. "35000" is returned as is. Commas are stripped first, so "35,000" gives 35000.
     /// </summary>
     private static int? ParseAltitudeToFeet(string raw)
     {
@@ -173,9 +173,9 @@ public sealed partial class ProbeForm : Form
         if (fl.Success && int.TryParse(fl.Groups[1].Value, out var flNum)) return flNum * 100;
         var num = System.Text.RegularExpressions.Regex.Match(u, @"([0-9]{3,5})");
         if (!num.Success || !int.TryParse(num.Groups[1].Value, out var n)) return null;
-        // Three digits from 100 to 600 are read as a flight level when the text mentions FL or is
-        // only the number. "350 FT" stays 350.
-        if (n >= 100 && n <= 600 && (u.Contains("FL") || u.Length <= 3)) return n * 100;
+        // Three digits up to 600 are read as a flight level when the text mentions FL or is only
+        // the number ("040" is FL 040). "350 FT" stays 350.
+        if (n <= 600 && (u.Contains("FL") || u.Length <= 3)) return n * 100;
         return n;
     }
 

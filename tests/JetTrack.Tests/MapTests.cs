@@ -25,6 +25,11 @@ public class MapTests
         Assert.Equal("EHAM", app.Get<string>("_velratecArrIcao"));
         Assert.Equal("DVR L9 KONAN UL607 REDFA", app.Get<string>("_velratecRoute"));
         Assert.Contains("setRoute(51.1537,-0.1821,52.3086,4.7639,'EGKK','EHAM')", app.Get<WebView2>("_optionCMapWebView").Text);
+
+        // Fly This loads the selected flight from the site again.
+        app.Set("_velratecArrIcao", "");
+        Post(app, "velratec-fly");
+        App.WaitUntil(() => app.Get<string>("_velratecArrIcao") == "EHAM");
     }
 
     [Fact]
@@ -74,6 +79,9 @@ public class MapTests
         SelectAndLoad(app, 1);
 
         Post(app, "velratec-route:dvr%20%20l9%20konan");
+        // Three bare digits are a flight level, below FL 100 too.
+        Post(app, "velratec-fl:040");
+        App.WaitUntil(() => app.Get<int?>("_manualCruiseAltitudeFt") == 4000);
         Post(app, "velratec-fl:FL350");
         App.WaitUntil(() => app.Get<int?>("_manualCruiseAltitudeFt") == 35000);
         Assert.Equal("DVR L9 KONAN", app.Get<string>("_manualRouteOverride"));
