@@ -224,23 +224,23 @@ public partial class ProbeForm
             return;
         }
 
-        if (_pirepPreviewAccepted)
+        if (!_pirepPreviewAccepted)
         {
-            ShowFlightLogDialog();
-            // The first viewing after a preview is accepted is what unlocks filing. Later viewings
-            // only reopen the dialog, and a PIREP filed from it has already cleared the session.
-            if (_pirepPreviewAccepted && !_pirepPreviewShown)
-            {
-                _pirepPreviewShown = true;
-                _pirepSubmitEnabled = true;
-                _loginStatusLabel.Text = "PIREP preview shown - File PIREP is available in the debrief window";
-                UpdateTrackingStrip();
-                RenderCurrentStatus();
-            }
-            return;
+            GeneratePirepPreview();
         }
 
-        GeneratePirepPreview();
+        // The first viewing after a preview is accepted is what unlocks filing, before its debrief
+        // window opens, so File PIREP there files the flight. Later viewings only reopen the dialog,
+        // and a PIREP filed from it has already cleared the session.
+        if (_pirepPreviewAccepted && !_pirepPreviewShown)
+        {
+            _pirepPreviewShown = true;
+            _pirepSubmitEnabled = true;
+            _loginStatusLabel.Text = "PIREP preview shown - File PIREP is available in the debrief window";
+            UpdateTrackingStrip();
+            RenderCurrentStatus();
+        }
+
         ShowFlightLogDialog();
     }
 

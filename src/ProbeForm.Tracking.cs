@@ -151,27 +151,13 @@ public sealed partial class ProbeForm
 
     /// <summary>
     /// The action button: asks for a flight when none is loaded, starts tracking a loaded flight
-    /// on the last stable sample, stops and seals a running one, and opens the debrief once sealed.
+    /// on the last stable sample, and stops and seals a running one.
     /// </summary>
     private async Task HandleTrackingButtonClickAsync()
     {
-        if (_pirepSubmitting) return;
-
         if (_detector.IsTrackingStarted && !_trackingStoppedAndSealed)
         {
-            var choice = MessageBox.Show(
-                "Stop tracking and seal this flight?\r\n\r\nNothing more is recorded after this; the PIREP can then be filed.",
-                "Jet Track - stop tracking",
-                MessageBoxButtons.YesNo,
-                MessageBoxIcon.Question);
-            if (choice == DialogResult.Yes)
-                StopTrackingAndSeal(writeStopEvent: true);
-            return;
-        }
-
-        if (_trackingStoppedAndSealed)
-        {
-            HandlePirepAction();
+            StopTrackingAndSeal(writeStopEvent: true);
             return;
         }
 
@@ -448,7 +434,7 @@ public sealed partial class ProbeForm
     }
 
     /// <summary>
-    /// Adds the telemetry keys the flight log reads (13.cs FormatInterruptionEventTelemetry), named
+    /// Adds the telemetry keys the flight log reads (FormatInterruptionEventTelemetry), named
     /// prefix_altitude_ft, prefix_groundspeed_kt and so on. Nothing is added without a sample.
     /// </summary>
     private static void AddInterruptionTelemetry(Dictionary<string, object?> data, string prefix, SimSnapshot? s)

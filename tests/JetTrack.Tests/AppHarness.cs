@@ -10,22 +10,28 @@ using Xunit;
 namespace JetTrack.Tests;
 
 /// <summary>
-/// One replacement site for the whole run, on a free loopback port that the program's settings
-/// are pointed at, and a private data folder for the sessions, logbook and stores.
+/// The replacement site, started afresh (its data as the file has it) for each test, on a free
+/// loopback port that the program's settings are pointed at on the first start; and a private
+/// data folder for the sessions, logbook and stores.
 /// </summary>
 internal static class TestSite
 {
-    private static readonly Lazy<SiteServer> Server = new(() =>
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "jettrack-tests-" + Guid.NewGuid().ToString("N")));
-        var server = new SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site-data.json"), 0);
-        server.Start();
-        var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "config.json");
-        File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(config), @"http://127\.0\.0\.1:\d+", server.BaseUrl));
-        return server;
-    });
+    private static SiteServer? _server;
 
-    public static SiteServer Start() => Server.Value;
+    public static SiteServer Start()
+    {
+        var first = _server is null;
+        _server?.Stop();
+        _server = new SiteServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site-data.json"), _server?.Port ?? 0);
+        _server.Start();
+        if (first)
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "jettrack-tests-" + Guid.NewGuid().ToString("N")));
+            var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "config.json");
+            File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(config), @"http://127\.0\.0\.1:\d+", _server.BaseUrl));
+        }
+        return _server;
+    }
 
     public static string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JetTrack");
 
@@ -33,7 +39,7 @@ internal static class TestSite
     public static JsonElement Post(string path, object body)
     {
         using var http = new HttpClient();
-        var reply = http.PostAsync(Start().BaseUrl + path, new StringContent(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json")).Result;
+        var reply = http.PostAsync(_server!.BaseUrl + path, new StringContent(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json")).Result;
         return JsonDocument.Parse(reply.Content.ReadAsStringAsync().Result).RootElement.Clone();
     }
 }

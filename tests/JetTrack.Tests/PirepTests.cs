@@ -50,15 +50,14 @@ public class PirepTests
         Assert.Equal(at.OrderBy(i => i), at);
         Assert.Equal(log, File.ReadAllText(SessionFile(app, "pirep_log_bluesky_style.txt")).TrimStart('\uFEFF'));
 
-        // Saved to the local logbook, not filed; the button now offers the preview.
+        // Saved to the local logbook, not filed; the preview's debrief unlocked filing.
         var record = LocalLogbookStore.Load().Single(r => r.SessionId == Preview(app).GetProperty("session_id").GetString());
         Assert.False(record.Submitted);
         Assert.Equal(-200, record.LandingRateFpm);
         Assert.Equal(fuelUsed, record.FuelUsedKg!.Value, 3);
         Assert.Equal("Local only - local preview only", record.ReviewStatus);
         Assert.Equal(log, record.LogText.TrimStart('\uFEFF'));
-        Assert.Equal("View PIREP", app.Get<JetButton>("_pirepPreviewButton").Text);
-        Assert.False(app.Get<bool>("_pirepSubmitEnabled"));
+        Assert.True(app.Get<bool>("_pirepSubmitEnabled"));
     }
 
     [Fact]
@@ -89,15 +88,14 @@ public class PirepTests
     public void FilingFromTheDebriefIsStoredOnTheSiteAndClearsTheSession()
     {
         using var app = new App();
-        var sessionId = RecordShortSession(app);
-        UnlockFiling(app);
-
-        // Third opening: File PIREP, confirm, acknowledge; the debrief is closed once the reset ends.
-        App.Answer("File PIREP");
-        App.Answer("Yes");
-        App.Answer("OK");
-        CloseDebriefWhen(() => app.Get<bool>("_pirepSubmitUiResetCompleted"));
-        app.Get<JetButton>("_pirepPreviewButton").PerformClick();
+        // The debrief that shows the preview: File PIREP, confirm, acknowledge; it is closed once the reset ends.
+        var sessionId = RecordShortSession(app, () =>
+        {
+            App.Answer("File PIREP");
+            App.Answer("Yes");
+            App.Answer("OK");
+            CloseDebriefWhen(() => app.Get<bool>("_pirepSubmitUiResetCompleted"));
+        });
 
         var site = SitePirep(app, sessionId);
         var id = site.GetProperty("pirep_id").GetInt32();
@@ -114,7 +112,6 @@ public class PirepTests
     {
         using var app = new App();
         var sessionId = RecordShortSession(app);
-        UnlockFiling(app);
         var key = app.Get<string>("_velratecSessionKey");
         app.Set("_velratecSessionKey", "expired-key");
 
@@ -144,7 +141,6 @@ public class PirepTests
     {
         using var app = new App();
         var sessionId = RecordShortSession(app);
-        UnlockFiling(app);
 
         // The site stores the PIREP but its reply is lost behind a gateway timeout.
         SubmitThrough(app, new GatewayTimeout(submitReachesSite: true));
@@ -159,7 +155,6 @@ public class PirepTests
     {
         using var app = new App();
         var sessionId = RecordShortSession(app);
-        UnlockFiling(app);
 
         SubmitThrough(app, new GatewayTimeout(submitReachesSite: false));
         Assert.Null(SitePirepOrNull(app, sessionId));
@@ -209,19 +204,16 @@ public class PirepTests
         }
     }
 
-    // ---- helpers ----
-
     /// <summary>
     /// Books flight 0, starts tracking on the first sample, hands the rest to the window (painting
-    /// every 50th, which keeps it quick), stops and seals (Yes), then presses the PIREP button,
-    /// which builds the preview and opens the debrief (closed).
+    /// every 50th, which keeps it quick), stops and seals, then presses the PIREP button, which
+    /// builds the preview and opens the debrief (closed unless inDebrief answers it). Returns the
+    /// session id.
     /// </summary>
-    private static void RecordAndPreview(App app, FlightScript flight)
+    private static string RecordAndPreview(App app, FlightScript flight, Action? inDebrief = null)
     {
         app.Get<ComboBox>("_flightCombo").SelectedIndex = 0;
         App.WaitUntil(() => app.Get<string>("_velratecFlightNum").Length > 0 && !app.Get<bool>("_flightContextLoading"));
-        // The scripted flight cruises at 6100 ft, whatever plan another test registered for it.
-        app.Set("_manualCruiseAltitudeFt", (int?)6100);
         var start = app.Get<JetButton>("_startButton");
         app.Feed(flight.Snapshots[0]);
         start.PerformClick();
@@ -234,22 +226,22 @@ public class PirepTests
             else received(provider, flight.Snapshots[i]);
         }
         Application.DoEvents();
-        App.Answer("Yes");
         start.PerformClick();
         App.WaitUntil(() => app.Get<bool>("_trackingStoppedAndSealed"));
-        App.Answer("Close");
+        var session = app.Get<JsonlRecorder>("_recorder");
+        (inDebrief ?? (() => App.Answer("Close")))();
         app.Get<JetButton>("_pirepPreviewButton").PerformClick();
-        Assert.True(File.Exists(SessionFile(app, "pirep_preview.json")));
+        Assert.True(File.Exists(Path.Combine(session.SessionDirectory, "pirep_preview.json")));
+        return session.SessionId;
     }
 
     /// <summary>A minute parked at EGKK (the booked arrival) with the engines running, recorded and previewed.</summary>
-    private static string RecordShortSession(App app)
+    private static string RecordShortSession(App app, Action? inDebrief = null)
     {
         var flight = new FlightScript(s => { s.OnGround = s.ParkingBrakeSet = true; FlightScript.Height(s, 0); s.FuelTotalKg = 6000; })
             .Then(1, s => FlightScript.Engines(s, true, 22)).Then(60, s => s.FuelTotalKg = 5990);
         Place(flight, EgkkLat, EgkkLon, EgkkLat, EgkkLon);
-        RecordAndPreview(app, flight);
-        return app.Get<JsonlRecorder>("_recorder").SessionId;
+        return RecordAndPreview(app, flight, inDebrief);
     }
 
     /// <summary>Puts the flight at the departure until liftoff and moves it to the arrival by touchdown.</summary>
@@ -263,14 +255,6 @@ public class PirepTests
             s[i].LatitudeDeg = depLat + (arrLat - depLat) * k;
             s[i].LongitudeDeg = depLon + (arrLon - depLon) * k;
         }
-    }
-
-    /// <summary>The debrief's second opening is what unlocks filing.</summary>
-    private static void UnlockFiling(App app)
-    {
-        App.Answer("Close");
-        app.Get<JetButton>("_pirepPreviewButton").PerformClick();
-        Assert.True(app.Get<bool>("_pirepSubmitEnabled"));
     }
 
     private static void CloseDebriefWhen(Func<bool> condition)
