@@ -231,40 +231,7 @@ namespace JetTrack
                 mapHost.Controls.Add(web);
                 // The WebView2 setup waits for Load because EnsureCoreWebView2Async needs a window
                 // handle; any failure replaces the map with a label naming the exception type.
-                Load += async (_, __) =>
-                {
-                    try
-                    {
-                        // The user data folder is placed under LocalApplicationData because
-                        // WebView2 needs a writable folder for its profile.
-                        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JetTrack", "WebView2");
-                        Directory.CreateDirectory(root);
-                        var env = await CoreWebView2Environment.CreateAsync(null, root);
-                        await web.EnsureCoreWebView2Async(env);
-                        // Context menus and browser accelerator keys are turned off, so the page
-                        // cannot be reloaded or inspected with browser shortcuts.
-                        web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
-                        web.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
-                        web.CoreWebView2.WebMessageReceived += WebMessageReceived;
-                        // The map is pushed again after each navigation completes, so state is
-                        // resent whenever the page reloads.
-                        web.CoreWebView2.NavigationCompleted += (_, _) => PopulateOptionCAircraft(web);
-                        web.CoreWebView2.Navigate("https://www.velratec.example/action.php/JetTrack/map");
-                    }
-                    catch (Exception ex)
-                    {
-                        mapHost.Controls.Clear();
-                        mapHost.Controls.Add(new Label
-                        {
-                            Dock = DockStyle.Fill,
-                            BackColor = Color.Black,
-                            ForeColor = StatusWarn,
-                            Font = new Font("Segoe UI", 11, FontStyle.Bold),
-                            TextAlign = ContentAlignment.MiddleCenter,
-                            Text = "VelraTec map unavailable\r\n" + ex.GetType().Name
-                        });
-                    }
-                };
+                Load += async (_, __) => await InitializeOptionCMapAsync(web);
             }
 
             var flightCard = new RoundedPanel

@@ -13,31 +13,32 @@ public sealed partial class ProbeForm
     {
         try
         {
-            // WebView2 needs a writable folder for its profile; it sits under the app's data
-            // folder beside the sessions.
+            // The user data folder is placed under LocalApplicationData because
+            // WebView2 needs a writable folder for its profile.
             var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JetTrack", "WebView2");
             Directory.CreateDirectory(root);
             var env = await CoreWebView2Environment.CreateAsync(null, root);
             await web.EnsureCoreWebView2Async(env);
-            // No context menu or browser shortcuts, so the page cannot be reloaded or inspected
-            // behind the form's back.
+            // Context menus and browser accelerator keys are turned off, so the page
+            // cannot be reloaded or inspected with browser shortcuts.
             web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             web.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
             web.CoreWebView2.WebMessageReceived += WebMessageReceived;
-            // Every completed load (first start, hard reload) gets the overlay injected again and
-            // brought up to date.
+            // The map is pushed again after each navigation completes, so state is
+            // resent whenever the page reloads.
             web.CoreWebView2.NavigationCompleted += (_, _) => PopulateOptionCAircraft(web);
             web.CoreWebView2.Navigate(GetVelraTecBaseUrl() + "/action.php/JetTrack/map");
         }
         catch (Exception ex)
         {
-            _mapHost.Controls.Clear();
-            _mapHost.Controls.Add(new Label
+            var mapHost = web.Parent;
+            mapHost.Controls.Clear();
+            mapHost.Controls.Add(new Label
             {
                 Dock = DockStyle.Fill,
                 BackColor = Color.Black,
                 ForeColor = StatusWarn,
-                Font = new Font("Segoe UI", 11f, FontStyle.Bold),
+                Font = new Font("Segoe UI", 11, FontStyle.Bold),
                 TextAlign = ContentAlignment.MiddleCenter,
                 Text = "VelraTec map unavailable\r\n" + ex.GetType().Name
             });
