@@ -9,8 +9,6 @@ namespace JetTrack;
 /// </summary>
 internal static class LocalLogbookStore
 {
-    private static readonly object Sync = new();
-
     private static string LogbookPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JetTrack", "logbook.json");
 
@@ -19,18 +17,15 @@ internal static class LocalLogbookStore
     /// </summary>
     public static List<LocalLogbookRecord> Load()
     {
-        lock (Sync)
-        {
-            var path = LogbookPath;
-            if (!File.Exists(path))
-                return [];
+        var path = LogbookPath;
+        if (!File.Exists(path))
+            return [];
 
-            var json = File.ReadAllText(path);
-            if (string.IsNullOrWhiteSpace(json))
-                return [];
+        var json = File.ReadAllText(path);
+        if (string.IsNullOrWhiteSpace(json))
+            return [];
 
-            return JsonSerializer.Deserialize<List<LocalLogbookRecord>>(json) ?? [];
-        }
+        return JsonSerializer.Deserialize<List<LocalLogbookRecord>>(json) ?? [];
     }
 
     /// <summary>
@@ -38,24 +33,15 @@ internal static class LocalLogbookStore
     /// </summary>
     public static void Upsert(LocalLogbookRecord record)
     {
-        lock (Sync)
-        {
-            var records = Load();
-            var index = records.FindIndex(r => string.Equals(r.SessionId, record.SessionId, StringComparison.OrdinalIgnoreCase));
-            if (index >= 0)
-                records[index] = record;
-            else
-                records.Add(record);
+        var records = Load();
+        var index = records.FindIndex(r => string.Equals(r.SessionId, record.SessionId, StringComparison.OrdinalIgnoreCase));
+        if (index >= 0)
+            records[index] = record;
+        else
+            records.Add(record);
 
-            var path = LogbookPath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            // Written to a temporary file first, so a failed write never leaves half a logbook.
-            var temp = path + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(records));
-            if (File.Exists(path))
-                File.Replace(temp, path, null);
-            else
-                File.Move(temp, path);
-        }
+        var path = LogbookPath;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(records));
     }
 }
