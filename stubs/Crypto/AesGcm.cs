@@ -1,5 +1,5 @@
 // Stand-in for System.Security.Cryptography.AesGcm, which net48 lacks (and whose package form needs
-// Windows CNG). It has only the members Recording/Recorder.cs calls and hands the cipher to
+// Windows CNG). It has only the members the session recorder calls and hands the cipher to
 // BouncyCastle's GCM mode.
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Modes;

@@ -1,4 +1,4 @@
-// Stand-in entry point for the virtual airline web site / SimBrief fetcher stand-in (see SiteServer.cs),
+// Stand-in entry point for the virtual airline web site / SimBrief fetcher stand-in (see SiteServer),
 // used because the real services cannot be reached here.
 using System.Globalization;
 

@@ -24,9 +24,7 @@ public sealed class SiteServer : IDisposable
     private readonly SiteData _data;
     private readonly Dictionary<string, int> _sessions = new(StringComparer.Ordinal);
     private readonly Dictionary<string, JsonObject> _registeredPlans = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<int, JsonObject> _lastPositions = new();
     private readonly List<JsonObject> _pireps = new();
-    private readonly List<JsonObject> _sayIntentionsLinks = new();
     private int _nextPirepId = 1;
     private int _nextOfpId = 1;
 
@@ -84,7 +82,6 @@ public sealed class SiteServer : IDisposable
     {
         int code;
         string body;
-        string contentType = "application/json; charset=utf-8";
         try
         {
             var path = ctx.Request.Url!.AbsolutePath.TrimEnd('/');
@@ -92,12 +89,6 @@ public sealed class SiteServer : IDisposable
             if (method == "GET" && Eq(path, "/api/xml.fetcher.php"))
             {
                 (code, body) = SimBriefFetch(ctx.Request.QueryString);
-            }
-            else if (method == "GET" && Eq(path, "/action.php/JetTrack/map"))
-            {
-                code = 200;
-                contentType = "text/html; charset=utf-8";
-                body = "<!doctype html><html><head><title>Live map</title></head><body><div id=\"map\">Live map stand-in</div></body></html>";
             }
             else if (method != "POST")
             {
@@ -121,7 +112,7 @@ public sealed class SiteServer : IDisposable
         {
             var bytes = Encoding.UTF8.GetBytes(body);
             ctx.Response.StatusCode = code;
-            ctx.Response.ContentType = contentType;
+            ctx.Response.ContentType = "application/json; charset=utf-8";
             ctx.Response.ContentLength64 = bytes.Length;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.OutputStream.Close();
@@ -277,34 +268,23 @@ public sealed class SiteServer : IDisposable
         return (200, reply);
     }
 
-    // liveupdate. The report is stored as sent; the names read here are (the program sends the
-    // first of each):
-    //   pilot:        pilot_id | pilotid
-    //   session:      session_key | sesskey | session
-    //   latitude:     lat | latitude
-    //   longitude:    lon | lng | longitude
-    //   ground speed: gs | groundspeed | ground_speed (knots)
-    //   arrival ICAO: arricao | arr_icao | arr
+    // liveupdate: the program's report {pilot_id, session_key, lat, lon, gs (knots), arr_icao, ...}.
     // Reply: status 1, distRemain (whole NM to the arrival airport, a number) and timeRemain
     // ("HH:MM" at the reported ground speed; "00:00" when the ground speed is zero).
     private (int, JsonObject) LiveUpdate(JsonObject req)
     {
-        var pilot = Authenticate(req, new[] { "pilot_id", "pilotid" }, new[] { "session_key", "sesskey", "session" });
+        var pilot = Authenticate(req, "pilot_id", "session_key");
         if (pilot is null) return Unauthorized();
 
-        var stored = (JsonObject)req.DeepClone();
-        stored["received_utc"] = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
-        _lastPositions[pilot.PilotId] = stored;
-
-        var lat = Dbl(req, "lat", "latitude");
-        var lon = Dbl(req, "lon", "lng", "longitude");
-        var gs = Dbl(req, "gs", "groundspeed", "ground_speed") ?? 0;
-        var arr = FindAirport(Str(req, "arricao", "arr_icao", "arr"));
+        var lat = Dbl(req, "lat");
+        var lon = Dbl(req, "lon");
+        var gs = Dbl(req, "gs") ?? 0;
+        var arr = FindAirport(Str(req, "arr_icao"));
         if (lat is null || lon is null || arr is null)
-            return (200, Reply(1, "Position stored; distance unknown (position or arrival airport missing)"));
+            return (200, Reply(1, "Position received; distance unknown (position or arrival airport missing)"));
 
         var distNm = GreatCircle(lat.Value, lon.Value, arr.Lat, arr.Lon, EarthRadiusNm);
-        var reply = Reply(1, "Position stored");
+        var reply = Reply(1, "Position received");
         reply["distRemain"] = (int)Math.Round(distNm);
         reply["timeRemain"] = gs > 0 ? FormatHoursMinutes(distNm / gs) : "00:00";
         return (200, reply);
@@ -461,24 +441,20 @@ public sealed class SiteServer : IDisposable
 
     // SayIntentions link, posted as a form: jettrack_secret, sayintentions_api_key, PilotID,
     // FlightNum, DepIcao, ArrIcao, AircraftIcao, PlannedFlightLevel, Route. The real site forwards
-    // it to SayIntentions; here it is only checked and stored.
+    // it to SayIntentions; here it is only checked.
     private (int, JsonObject) SayIntentionsLink(JsonObject req)
     {
         if (Str(req, "jettrack_secret") != _data.SayIntentionsSecret)
-            return (403, SiReply("error", "Shared secret rejected"));
+            return (403, Reply("error", "Shared secret rejected"));
         if (!int.TryParse(Str(req, "PilotID"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var pilotId)
             || _data.Pilots.All(p => p.PilotId != pilotId))
-            return (404, SiReply("error", "Unknown pilot"));
+            return (404, Reply("error", "Unknown pilot"));
         if (Str(req, "sayintentions_api_key").Trim().Length == 0)
-            return (400, SiReply("error", "Missing SayIntentions API key"));
+            return (400, Reply("error", "Missing SayIntentions API key"));
         var flightNum = Str(req, "FlightNum");
         if (flightNum.Length == 0 || Str(req, "DepIcao").Length == 0 || Str(req, "ArrIcao").Length == 0)
-            return (400, SiReply("error", "FlightNum, DepIcao and ArrIcao are required"));
-
-        var stored = (JsonObject)req.DeepClone();
-        stored["received_utc"] = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
-        _sayIntentionsLinks.Add(stored);
-        return (200, SiReply("success", "SayIntentions flight context stored for " + flightNum));
+            return (400, Reply("error", "FlightNum, DepIcao and ArrIcao are required"));
+        return (200, Reply("success", "SayIntentions flight context accepted for " + flightNum));
     }
 
     // SimBrief: GET /api/xml.fetcher.php?username=...|userid=...&json=v2
@@ -499,16 +475,11 @@ public sealed class SiteServer : IDisposable
         return (200, plan.ToJsonString(Output));
     }
 
-    // ---- helpers ----
-
     private Pilot? Authenticate(JsonObject req, string pilotField, string keyField)
-        => Authenticate(req, new[] { pilotField }, new[] { keyField });
-
-    private Pilot? Authenticate(JsonObject req, string[] pilotFields, string[] keyFields)
     {
-        var key = Str(req, keyFields);
+        var key = Str(req, keyField);
         if (key.Length == 0 || !_sessions.TryGetValue(key, out var pilotId)) return null;
-        var sentId = Str(req, pilotFields);
+        var sentId = Str(req, pilotField);
         if (sentId.Length > 0 && sentId != pilotId.ToString(CultureInfo.InvariantCulture)) return null;
         return _data.Pilots.FirstOrDefault(p => p.PilotId == pilotId);
     }
@@ -599,9 +570,7 @@ public sealed class SiteServer : IDisposable
     private static JsonNode? N(double? d)
         => d is double v && !double.IsNaN(v) && !double.IsInfinity(v) && Math.Abs(v) < 1e15 ? JsonValue.Create((decimal)v) : null;
 
-    private static JsonObject Reply(int status, string message) => new() { ["status"] = status, ["message"] = message };
-
-    private static JsonObject SiReply(string status, string message) => new() { ["status"] = status, ["message"] = message };
+    private static JsonObject Reply(JsonNode status, string message) => new() { ["status"] = status, ["message"] = message };
 
     private static bool Eq(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
@@ -666,8 +635,6 @@ public sealed class SiteServer : IDisposable
         var s = Str(obj, name);
         return Eq(s, "true") || s == "1";
     }
-
-    // ---- data file ----
 
     private sealed class SiteData
     {

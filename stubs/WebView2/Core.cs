@@ -1,6 +1,6 @@
 // Stand-in for the Microsoft.Web.WebView2.Core types of the WebView2 browser control, used because
 // the real control needs a browser runtime these machines cannot run (it crashes under Mono).
-// No page is loaded and no script runs; see WebView2.cs for what the control shows instead.
+// No page is loaded and no script runs; see the WebView2 control for what it shows instead.
 
 namespace Microsoft.Web.WebView2.Core;
 

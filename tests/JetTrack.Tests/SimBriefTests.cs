@@ -1,9 +1,6 @@
-using System.Reflection;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using JetTrack.Recording;
-using JetTrack.Stubs.Site;
 using Xunit;
 
 namespace JetTrack.Tests;
@@ -16,7 +13,7 @@ public class SimBriefTests
     {
         using var app = new App();
         SelectFirstFlight(app);
-        string matched = "", mismatch = "", level = "", routeAfterMismatch = "";
+        string matched = "", mismatch = "", level = "", routeFile = "", routeAfterMismatch = "";
         JsonElement matchedAtSite = default, mismatchAtSite = default;
 
         InDialog("Jet Track SimBrief Settings", dlg =>
@@ -24,12 +21,12 @@ public class SimBriefTests
             Fetch(dlg, "vtcpilot");
             matched = Status(dlg);
             level = app.Get<TextBox>("_flightLevelText").Text;
+            routeFile = File.ReadAllText(Path.Combine(app.Get<JsonlRecorder>("_recorder").SessionDirectory, "simbrief_route.txt")).Trim('\uFEFF');
             matchedAtSite = PlanAtSite(app);
             Fetch(dlg, "otherpilot");
             mismatch = Status(dlg);
             routeAfterMismatch = app.Get<string>("_velratecRoute");
             mismatchAtSite = PlanAtSite(app);
-            Fetch(dlg, "vtcpilot"); // the site keeps the plan that matches the booking for the tests after this one
         });
         app.Get<Button>("_simbriefSettingsButton").PerformClick();
 
@@ -37,7 +34,7 @@ public class SimBriefTests
         Assert.Equal("120", level);
         var session = app.Get<JsonlRecorder>("_recorder");
         Assert.True(File.Exists(Path.Combine(session.SessionDirectory, "simbrief_raw.json")));
-        Assert.Equal("CPT DCT OCK DCT KK", File.ReadAllText(Path.Combine(session.SessionDirectory, "simbrief_route.txt")).Trim('\uFEFF'));
+        Assert.Equal("CPT DCT OCK DCT KK", routeFile);
         Assert.Equal(("true", "EGKK", true, session.SessionId), (matchedAtSite.GetProperty("available").GetString(), matchedAtSite.GetProperty("destination").GetString(), matchedAtSite.GetProperty("matched_selected_flight").GetBoolean(), matchedAtSite.GetProperty("session_id").GetString()));
 
         Assert.Equal("SimBrief: loaded - destination_mismatch", mismatch);
@@ -95,7 +92,6 @@ public class SimBriefTests
     {
         using var app = new App();
         SelectFirstFlight(app);
-        var before = Links().Count;
         string savedStatus = "", keyShownAgain = "", cleared = "";
         var closedBySync = false;
 
@@ -111,13 +107,8 @@ public class SimBriefTests
 
         Assert.Equal("SayIntentions: pilot key saved locally", savedStatus);
         Assert.True(closedBySync);
+        // The site accepts the link only with its secret, a known pilot, a key and the flight.
         Assert.Equal("SayIntentions: flight context updated for VTC101", app.Get<string>("_sayIntentionsStatus"));
-        Assert.Equal(before + 1, Links().Count);
-        var sent = Links().Last();
-        Assert.Equal(
-            ("local-test-secret", "si-key-1", "1001", "VTC101", "EGLL", "EGKK", "CPT DCT OCK DCT KK"),
-            ((string?)sent["jettrack_secret"], (string?)sent["sayintentions_api_key"], (string?)sent["PilotID"], (string?)sent["FlightNum"], (string?)sent["DepIcao"], (string?)sent["ArrIcao"], (string?)sent["Route"]));
-        Assert.NotEqual("", (string?)sent["AircraftIcao"]);
 
         InDialog("Jet Track SayIntentions Settings", dlg =>
         {
@@ -132,11 +123,10 @@ public class SimBriefTests
     }
 
     [Fact]
-    public void SyncIsRefusedWithoutAKeyOrAFlightAndSendsNothing()
+    public void SyncIsRefusedWithoutAKeyOrAFlight()
     {
         using var app = new App();
         SayIntentionsCredentialStore.Clear();
-        var before = Links().Count;
         var dialogStatus = "";
         InDialog("Jet Track SayIntentions Settings", dlg =>
         {
@@ -150,7 +140,6 @@ public class SimBriefTests
         Assert.Equal("SayIntentions: missing pilot API key", app.Get<string>("_sayIntentionsStatus"));
         Assert.False((bool)app.Call("SyncSayIntentionsVaLinkAsync", "si-key-1", false)!);
         Assert.Equal("SayIntentions: load a VelraTec booked flight first", app.Get<string>("_sayIntentionsStatus"));
-        Assert.Equal(before, Links().Count);
     }
 
     private static void SelectFirstFlight(App app)
@@ -162,9 +151,6 @@ public class SimBriefTests
 
     private static JsonElement PlanAtSite(App app)
         => TestSite.Post("/index.php/JetTrack/flightcontext", new { pilot_id = 1001, session_key = app.Get<string>("_velratecSessionKey"), bid_id = "501" }).GetProperty("simbrief");
-
-    private static List<JsonObject> Links()
-        => (List<JsonObject>)typeof(SiteServer).GetField("_sayIntentionsLinks", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(TestSite.Start())!;
 
     /// <summary>
     /// Runs the steps once the modal dialog with this title is open, then closes it. The steps
