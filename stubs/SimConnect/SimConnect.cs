@@ -28,8 +28,10 @@ public class SimConnect : IDisposable
     public event RecvSimobjectDataEventHandler? OnRecvSimobjectData;
 
     // The replay outlives single connections: the clock starts at the first connection, and a
-    // quit keyframe ends one connection while the next one goes on after it.
+    // quit keyframe ends one connection while the next one goes on after it. Naming another file
+    // in SIMCONNECT_FEED starts that file's replay from its beginning at the next connection.
     private static readonly object s_gate = new();
+    private static string? s_feedPath;
     private static FlightFeed? s_feed;
     private static Stopwatch? s_clock;
     private static int s_resumeIndex; // first keyframe after the last quit delivered
@@ -47,11 +49,14 @@ public class SimConnect : IDisposable
         FlightFeed feed;
         lock (s_gate)
         {
-            if (s_feed is null)
+            var path = Environment.GetEnvironmentVariable("SIMCONNECT_FEED");
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) throw NoSimulator();
+            if (s_feed is null || s_feedPath != path)
             {
-                var path = Environment.GetEnvironmentVariable("SIMCONNECT_FEED");
-                if (string.IsNullOrEmpty(path) || !File.Exists(path)) throw NoSimulator();
                 s_feed = FlightFeed.Load(path!);
+                s_feedPath = path;
+                s_clock = null;
+                s_resumeIndex = 0;
             }
             // Connecting after the final quit is like connecting with no simulator running.
             if (s_resumeIndex >= s_feed.Keyframes.Count) throw NoSimulator();
