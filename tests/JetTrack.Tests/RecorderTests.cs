@@ -1,12 +1,10 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using JetTrack.Detection;
 using JetTrack.Models;
 using JetTrack.Recording;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Modes;
-using Org.BouncyCastle.Crypto.Parameters;
 using Xunit;
 
 namespace JetTrack.Tests;
@@ -14,7 +12,7 @@ namespace JetTrack.Tests;
 public class RecorderTests
 {
     [Fact]
-    public void Flight_is_recorded_summarised_and_its_protected_chain_reads_back()
+    public void Flight_is_recorded_summarised_and_its_protected_chains_match_the_logs_and_the_seal()
     {
         var baseDir = Path.Combine(Path.GetTempPath(), "jt-rec-" + Guid.NewGuid().ToString("N"));
         var flight = FlightScript.NormalFlight();
@@ -50,39 +48,26 @@ public class RecorderTests
         Assert.False(summary.RequiresReview);
         Assert.Empty(summary.ReviewReasons);
 
-        // The protected copy of samples.jsonl: unwrap the session key, decrypt every record and follow the chain.
+        // The protected copies of both logs: each record has the SHA-256 of its line and links to
+        // the record before; the seal names each chain's length and last hash.
         var protectedDir = Path.Combine(sessionDir, "protected");
-        using var manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(protectedDir, "session_manifest.json")));
-        var wrapped = Convert.FromBase64String(manifest.RootElement.GetProperty("ProtectedSessionKey").GetString()!);
-        var key = ProtectedData.Unprotect(wrapped, null, DataProtectionScope.CurrentUser);
-        var records = File.ReadAllLines(Path.Combine(protectedDir, "samples.jtl"));
-        Assert.Equal(sampleLines.Length, records.Length);
-        var previous = "";
-        for (var i = 0; i < records.Length; i++)
+        var streams = JsonNode.Parse(File.ReadAllText(Path.Combine(protectedDir, "session_seal.json")))!["Streams"]!;
+        foreach (var stream in new[] { "samples", "events" })
         {
-            using var doc = JsonDocument.Parse(records[i]);
-            var r = doc.RootElement;
-            var plain = Decrypt(key, r);
-            Assert.Equal(sampleLines[i], plain);
-            var plainSha = Sha256Hex(plain);
-            Assert.Equal(plainSha, r.GetProperty("PlainSha256").GetString());
-            Assert.Equal(previous, r.GetProperty("PreviousHash").GetString());
-            Assert.Equal(Sha256Hex($"samples|{i + 1}|{previous}|{plainSha}"), r.GetProperty("RecordHash").GetString());
-            previous = r.GetProperty("RecordHash").GetString()!;
+            var lines = File.ReadAllLines(Path.Combine(sessionDir, stream + ".jsonl"));
+            var records = File.ReadAllLines(Path.Combine(protectedDir, stream + ".jtl")).Select(l => JsonNode.Parse(l)!).ToList();
+            Assert.Equal(lines.Length, records.Count);
+            var previous = "";
+            for (var i = 0; i < records.Count; i++)
+            {
+                var plainSha = Sha256Hex(lines[i]);
+                Assert.Equal((plainSha, previous), ((string)records[i]["PlainSha256"]!, (string)records[i]["PreviousHash"]!));
+                previous = Sha256Hex($"{stream}|{i + 1}|{previous}|{plainSha}");
+                Assert.Equal(previous, (string)records[i]["RecordHash"]!);
+            }
+            Assert.Equal((lines.Length, previous), ((int)streams[stream]!["Count"]!, (string)streams[stream]!["FinalHashHex"]!));
         }
         Directory.Delete(baseDir, true);
-    }
-
-    private static string Decrypt(byte[] key, JsonElement record)
-    {
-        byte[] Field(string name) => Convert.FromBase64String(record.GetProperty(name).GetString()!);
-        var gcm = new GcmBlockCipher(new AesEngine());
-        gcm.Init(false, new AeadParameters(new KeyParameter(key), 128, Field("Nonce"), Field("Aad")));
-        var input = Field("Data").Concat(Field("Tag")).ToArray();
-        var output = new byte[gcm.GetOutputSize(input.Length)];
-        var length = gcm.ProcessBytes(input, 0, input.Length, output, 0);
-        length += gcm.DoFinal(output, length);
-        return Encoding.UTF8.GetString(output, 0, length);
     }
 
     private static string Sha256Hex(string text)
