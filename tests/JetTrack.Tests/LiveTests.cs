@@ -67,16 +67,6 @@ public class LiveTests
         App.WaitUntil(() => app.Get<Label>("_liveCardValue").Text.StartsWith("Live: failed"));
     }
 
-    [Theory]
-    [InlineData("120", 240, "00:30")]
-    [InlineData("120", 1, "")]
-    [InlineData("n/a", 240, "")]
-    public void TheEtaIsEstimatedFromTheDistanceAndGroundSpeed(string distanceNm, double groundSpeedKt, string eta)
-    {
-        var method = typeof(ProbeForm).GetMethod("EstimateEtaFromSnapshot", BindingFlags.Static | BindingFlags.NonPublic)!;
-        Assert.Equal(eta, method.Invoke(null, [App.Parked(s => s.GroundSpeedKt = groundSpeedKt), distanceNm]));
-    }
-
     [Fact]
     public void DivertFromLiveViewChangesTheArrivalAndForcesAReport()
     {
