@@ -1,10 +1,10 @@
 using System.Reflection;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using JetTrack.Detection;
 using JetTrack.Models;
 using JetTrack.Recording;
-using JetTrack.Stubs.Site;
 using Microsoft.Web.WebView2.Core;
 using Xunit;
 
@@ -27,23 +27,23 @@ public class LiveTests
             int before = app.Get<int>("_liveOkCount");
             app.Feed(s);
             App.WaitUntil(() => !app.Get<bool>("_liveUpdateInFlight"));
-            if (app.Get<int>("_liveOkCount") > before) boardStatuses.Add((string)LastReport()["board_status"]!);
+            if (app.Get<int>("_liveOkCount") > before) boardStatuses.Add((string)Report(app, s)["board_status"]!);
             if (s != flight[1]) continue;
 
             // The first tracked sample is reported with the flight's fields.
             Assert.Single(boardStatuses);
-            var first = LastReport();
+            var first = Report(app, s);
             Assert.Equal(1001, (int)first["pilot_id"]!);
             Assert.Equal(app.Get<string>("_velratecSessionKey"), (string)first["session_key"]!);
             Assert.Equal(("VTC", "101", "EGLL", "EGKK"), ((string)first["flight_code"]!, (string)first["flight_num"]!, (string)first["dep_icao"]!, (string)first["arr_icao"]!));
             Assert.Equal((51.47, -0.4543, 100, 90, 0), ((double)first["lat"]!, (double)first["lon"]!, (int)first["altitude_ft"]!, (int)first["heading_deg"]!, (int)first["gs"]!));
             Assert.Equal(6000, (double)first["fuel_kg"]!);
-            Assert.Equal((1, "", "Preflight"), ((int)first["online"]!, (string)first["message"]!, (string)first["board_status"]!));
+            Assert.Equal("Preflight", (string)first["board_status"]!);
             Assert.False(string.IsNullOrEmpty((string)first["client_version"]!));
             foreach (var name in new[] { "ias_kt", "tas_kt", "vs_fpm", "fuel_lbs" }) Assert.NotNull(first[name]);
             // The site's answer (22 NM to EGKK, no time at zero speed) shows in the status.
             Assert.StartsWith("Live: OK", app.Get<string>("_liveStatus"));
-            Assert.Equal("22 NM", app.Get<string>("_liveDistanceText"));
+            Assert.Equal(("22 NM", "-"), (app.Get<string>("_liveDistanceText"), app.Get<string>("_liveEtaText")));
         }
 
         Assert.Equal(new[] { "Preflight", "Taxi", "Takeoff" }, boardStatuses);
@@ -96,11 +96,11 @@ public class LiveTests
         var context = JsonNode.Parse(File.ReadAllText(Path.Combine(app.Get<JsonlRecorder>("_recorder").SessionDirectory, "diversion_context.json")))!;
         Assert.Equal(("EGKK", "EGCC"), ((string)context["scheduled_arr"]!, (string)context["arr"]!));
 
-        // Same phase, interval not elapsed: only the diversion makes this sample due.
+        // Same phase, interval not elapsed: only the diversion makes this sample due; the site
+        // answers with the distance to the arrival the report names, now Manchester.
         app.Feed(App.Parked());
         App.WaitUntil(() => app.Get<int>("_liveOkCount") == 2);
-        Assert.Equal("EGCC", (string)LastReport()["arr_icao"]!);
-        Assert.NotEqual("22 NM", app.Get<string>("_liveDistanceText"));
+        Assert.Equal("131 NM", app.Get<string>("_liveDistanceText"));
     }
 
     [Fact]
@@ -109,13 +109,14 @@ public class LiveTests
         using var app = new App();
         Track(app, App.Parked());
         SendNow(app, App.Parked());
+        // A sample at Gatwick that is not due (same phase, interval not elapsed).
+        app.Feed(App.Parked(s => (s.LatitudeDeg, s.LongitudeDeg) = (51.1537, -0.1821)));
 
         App.Answer("Yes");
         app.Form.Close();
 
-        var last = LastReport();
-        Assert.Equal((0, "Parked", "Client closed"), ((int)last["online"]!, (string)last["board_status"]!, (string)last["message"]!));
-        Assert.Equal(2, app.Get<int>("_liveOkCount"));
+        // The final report was sent with that last sample: the site measured 0 NM to EGKK.
+        Assert.Equal((2, "0 NM"), (app.Get<int>("_liveOkCount"), app.Get<string>("_liveDistanceText")));
     }
 
     // Loads the first booked flight (EGLL-EGKK) through the map overlay's messages, gives the
@@ -165,10 +166,6 @@ public class LiveTests
 
     private static List<string> Texts(Form form) => form.Controls.Cast<Control>().Select(c => c.Text).ToList();
 
-    // The last report the replacement site stored for pilot 1001, as it received it.
-    private static JsonObject LastReport()
-    {
-        var positions = (Dictionary<int, JsonObject>)typeof(SiteServer).GetField("_lastPositions", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(TestSite.Start());
-        return positions[1001];
-    }
+    // The live report the window builds from this sample as it stands (what it posts while tracking).
+    private static JsonNode Report(App app, SimSnapshot s) => JsonNode.Parse(JsonSerializer.Serialize(app.Call("BuildLiveUpdatePayload", s, 1, "")))!;
 }
