@@ -1,7 +1,7 @@
 // Stand-in for the SimConnect class of the simulator SDK (Microsoft.FlightSimulator.SimConnect),
 // used because the simulator cannot run on these machines. Instead of talking to a simulator it
 // replays the flight in the file named by the environment variable SIMCONNECT_FEED (see
-// FlightFeed.cs). Only the members that src/Providers/SimConnectProvider.cs uses are declared.
+// FlightFeed). Only the members that the client's SimConnect provider uses are declared.
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;

@@ -1,6 +1,6 @@
 // Stand-in for the data types of the simulator SDK assembly Microsoft.FlightSimulator.SimConnect,
 // used because the simulator and its SDK cannot run on these machines. Only the members that
-// src/Providers/SimConnectProvider.cs uses are declared.
+// the client's SimConnect provider uses are declared.
 namespace Microsoft.FlightSimulator.SimConnect;
 
 public enum SIMCONNECT_DATATYPE
