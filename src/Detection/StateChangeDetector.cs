@@ -95,6 +95,7 @@ public sealed class StateChangeDetector
     private DateTime? _stableCruiseSinceUtc;
     private DateTime? _descentCandidateSinceUtc;
     private DateTime? _stepClimbCandidateSinceUtc;
+    private bool _descentStepClimbLogged;
     private long _lastStepClimbOrAltitudeGainSequence;
     private DateTime? _lastRealStepClimbUtc;
     private int _stableCruiseSamples;
@@ -357,11 +358,16 @@ public sealed class StateChangeDetector
         bool currentReverseActive = IsReverseActive(s);
 
         // After the first post-landing reverse has stopped at or below 80 kt, later reverse
-        // selections on the ground at or below 80 kt are masked as inactive. Masking the current
-        // value means no new started event and no stopped event are emitted for them.
+        // selections on the ground at or below 80 kt are masked as inactive. Masking both the
+        // previous and the current value means no new started event and no stopped event are
+        // emitted for them.
         if (_reverseAfterLandingLockedOut && _touchdownSeen && s.OnGround && s.GroundSpeedKt <= 80.0 && currentReverseActive)
         {
             currentReverseActive = false;
+        }
+        if (_reverseAfterLandingLockedOut && _touchdownSeen && p.OnGround && p.GroundSpeedKt <= 80.0 && previousReverseActive)
+        {
+            previousReverseActive = false;
         }
 
         if (!previousReverseActive && currentReverseActive)
@@ -1047,8 +1053,11 @@ public sealed class StateChangeDetector
                             ["current_altitude_amsl_ft"] = s.AltitudeAmslFt
                         })));
                     }
-                    else
+                    else if (!_descentStepClimbLogged)
                     {
+                        // Logged once per sustained climb; a new climb after the climb ends is
+                        // logged again.
+                        _descentStepClimbLogged = true;
                         events.Add(Make(s, "descent_interrupted_step_climb", _phase, "info", "medium", Evidence(s), MergeSnapshotData(s, new Dictionary<string, object?>
                         {
                             ["reason"] = "sustained_step_climb_or_level_restriction_after_descent",
@@ -1075,6 +1084,10 @@ public sealed class StateChangeDetector
                         ["reason"] = "sustained_climb_after_cruise"
                     })));
                 }
+            }
+            else
+            {
+                _descentStepClimbLogged = false;
             }
         }
 

@@ -67,6 +67,49 @@ public class DetectorTests
     }
 
     [Fact]
+    public void Reverse_reselected_on_the_ground_after_the_landing_reverse_gives_no_more_events()
+    {
+        var detector = new StateChangeDetector();
+        void Reverse(SimSnapshot s, bool on) => s.ReverseThrust1Engaged = s.ReverseThrust2Engaged = on;
+        var events = Departure().Liftoff()
+            .Then(90, s => { Height(s, 2000); Speed(s, 180); })
+            .Then(5, s => s.VerticalSpeedFpm = -800)
+            .Then(150, s => { Height(s, 50); Speed(s, 140); })
+            .Then(5, s => { Height(s, 10); s.VerticalSpeedFpm = -200; Speed(s, 135); })
+            .Then(2, s => Height(s, 3))
+            .Then(1, s => { s.OnGround = true; Height(s, 0); Speed(s, 130); s.VerticalSpeedFpm = 0; })
+            .Then(20, s => { Speed(s, 70); Reverse(s, true); })
+            .Then(5, s => { Speed(s, 40); Reverse(s, false); })
+            .Then(10, s => { Speed(s, 10); Reverse(s, true); })
+            .Then(5, s => Reverse(s, false))
+            .Detect(detector);
+
+        Assert.Single(events, e => e.EventType == "reverse_thrust_started");
+        Assert.Single(events, e => e.EventType == "reverse_thrust_stopped");
+    }
+
+    [Fact]
+    public void Climb_during_descent_is_reported_once_per_climb()
+    {
+        var detector = new StateChangeDetector();
+        var events = Departure()
+            .Liftoff()
+            .Then(180, s => { Height(s, 6000); Speed(s, 250); })
+            .Then(5, s => { Height(s, 6100); s.VerticalSpeedFpm = 0; })
+            .Then(60)
+            .Then(5, s => { Height(s, 6000); s.VerticalSpeedFpm = -1500; })
+            .Then(40, s => Height(s, 5000))
+            .Then(5, s => { s.VerticalSpeedFpm = 1500; Height(s, 5100); })
+            .Then(40, s => Height(s, 6100))
+            .Then(5, s => { s.VerticalSpeedFpm = 0; Height(s, 6100); })
+            .Then(30)
+            .Detect(detector);
+
+        Assert.Contains(events, e => e.EventType == "descent_started");
+        Assert.Single(events, e => e.EventType == "descent_interrupted_step_climb");
+    }
+
+    [Fact]
     public void Bank_over_30_fires_once_per_episode_held_5_seconds()
     {
         var detector = new StateChangeDetector();
