@@ -132,9 +132,10 @@ public sealed partial class ProbeForm : Form
                     if (rate != null) l.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] Landing Rate: {rate.Value.ToString("0", CultureInfo.InvariantCulture)} fpm", 10, seq++));
                 }
             }
-            // This assumes exactly one full stop among the attempts, whatever the last attempt was
-            // labelled.
-            l.Add(new BlueSkyLogItem(attempts[^1].Utc, $"[{FormatLogStamp(attempts[^1].Utc)}z] Landing Count: {attempts.Count.ToString(CultureInfo.InvariantCulture)} touchdown attempts / 1 full-stop landing", 10, seq++));
+            // The last attempt is the one full stop, unless the aircraft became airborne again
+            // after it.
+            int fullStops = HasAirborneAgainAfterTouchdown(samples, attempts[^1].Utc, parked) ? 0 : 1;
+            l.Add(new BlueSkyLogItem(attempts[^1].Utc, $"[{FormatLogStamp(attempts[^1].Utc)}z] Landing Count: {attempts.Count.ToString(CultureInfo.InvariantCulture)} touchdown attempts / {fullStops.ToString(CultureInfo.InvariantCulture)} full-stop landing", 10, seq++));
         }
         else
         {
@@ -241,15 +242,20 @@ public sealed partial class ProbeForm : Form
         int prevTransponder = (int)Math.Round(first.TransponderCode);
         double prevCom1 = first.Com1ActiveFrequency, prevCom2 = first.Com2ActiveFrequency;
         double prevNav1 = first.Nav1ActiveFrequency, prevNav2 = first.Nav2ActiveFrequency;
+        // Each sample is compared with the last sample that passed the filters, so a change that
+        // first shows on a skipped sample is logged on the next one.
+        var lastChecked = first;
+        bool overspeed = first.IndicatedAirspeedKt >= 350;
 
         for (int i = 1; i < ordered.Count; i++)
         {
-            var prev = ordered[i - 1];
+            var prev = lastChecked;
             var s = ordered[i];
             if (!IsStableTrackingSample(s, trackingStableUtc))
                 continue;
             if (IsGroundLoadNoise(s))
                 continue;
+            lastChecked = s;
 
             if (prev.ParkingBrakeSet != s.ParkingBrakeSet) Add(s, "Parking Brake: " + (s.ParkingBrakeSet ? "Engaged" : "Released"));
             if (ShouldLogEngineTransition(s, prevEngine1, s.Engine1Running, 1)) { Add(s, "Engine 1: " + StartedStopped(s.Engine1Running)); Add(s, EngineSwitchSpeedLine(s)); prevEngine1 = s.Engine1Running; }
@@ -367,8 +373,8 @@ public sealed partial class ProbeForm : Form
             if (Math.Abs(prev.SimRate - s.SimRate) >= 0.05) Add(s, $"Sim Rate: {s.SimRate.ToString("0.##", CultureInfo.InvariantCulture)}x");
             // Hysteresis: the entry threshold is 350 kt and the exit threshold is 345 kt. A speed
             // hovering between 345 and 350 produces neither line again.
-            if (s.IndicatedAirspeedKt >= 350 && prev.IndicatedAirspeedKt < 350) Add(s, "Overspeed: Encountered");
-            else if (prev.IndicatedAirspeedKt >= 350 && s.IndicatedAirspeedKt < 345) Add(s, "Overspeed: Corrected");
+            if (!overspeed && s.IndicatedAirspeedKt >= 350) { Add(s, "Overspeed: Encountered"); overspeed = true; }
+            else if (overspeed && s.IndicatedAirspeedKt < 345) { Add(s, "Overspeed: Corrected"); overspeed = false; }
         }
         var last = ordered.Last();
         Add(last, "FS Aircraft: " + FirstNonEmpty(summary?.AircraftTitle, last.AircraftTitle));

@@ -28,8 +28,9 @@ namespace JetTrack
             var surfaceType = summary?.LandingSurfaceType ?? summary?.TakeoffSurfaceType ?? snapshot.SurfaceType;
             var surfaceLabel = FirstNonEmpty(summary?.LandingSurfaceTypeLabel, summary?.TakeoffSurfaceTypeLabel, DecodeSurfaceType(surfaceType));
             // Planned prefers the scheduled code, while the event prefers the current code. When
-            // they differ, the resolver is given the current code as its fallback.
-            var plannedArrivalIcao = FirstNonEmpty(_velratecScheduledArrIcao, _velratecArrIcao, "----").ToUpperInvariant();
+            // they differ, the resolver is given the current code as its fallback. Without either
+            // code there is no planned arrival, so no diversion and no planned line.
+            var plannedArrivalIcao = FirstNonEmpty(_velratecScheduledArrIcao, _velratecArrIcao).ToUpperInvariant();
             var eventArrivalIcao = FirstNonEmpty(_velratecArrIcao, _velratecScheduledArrIcao, "----").ToUpperInvariant();
             var (eventLandingIcao, resolvedDistanceKm, landingSource, landingResolved, landingResolverNote) = ResolveActualLandingAirport(snapshot, summary, eventArrivalIcao);
             var runwayDesignator = InferRunwayDesignator(snapshot, summary, eventLandingIcao);

@@ -217,6 +217,9 @@ namespace JetTrack
                     if (root.TryGetProperty("pirepid", out JsonElement idEl) && idEl.ValueKind == JsonValueKind.Number) pirepId = idEl.GetInt32();
                     if (root.TryGetProperty("pirepID", out JsonElement id2El) && id2El.ValueKind == JsonValueKind.Number) pirepId = id2El.GetInt32();
                     serverScoring = BuildServerScoringStatusText(root);
+                    // A numeric "status" other than 1 is the site's word that nothing was filed,
+                    // whatever the HTTP status.
+                    if (root.TryGetProperty("status", out JsonElement statusEl) && statusEl.ValueKind == JsonValueKind.Number && statusEl.TryGetInt32(out int status) && status != 1) throw new InvalidOperationException("PIREP resend failed: " + TrimForStatus(body, 220));
                 }
             }
             // A non-2xx status fails only when the body also does not look like a successful

@@ -160,6 +160,13 @@ public sealed partial class ProbeForm : Form
                     }
 
                     scoringText = BuildServerScoringStatusText(root);
+
+                    // A numeric "status" other than 1 on HTTP success is the site's word that
+                    // nothing was filed; the catch keeps the flight locally.
+                    if (response.IsSuccessStatusCode && root.TryGetProperty("status", out JsonElement statusElement) && statusElement.ValueKind == JsonValueKind.Number && statusElement.TryGetInt32(out int status) && status != 1)
+                    {
+                        throw new InvalidOperationException("PIREP submit failed: " + TrimForStatus(body, 220));
+                    }
                 }
             }
 
@@ -522,7 +529,7 @@ public sealed partial class ProbeForm : Form
             }
         }
 
-        evidence.MaxTaxiSpeedKt = null;
+        evidence.MaxTaxiSpeedKt = ComputeMaxEligibleTaxiSpeed(samples, summary);
         evidence.GearSpeedMaxKias = RoundNullable(evidence.GearSpeedMaxKias);
         evidence.MaxTaxiSpeedKt = RoundNullable(evidence.MaxTaxiSpeedKt);
         evidence.LandingLightsOnMaxAltitudeFt = RoundNullable(evidence.LandingLightsOnMaxAltitudeFt);

@@ -233,8 +233,9 @@ public sealed partial class ProbeForm : Form
             if (!(distanceNm > 120) || !(distanceNm / elapsed > 900)) filtered.Add(sample);
         }
         // If filtering leaves nothing, the unfiltered window is used so the report is never empty
-        // while samples exist.
+        // while the window has samples. With no sample from the tracking start on, there is none.
         if (filtered.Count == 0) filtered = timeWindow;
+        if (filtered.Count == 0) return new List<SimSnapshot>();
 
         // Keep at least one point around the main phase boundaries so every phase can be assigned.
         var selected = new List<SimSnapshot>();

@@ -364,7 +364,7 @@ public sealed partial class ProbeForm : Form
             var parkedSample = samples
                 .Where(s => s.Utc > touchdownUtc.Value.AddSeconds(30))
                 .Where(IsParkedLogFallbackSample)
-                .OrderByDescending(s => s.Utc)
+                .OrderBy(s => s.Utc)
                 .FirstOrDefault();
             if (parkedSample != null)
                 return parkedSample.Utc;

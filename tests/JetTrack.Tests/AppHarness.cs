@@ -106,6 +106,23 @@ internal sealed class App : IDisposable
         }
     }
 
+    /// <summary>Runs the action with the program's HTTP client sending through this handler.</summary>
+    public static void ThroughHttp(HttpMessageHandler handler, Action action)
+    {
+        var http = typeof(ProbeForm).GetField("Http", BindingFlags.Static | BindingFlags.NonPublic)!;
+        var original = http.GetValue(null);
+        http.SetValue(null, new HttpClient(handler));
+        try { action(); }
+        finally { http.SetValue(null, original); }
+    }
+
+    /// <summary>A site that answers every request with HTTP 200 and this body.</summary>
+    public sealed class Answering(string body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+            => Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(body) });
+    }
+
     /// <summary>Hands a sample to the window as the simulator provider does.</summary>
     public void Feed(SimSnapshot snapshot)
     {

@@ -147,6 +147,13 @@ public class LogbookTests
         Assert.Throws<InvalidOperationException>(() => app.Call("SubmitLocalLogbookRecordAsync", locked));
         var site = TestSite.Post("/index.php/JetTrack/logbook", new { pilot_id = 1002, sesskey = app.Get<string>("_velratecSessionKey") });
         Assert.DoesNotContain(site.GetProperty("pireps").EnumerateArray(), p => p.GetProperty("flight_number").GetString() == "VTC9025");
+
+        // A reply whose status refuses the report leaves the row unsent, and sendable again.
+        var refusedBySite = LocalFlight(app, "9028", DateTime.UtcNow);
+        App.ThroughHttp(new App.Answering("{\"status\":0,\"message\":\"Flight not found\"}"),
+            () => Assert.Throws<InvalidOperationException>(() => app.Call("SubmitLocalLogbookRecordAsync", refusedBySite)));
+        Assert.False(refusedBySite.Submitted);
+        Assert.True(CanSend(refusedBySite));
     }
 
     [Fact]

@@ -166,23 +166,73 @@ public class PirepTests
         Assert.Equal("Local only - submit failed or uncertain - refresh VelraTec before resend", record.ReviewStatus);
     }
 
-    /// <summary>Files (Yes, then OK on the outcome) with the program's HTTP client swapped for one through this handler.</summary>
-    private static void SubmitThrough(App app, HttpMessageHandler handler)
+    [Fact]
+    public void ReplyThatRefusesTheReportKeepsTheFlightLocal()
     {
-        var http = typeof(ProbeForm).GetField("Http", BindingFlags.Static | BindingFlags.NonPublic)!;
-        var original = http.GetValue(null);
-        http.SetValue(null, new HttpClient(handler));
-        try
-        {
-            App.Answer("Yes");
-            App.Answer("OK");
-            app.Call("SubmitPirepAsync", true);
-        }
-        finally
-        {
-            http.SetValue(null, original);
-        }
+        using var app = new App();
+        var sessionId = RecordShortSession(app);
+
+        SubmitThrough(app, new App.Answering("{\"status\":0,\"message\":\"Flight not found\"}"));
+        Assert.Equal("PIREP not confirmed filed - saved locally for logbook resend", app.Get<Label>("_loginStatusLabel").Text);
+        Assert.False(app.Get<bool>("_pirepSubmitted"));
+        Assert.False(LocalLogbookStore.Load().Single(r => r.SessionId == sessionId).Submitted);
     }
+
+    [Fact]
+    public void FlightLogKeepsOverspeedCorrectionChangesOnSkippedSamplesTheParkingStartAndNoArrivalPlaceholder()
+    {
+        using var app = new App();
+        var t0 = new DateTime(2025, 6, 1, 10, 0, 0, DateTimeKind.Utc);
+        SimSnapshot At(int second, Action<SimSnapshot>? change = null) => App.Parked(s => { s.Utc = t0.AddSeconds(second); s.Sequence = second + 1; change?.Invoke(s); });
+        void Cruise(SimSnapshot s, double ias) { s.OnGround = s.ParkingBrakeSet = false; s.RadioAltitudeFt = 20000; s.IndicatedAirspeedKt = ias; }
+
+        // The brake release first shows on a ground-load sample, which the log skips; the speed
+        // drops from an overspeed through 345-350 kt to below 345.
+        var samples = new List<SimSnapshot>
+        {
+            At(0), At(1, s => { s.ParkingBrakeSet = false; s.VerticalSpeedFpm = 300; }), At(2, s => s.ParkingBrakeSet = false),
+            At(3, s => Cruise(s, 355)), At(4, s => Cruise(s, 347)), At(5, s => Cruise(s, 340))
+        };
+        var lines = ((System.Collections.IEnumerable)app.Call("BuildBlueSkyDetailedStateLogLines", samples, new SessionSummary { TrackingStartedUtc = t0 }, t0)!)
+            .Cast<object>().Select(i => (string)i.GetType().GetProperty("Line")!.GetValue(i)).ToList();
+        Assert.Contains(lines, l => l.EndsWith("] Parking Brake: Released"));
+        Assert.Equal(["Overspeed: Encountered", "Overspeed: Corrected"], lines.Where(l => l.Contains("Overspeed")).Select(l => l.Substring(l.IndexOf("] ") + 2)));
+
+        // Without a parked time in the summary, the log's parked time is when parking began.
+        var parkedFrom = Enumerable.Range(0, 10).Select(i => At(660 + i * 30)).ToList();
+        Assert.Equal(t0.AddSeconds(660), (DateTime?)app.Call("EffectivePostLandingParkedUtcForLog", new SessionSummary { TouchdownUtc = t0.AddMinutes(10) }, parkedFrom, null));
+
+        // No arrival code: the landing airport is named, with no planned arrival and no diversion.
+        app.Set("_velratecArrIcao", "");
+        app.Set("_velratecScheduledArrIcao", "");
+        var block = new System.Text.StringBuilder();
+        app.Call("AppendBlueSkyWeatherBlock", block, t0, App.Parked(s => { s.LatitudeDeg = EgkkLat; s.LongitudeDeg = EgkkLon; }), null);
+        Assert.Contains("Nearest Airport: EGKK", block.ToString());
+        Assert.DoesNotContain("Planned Arrival", block.ToString());
+        Assert.DoesNotContain("Diversion", block.ToString());
+    }
+
+    [Fact]
+    public void PayloadEvidenceKeepsAFastTaxiAndSamplesBeforeTrackingGiveNoRawData()
+    {
+        using var app = new App();
+        var t0 = new DateTime(2025, 6, 1, 10, 0, 0, DateTimeKind.Utc);
+        // 60 kt over the ground at 30 kt indicated (a tailwind) and taxi power, between taxi start and takeoff.
+        var taxi = App.Parked(s => { s.Utc = t0.AddMinutes(2); s.ParkingBrakeSet = false; s.GroundSpeedKt = 60; s.IndicatedAirspeedKt = 30; FlightScript.Engines(s, true, 30); });
+        var evidence = (ServerFlightEvidence)app.Call("BuildServerFlightEvidence", taxi, new SessionSummary { TaxiStartedUtc = t0, TakeoffUtc = t0.AddMinutes(5) })!;
+        Assert.Equal(60, evidence.MaxTaxiSpeedKt);
+
+        var beforeTracking = new List<SimSnapshot> { App.Parked(s => s.Utc = t0), App.Parked(s => s.Utc = t0.AddSeconds(1)) };
+        Assert.Empty((List<SimSnapshot>)app.Call("SelectPirepRawSamples", beforeTracking, new SessionSummary { TrackingStartedUtc = t0.AddMinutes(5) })!);
+    }
+
+    /// <summary>Files (Yes, then OK on the outcome) with the program's HTTP client swapped for one through this handler.</summary>
+    private static void SubmitThrough(App app, HttpMessageHandler handler) => App.ThroughHttp(handler, () =>
+    {
+        App.Answer("Yes");
+        App.Answer("OK");
+        app.Call("SubmitPirepAsync", true);
+    });
 
     /// <summary>
     /// A gateway in front of the site that times out on the PIREP submit (after passing it on when
