@@ -52,7 +52,8 @@ public sealed partial class ProbeForm : Form
             return;
         }
 
-        if (!IsUsableCoordinate(snapshot.LatitudeDeg, snapshot.LongitudeDeg))
+        // No sample yet after tracking starts counts as no usable position.
+        if (snapshot == null || !IsUsableCoordinate(snapshot.LatitudeDeg, snapshot.LongitudeDeg))
         {
             if (_optionCMapHasValidAircraft)
             {

@@ -417,10 +417,11 @@ namespace JetTrack
             }
 
             var site = GetVelraTecBaseUrl();
-            // The map is reset before the flag is set, so a failed load still leaves the previous
-            // flight's route off the map.
-            await ResetOptionCMapForNewFlightAsync();
+            // The flag is set before the map reset's await, so a second load waits; the map is
+            // reset before the load, so a failed load still leaves the previous flight's route off
+            // the map.
             _flightContextLoading = true;
+            await ResetOptionCMapForNewFlightAsync();
             _refreshFlightButton.Enabled = false;
             _simbriefStatus = "SimBrief: loading linked OFP from VelraTec database...";
             _simbriefStatusLabel.Text = _simbriefStatus;

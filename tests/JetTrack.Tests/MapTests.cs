@@ -106,6 +106,10 @@ public class MapTests
         Assert.Equal(35000, app.Get<int?>("_manualCruiseAltitudeFt"));
         Assert.Equal("350", app.Get<TextBox>("_flightLevelText").Text);
         Assert.Equal("DVR L9", app.Get<string>("_lockedSessionRoute"));
+
+        // A map refresh with no sample yet clears the aircraft.
+        app.Call("RefreshOptionCMapViewOnlyAsync", (object?)null);
+        Assert.False(app.Get<bool>("_optionCMapHasValidAircraft"));
     }
 
     private static App OpenWithMap()
