@@ -904,7 +904,7 @@ var pilotText = _velratecPilotId > 0 ? PilotSummaryText() + " · " : "";
         /// <summary>
         /// Depth-first search that matches the property name case-insensitively. The first match
         /// that holds a string or number wins. A match holding any other kind does not end the
-        /// search; it moves on to the next sibling.
+        /// search; its contents and then the next siblings are searched.
         /// </summary>
         private static string FindPropertyString(JsonElement root, string propertyName)
         {
@@ -912,7 +912,7 @@ var pilotText = _velratecPilotId > 0 ? PilotSummaryText() + " · " : "";
             {
                 foreach (var p in root.EnumerateObject())
                 {
-                    if (string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(p.Name, propertyName, StringComparison.OrdinalIgnoreCase) && p.Value.ValueKind is JsonValueKind.String or JsonValueKind.Number)
                     {
                         return p.Value.ValueKind == JsonValueKind.String
                             ? p.Value.GetString() ?? ""

@@ -654,7 +654,9 @@ namespace JetTrack
                 // Registration runs after the local files are written. A failure there lands in
                 // the catch, but the files already saved stay on disk.
                 await RegisterSimBriefSnapshotAsync(extracted);
-                _simbriefStatus = _simbriefMatchedSelectedFlight ? "SimBrief: loaded/matched" : "SimBrief: loaded - " + string.Join(",", warnings);
+                // A mismatched plan's route-not-applied status set above stays.
+                if (_simbriefMatchedSelectedFlight || _simbriefRoute.Length == 0)
+                    _simbriefStatus = _simbriefMatchedSelectedFlight ? "SimBrief: loaded/matched" : "SimBrief: loaded - " + string.Join(",", warnings);
                 _simbriefStatusLabel.Text = FormatFullSimBriefRouteLine();
                 RenderCurrentStatus();
             }
@@ -698,7 +700,11 @@ namespace JetTrack
                 extracted
             });
             using var response = await Http.PostAsync(baseUrl + "/index.php/JetTrack/register_simbrief", new StringContent(json, Encoding.UTF8, "application/json"));
-            await response.Content.ReadAsStringAsync();
+            var body = await response.Content.ReadAsStringAsync();
+            // A refused registration goes to the caller's catch, which shows the error.
+            using var doc = JsonDocument.Parse(body);
+            if (!response.IsSuccessStatusCode || !doc.RootElement.TryGetProperty("status", out var status) || status.GetInt32() != 1)
+                throw new InvalidOperationException("plan not registered - " + TrimForStatus(body, 160));
         }
     }
 }

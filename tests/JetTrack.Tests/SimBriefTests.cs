@@ -37,7 +37,7 @@ public class SimBriefTests
         Assert.Equal("CPT DCT OCK DCT KK", routeFile);
         Assert.Equal(("true", "EGKK", true, session.SessionId), (matchedAtSite.GetProperty("available").GetString(), matchedAtSite.GetProperty("destination").GetString(), matchedAtSite.GetProperty("matched_selected_flight").GetBoolean(), matchedAtSite.GetProperty("session_id").GetString()));
 
-        Assert.Equal("SimBrief: loaded - destination_mismatch", mismatch);
+        Assert.Equal("SimBrief: route not applied - booked DEP/ARR mismatch", mismatch);
         Assert.Equal("CPT DCT OCK DCT KK", routeAfterMismatch);
         Assert.Equal(("true", "LFPG", false), (mismatchAtSite.GetProperty("available").GetString(), mismatchAtSite.GetProperty("destination").GetString(), mismatchAtSite.GetProperty("matched_selected_flight").GetBoolean()));
         Assert.NotEqual(matchedAtSite.GetProperty("ofp_id").GetString(), mismatchAtSite.GetProperty("ofp_id").GetString());
