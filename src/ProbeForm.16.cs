@@ -371,8 +371,9 @@ namespace JetTrack
 // one parent, so the later Controls.Add moves it and dashboard is where it ends up.
 mapWrap.Controls.Add(actionBar);
 
-            // dashboard is added after the header-less fill panel was docked; the BringToFront at
-            // the end keeps it above that panel.
+            // header and dashboard are added after the fill panel was docked; the BringToFront
+            // calls at the end keep them above that panel.
+            Controls.Add(header);
             Controls.Add(dashboard);
             dashboard.Controls.Add(mapWrap);
             dashboard.Controls.Add(actionBar);
@@ -384,6 +385,7 @@ mapWrap.Controls.Add(actionBar);
             instrumentPanel.BringToFront();
             actionBar.Controls.AddRange(new Control[] { _pirepPreviewButton, _simbriefSettingsButton, _sayIntentionsButton, _logbookButton, _startButton });
             dashboard.BringToFront();
+            header.BringToFront();
 
         }
     }

@@ -171,8 +171,8 @@ if(!document.getElementById('velratec-map-legend')){
 
             internal void CopyClicked(object? sender, EventArgs e)
             {
-                // Clipboard.SetText throws on an empty string, so copying an empty box fails.
-                Clipboard.SetText(box.Text);
+                // Clipboard.SetText throws on an empty string, so an empty box copies nothing.
+                if (box.Text.Length > 0) Clipboard.SetText(box.Text);
             }
 
             internal void CloseClicked(object? sender, EventArgs e)

@@ -474,10 +474,11 @@ public sealed partial class ProbeForm : Form
                     e.Graphics.FillEllipse(brush, iconLeft, iconTop, iconSize, iconSize);
                 }
 
+                using var iconFont = new Font("Segoe UI Symbol", 17f, FontStyle.Bold);
                 TextRenderer.DrawText(
                     e.Graphics,
                     DashboardIconText(iconKind),
-                    new Font("Segoe UI Symbol", 17f, FontStyle.Bold),
+                    iconFont,
                     new Rectangle(iconLeft, iconTop, iconSize, iconSize - 2),
                     Color.White,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);

@@ -1315,8 +1315,8 @@ public sealed class JsonlRecorder : IDisposable
     }
 
     /// <summary>
-    /// Numeric types are widened directly. Anything else is parsed as text using the current
-    /// culture, and unparseable text gives null.
+    /// Numeric types are widened directly. Anything else is parsed as text with a dot decimal
+    /// whatever the machine's culture, and unparseable text gives null.
     /// </summary>
     private static double? GetDouble(FlightEvent evt, string key)
     {
@@ -1340,7 +1340,7 @@ public sealed class JsonlRecorder : IDisposable
         {
             return l;
         }
-        return double.TryParse(Convert.ToString(value), out var parsed) ? parsed : null;
+        return double.TryParse(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Net.Http;
@@ -56,8 +57,9 @@ namespace JetTrack.Recording
             if (value is float f) return f;
             if (value is int i) return i;
             if (value is long l) return l;
-            // Strings are parsed using the current culture, and anything unparsable becomes 0.0.
-            return double.TryParse(Convert.ToString(value), out var parsed) ? parsed : 0.0;
+            // Strings are parsed with a dot decimal whatever the machine's culture, and anything
+            // unparsable becomes 0.0.
+            return double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0.0;
         }
     }
 
