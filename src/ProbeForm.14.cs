@@ -130,7 +130,7 @@ private string FormatFlightLevelInputText()
                 return;
             }
 
-            // v2.79.8: do not repopulate/change the cruise altitude after Start Tracking.
+            // Do not repopulate/change the cruise altitude after Start Tracking.
             if (IsSessionRouteFlightLevelLocked())
             {
                 return;
@@ -160,7 +160,7 @@ private string FormatFlightLevelInputText()
                 return;
             }
 
-            // v2.79.8: after Start Tracking, cruise altitude is frozen for the full session.
+            // After Start Tracking, cruise altitude is frozen for the full session.
             if (_sessionRouteFlightLevelLocked)
             {
                 return;
@@ -405,7 +405,7 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
             UpdateFlightPanelFromPhase();
             UpdateTrackingStrip();
 
-            // v2.68: waiting for first SimConnect sample still belongs in the Status area.
+            // Waiting for first SimConnect sample still belongs in the Status area.
             var note = _lastProviderMessage.Length > 0
                 ? _lastProviderMessage
                 : "Connected to SimConnect, waiting for first aircraft sample.";
@@ -428,7 +428,7 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
             UpdateFlightPanelFromPhase();
             UpdateTrackingStrip();
 
-            // v1.2 N39.1.17: keep the large status readout short. Disarmed detail
+            // Keep the large status readout short. Disarmed detail
             // lives in the HUD/phase panel above, so avoid duplicate long diagnostic
             // text in the main Status area.
             _lastStatus = _detector.IsTrackingStarted ? "Tracking active" : "Armed - monitoring pre-flight";
@@ -438,13 +438,13 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
 
             SetMainStatusText(BuildStatusPanel(snapshot, _lastStatus, note));
 
-            RefreshOptionCMapViewOnlyAsync(snapshot);
+            RefreshMapViewOnlyAsync(snapshot);
         }
 
-        private async Task CollapseOptionCFlightCardAsync()
+        private async Task CollapseMapFlightCardAsync()
         {
-            var web = _optionCMapWebView;
-            if (web is null || !_optionCMapReady || web.CoreWebView2 is null)
+            var web = _mapWebView;
+            if (web is null || !_mapReady || web.CoreWebView2 is null)
             {
                 return;
             }
@@ -509,10 +509,10 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
             return text.Substring(0, Math.Max(0, maxLen - 1)) + "…";
         }
 
-        private async Task SyncOptionCFlightOverlayAsync()
+        private async Task SyncMapFlightOverlayAsync()
         {
-            var web = _optionCMapWebView;
-            if (web is null || !_optionCMapReady || web.CoreWebView2 is null)
+            var web = _mapWebView;
+            if (web is null || !_mapReady || web.CoreWebView2 is null)
             {
                 return;
             }
@@ -652,12 +652,12 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
         /// Same-URL navigation is tried first, with Reload as a fallback. If both fail, or there is
         /// no WebView yet, the reset is deferred through the pending flag.
         /// </summary>
-        private async Task HardReloadOptionCMapAsync()
+        private async Task HardReloadMapAsync()
         {
-            var web = _optionCMapWebView;
+            var web = _mapWebView;
             if (web is null || web.CoreWebView2 is null)
             {
-                _optionCMapResetPending = true;
+                _mapResetPending = true;
                 return;
             }
 
@@ -665,13 +665,13 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
             {
                 // Ready is cleared before navigating so overlay syncs skip the page until it
                 // reports ready again.
-                _optionCMapReady = false;
-                _optionCMapRouteKey = string.Empty;
-                _optionCMapHasValidAircraft = false;
-                _optionCMapLastAircraftSequence = 0;
-                _optionCMapLastAircraftUtc = DateTime.MinValue;
+                _mapReady = false;
+                _mapRouteKey = string.Empty;
+                _mapHasValidAircraft = false;
+                _mapLastAircraftSequence = 0;
+                _mapLastAircraftUtc = DateTime.MinValue;
 
-                // v2.79.12: avoid WebView2.Reload() for About/Reset. On real test
+                // Avoid WebView2.Reload() for About/Reset. On real test
                 // PCs Reload() could race with the native WebView2 window close and
                 // throw KernelUtil.DestroyWindow(... InvalidOperationException).
                 // A same-URL navigation produces the same clean page state without
@@ -686,33 +686,33 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
                 }
                 catch
                 {
-                    _optionCMapResetPending = true;
+                    _mapResetPending = true;
                 }
             }
 
             await Task.CompletedTask;
         }
 
-        private async Task ResetOptionCMapForNewFlightAsync()
+        private async Task ResetMapForNewFlightAsync()
         {
             // Map state is cleared even when the page isn't ready, so the next aircraft sample is
             // not compared against the previous flight.
-            _optionCMapRouteKey = string.Empty;
-            _optionCMapHasValidAircraft = false;
-            _optionCMapLastAircraftSequence = 0;
-            _optionCMapLastAircraftUtc = DateTime.MinValue;
+            _mapRouteKey = string.Empty;
+            _mapHasValidAircraft = false;
+            _mapLastAircraftSequence = 0;
+            _mapLastAircraftUtc = DateTime.MinValue;
 
-            var web = _optionCMapWebView;
-            if (web is null || !_optionCMapReady || web.CoreWebView2 is null)
+            var web = _mapWebView;
+            if (web is null || !_mapReady || web.CoreWebView2 is null)
             {
-                _optionCMapResetPending = true;
+                _mapResetPending = true;
                 return;
             }
 
             // The bridge is reinstalled before clearing the page, and the pending flag is dropped
             // only after that.
-            await InstallOptionCMapBridgeAsync();
-            _optionCMapResetPending = false;
+            await InstallMapBridgeAsync();
+            _mapResetPending = false;
 
             try
             {

@@ -331,7 +331,7 @@ public sealed partial class ProbeForm : Form
                 {
                     _routeOverrideText.Text = routeValue;
                     ApplyManualRouteOverride();
-                    await RefreshOptionCMapRouteAsync();
+                    await RefreshMapRouteAsync();
                 }
             }));
         }

@@ -226,12 +226,12 @@ namespace JetTrack
 
             {
                 var web = new WebView2 { Dock = DockStyle.Fill };
-                _optionCMapWebView = web;
+                _mapWebView = web;
                 mapHost.Controls.Clear();
                 mapHost.Controls.Add(web);
                 // The WebView2 setup waits for Load because EnsureCoreWebView2Async needs a window
                 // handle; any failure replaces the map with a label naming the exception type.
-                Load += async (_, __) => await InitializeOptionCMapAsync(web);
+                Load += async (_, __) => await InitializeMapAsync(web);
             }
 
             var flightCard = new RoundedPanel

@@ -17,11 +17,11 @@ namespace JetTrack
     public sealed partial class ProbeForm : Form
     {
 
-        private async void PopulateOptionCAircraft(WebView2 web)
+        private async void PopulateMapAircraft(WebView2 web)
         {
             // Set before the script runs, so the flag reads true even if injection later fails
             // inside the swallowed catch.
-            _optionCMapReady = true;
+            _mapReady = true;
             try
             {
                 // The style element is appended on every call, while the overlay and legend are
@@ -58,15 +58,15 @@ if(!document.getElementById('velratec-map-legend')){
 })();");
                 // The order matters: the bridge is installed before the route and overlay are
                 // pushed, and the aircraft is drawn last on top of them.
-                await InstallOptionCMapBridgeAsync();
-                await RefreshOptionCMapRouteAsync();
-                await SyncOptionCFlightOverlayAsync();
+                await InstallMapBridgeAsync();
+                await RefreshMapRouteAsync();
+                await SyncMapFlightOverlayAsync();
 
                 // Redraws the latest known aircraft right away instead of waiting for the next
                 // snapshot.
                 if (_lastSnapshot != null)
                 {
-                    await RefreshOptionCMapViewOnlyAsync(_lastSnapshot);
+                    await RefreshMapViewOnlyAsync(_lastSnapshot);
                 }
             }
             catch {}

@@ -13,15 +13,15 @@ namespace JetTrack;
 
 public sealed partial class ProbeForm : Form
 {
-    private async Task InstallOptionCMapBridgeAsync()
+    private async Task InstallMapBridgeAsync()
     {
-        if (!_optionCMapReady || _optionCMapWebView?.CoreWebView2 == null) return;
+        if (!_mapReady || _mapWebView?.CoreWebView2 == null) return;
 
         try
         {
             // This adds a clearAircraft helper only when the page has a marker but no such
             // function; the checked flag is set on every call.
-            await _optionCMapWebView.ExecuteScriptAsync(
+            await _mapWebView.ExecuteScriptAsync(
                 "\n(function(){\n" +
                 "    window.jtClientBridgeChecked = true;\n" +
                 "    if(!window.clearAircraft && window.aircraftMarker){\n" +
@@ -31,22 +31,22 @@ public sealed partial class ProbeForm : Form
         }
         catch { }
     }
-    private async Task RefreshOptionCMapViewOnlyAsync(SimSnapshot? snapshot)
+    private async Task RefreshMapViewOnlyAsync(SimSnapshot? snapshot)
     {
-        if (!_optionCMapReady || _optionCMapWebView?.CoreWebView2 == null) return;
+        if (!_mapReady || _mapWebView?.CoreWebView2 == null) return;
 
-        await InstallOptionCMapBridgeAsync();
+        await InstallMapBridgeAsync();
 
         if (!_detector.IsTrackingStarted)
         {
-            if (_optionCMapHasValidAircraft)
+            if (_mapHasValidAircraft)
             {
                 try
                 {
-                    await _optionCMapWebView.ExecuteScriptAsync("if(window.clearAircraft){clearAircraft();} if(window.clearFlownPath){clearFlownPath();} if(window.clearTrack){clearTrack();}");
+                    await _mapWebView.ExecuteScriptAsync("if(window.clearAircraft){clearAircraft();} if(window.clearFlownPath){clearFlownPath();} if(window.clearTrack){clearTrack();}");
                 }
                 catch { }
-                _optionCMapHasValidAircraft = false;
+                _mapHasValidAircraft = false;
             }
 
             return;
@@ -55,14 +55,14 @@ public sealed partial class ProbeForm : Form
         // No sample yet after tracking starts counts as no usable position.
         if (snapshot == null || !IsUsableCoordinate(snapshot.LatitudeDeg, snapshot.LongitudeDeg))
         {
-            if (_optionCMapHasValidAircraft)
+            if (_mapHasValidAircraft)
             {
                 try
                 {
-                    await _optionCMapWebView.ExecuteScriptAsync("if(window.clearAircraft){clearAircraft();} if(window.clearFlownPath){clearFlownPath();} if(window.clearTrack){clearTrack();}");
+                    await _mapWebView.ExecuteScriptAsync("if(window.clearAircraft){clearAircraft();} if(window.clearFlownPath){clearFlownPath();} if(window.clearTrack){clearTrack();}");
                 }
                 catch { }
-                _optionCMapHasValidAircraft = false;
+                _mapHasValidAircraft = false;
             }
 
             return;
@@ -71,18 +71,18 @@ public sealed partial class ProbeForm : Form
         var now = DateTime.UtcNow;
         // The same snapshot sequence means no new simulator data arrived, so the map is not
         // redrawn with a repeated position.
-        if (snapshot.Sequence == _optionCMapLastAircraftSequence)
+        if (snapshot.Sequence == _mapLastAircraftSequence)
             return;
 
         // Marker updates are throttled to at most one about every 900 ms, even when new sequences
         // arrive faster.
-        if ((now - _optionCMapLastAircraftUtc).TotalMilliseconds < 900)
+        if ((now - _mapLastAircraftUtc).TotalMilliseconds < 900)
             return;
 
         // The sequence and time are recorded before the script runs, so a failed script still
         // counts toward the throttle.
-        _optionCMapLastAircraftSequence = snapshot.Sequence;
-        _optionCMapLastAircraftUtc = now;
+        _mapLastAircraftSequence = snapshot.Sequence;
+        _mapLastAircraftUtc = now;
 
         // Falls back to "JetTrack" when the code and number join to an empty string, so the marker
         // always gets a label.
@@ -102,34 +102,34 @@ public sealed partial class ProbeForm : Form
 
         try
         {
-            await _optionCMapWebView.ExecuteScriptAsync(js);
+            await _mapWebView.ExecuteScriptAsync(js);
             // The flag is set only after the script succeeds; the clear branches rely on it to
             // avoid sending clear scripts to a map that has no aircraft.
-            _optionCMapHasValidAircraft = true;
+            _mapHasValidAircraft = true;
         }
         catch { }
     }
-    private async Task RefreshOptionCMapRouteAsync()
+    private async Task RefreshMapRouteAsync()
     {
-        if (!_optionCMapReady || _optionCMapWebView?.CoreWebView2 == null) return;
+        if (!_mapReady || _mapWebView?.CoreWebView2 == null) return;
 
         // A pending reset runs before the bridge is reinstalled and the route is drawn, so
         // new-flight state is not mixed with the old route.
-        if (_optionCMapResetPending)
+        if (_mapResetPending)
         {
-            await ResetOptionCMapForNewFlightAsync();
+            await ResetMapForNewFlightAsync();
         }
 
-        await InstallOptionCMapBridgeAsync();
+        await InstallMapBridgeAsync();
 
         if (_velratecFlightNum.Length == 0 ||
             _velratecDepIcao.Length == 0 ||
             _velratecArrIcao.Length == 0)
         {
-            if (_optionCMapRouteKey.Length > 0)
+            if (_mapRouteKey.Length > 0)
             {
-                _optionCMapRouteKey = "";
-                try { await _optionCMapWebView.ExecuteScriptAsync("if(window.clearRoute){clearRoute();}"); }
+                _mapRouteKey = "";
+                try { await _mapWebView.ExecuteScriptAsync("if(window.clearRoute){clearRoute();}"); }
                 catch { }
             }
 
@@ -150,10 +150,10 @@ public sealed partial class ProbeForm : Form
         {
             _lastProviderMessage = "Map route waiting for usable DEP/ARR coordinates: " + dep + " -> " + arr;
 
-            if (_optionCMapRouteKey.Length > 0)
+            if (_mapRouteKey.Length > 0)
             {
-                _optionCMapRouteKey = "";
-                try { await _optionCMapWebView.ExecuteScriptAsync("if(window.clearRoute){clearRoute();}"); }
+                _mapRouteKey = "";
+                try { await _mapWebView.ExecuteScriptAsync("if(window.clearRoute){clearRoute();}"); }
                 catch { }
             }
 
@@ -175,12 +175,12 @@ public sealed partial class ProbeForm : Form
 
         // The route is sent only when the key changes; an unchanged flight and airport pair does
         // not re-send setRoute.
-        if (string.Equals(key, _optionCMapRouteKey, StringComparison.Ordinal))
+        if (string.Equals(key, _mapRouteKey, StringComparison.Ordinal))
             return;
 
         // The key is stored before the script runs, so a failed setRoute is not retried until the
         // key changes or is cleared.
-        _optionCMapRouteKey = key;
+        _mapRouteKey = key;
 
         var js = string.Format(
             CultureInfo.InvariantCulture,
@@ -194,7 +194,7 @@ public sealed partial class ProbeForm : Form
 
         try
         {
-            await _optionCMapWebView.ExecuteScriptAsync(js);
+            await _mapWebView.ExecuteScriptAsync(js);
         }
         catch { }
     }

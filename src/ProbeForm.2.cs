@@ -7,12 +7,6 @@ using System.Diagnostics;
 using System.Runtime.Versioning;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
-using MapWebView2 = Microsoft.Web.WebView2.WinForms.WebView2;
-using MapCoreWebView2 = Microsoft.Web.WebView2.Core.CoreWebView2;
-using MapEnvironment = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
-using MapEnvironmentOptions = Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions;
-using MapNavigation = Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs;
-using MapWebMessage = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 using JetTrack.Detection;
 using JetTrack.Models;
 using JetTrack.Providers;
@@ -28,8 +22,8 @@ public sealed partial class ProbeForm : Form
     private readonly CancellationTokenSource _cts = new();
     private readonly List<Label> _summaryValueLabels = new();
     private readonly Dictionary<string, Label> _summaryValueByKey = new(StringComparer.OrdinalIgnoreCase);
-    private string _optionCMapRouteKey = "";
-    private DateTime _optionCMapLastAircraftUtc = DateTime.MinValue;
+    private string _mapRouteKey = "";
+    private DateTime _mapLastAircraftUtc = DateTime.MinValue;
     private Color _flightPanelBorderColor = Color.FromArgb(170, 170, 170);
     private Color _flightPanelGlowColor = Color.FromArgb(28, 170, 170, 170);
     private string _flightPanelStateText = "Select booked flight";
@@ -296,14 +290,14 @@ public sealed partial class ProbeForm : Form
         // unavailable, with a text panel in place of the map.
         try
         {
-            var web = new MapWebView2 { Dock = DockStyle.Fill, BackColor = Color.Black, DefaultBackgroundColor = Color.Black };
-            _optionCMapWebView = web;
+            var web = new WebView2 { Dock = DockStyle.Fill, BackColor = Color.Black, DefaultBackgroundColor = Color.Black };
+            _mapWebView = web;
             _mapHost.Controls.Add(web);
             // Map initialization waits until Shown, when the form and its handle are fully ready;
             // it is async and does not block the constructor.
             Shown += async (_, _) =>
             {
-                await InitializeOptionCMapAsync(web);
+                await InitializeMapAsync(web);
             };
         }
         catch (Exception ex)
@@ -572,8 +566,8 @@ public sealed partial class ProbeForm : Form
                     UpdateFlightSummaryCard(_velratecFlightCode + _velratecFlightNum, _lastSnapshot);
                     // The map is reset before the new overlay is synced so no trace of the
                     // previous flight's route remains.
-                    await ResetOptionCMapForNewFlightAsync();
-                    await SyncOptionCFlightOverlayAsync();
+                    await ResetMapForNewFlightAsync();
+                    await SyncMapFlightOverlayAsync();
                 }
                 await LoadFlightContextAsync();
             }
@@ -648,7 +642,7 @@ public sealed partial class ProbeForm : Form
                     }));
                     // The map is fed the raw sample even when it is rejected, so the aircraft
                     // marker keeps moving while recording waits.
-                    _ = RefreshOptionCMapViewOnlyAsync(snapshot);
+                    _ = RefreshMapViewOnlyAsync(snapshot);
                     return;
                 }
 
@@ -663,7 +657,7 @@ public sealed partial class ProbeForm : Form
                         {
                             RenderWaitingStatus();
                         }));
-                        _ = RefreshOptionCMapViewOnlyAsync(snapshot);
+                        _ = RefreshMapViewOnlyAsync(snapshot);
                         return;
                     }
                 }
@@ -677,9 +671,9 @@ public sealed partial class ProbeForm : Form
                     {
                         RenderWaitingStatus();
                     }));
-                    // Option C map must keep working while the dashboard/provider is still
+                    // The map must keep working while the dashboard/provider is still
                     // in preflight, even if the snapshot does not pass the recording gate yet.
-                    _ = RefreshOptionCMapViewOnlyAsync(snapshot);
+                    _ = RefreshMapViewOnlyAsync(snapshot);
                     return;
                 }
 

@@ -306,8 +306,8 @@ namespace JetTrack
                     _lastProviderMessage = "BookedFlightFetch: no_active_bids; refresh remains available";
                     _loginStatusLabel.Text = "No booked flights found. Add a flight on the site, then click Refresh Flights.";
                     SetFlightPanelNeutral("No booked flights found - click Refresh Flights after adding one on the site");
-                    await ResetOptionCMapForNewFlightAsync();
-                    await SyncOptionCFlightOverlayAsync();
+                    await ResetMapForNewFlightAsync();
+                    await SyncMapFlightOverlayAsync();
                     RenderCurrentStatus();
                     return;
                 }
@@ -320,7 +320,7 @@ namespace JetTrack
                 {
                     PopulateFlightOptions(bidsEl, previousKey);
                     _lastProviderMessage = "BookedFlightFetch: parsedFlightCount=" + _flightCombo.Items.Count.ToString(CultureInfo.InvariantCulture);
-                    await SyncOptionCFlightOverlayAsync();
+                    await SyncMapFlightOverlayAsync();
                 }
 
                 // When refreshing, a previous selection that no longer appears after
@@ -333,7 +333,7 @@ namespace JetTrack
                     {
                         ClearFlightContext();
                         _loginStatusLabel.Text = "Booked flights refreshed - previous selection no longer available";
-                        await SyncOptionCFlightOverlayAsync();
+                        await SyncMapFlightOverlayAsync();
                         RenderCurrentStatus();
                         return;
                     }
@@ -364,10 +364,10 @@ namespace JetTrack
                     _flightCombo.Text = string.Empty;
                     _loginStatusLabel.Text = "No booked flights found. Add a flight on the site, then click Refresh Flights.";
                     SetFlightPanelNeutral("No booked flights found - click Refresh Flights after adding one on the site");
-                    await ResetOptionCMapForNewFlightAsync();
+                    await ResetMapForNewFlightAsync();
                 }
 
-                await SyncOptionCFlightOverlayAsync();
+                await SyncMapFlightOverlayAsync();
                 RenderCurrentStatus();
             }
             catch (Exception ex)
@@ -383,7 +383,7 @@ namespace JetTrack
                 // always cleared and the refresh controls are recomputed from the final state.
                 _flightListLoading = false;
                 RestoreBookedFlightRefreshControls();
-                await SyncOptionCFlightOverlayAsync();
+                await SyncMapFlightOverlayAsync();
             }
         }
 
@@ -411,7 +411,7 @@ namespace JetTrack
                     : "Select a booked flight before loading flight context";
                 _refreshBookedFlightsButton.Enabled = _velratecSessionKey.Length > 0;
                 _refreshFlightButton.Enabled = false;
-                await SyncOptionCFlightOverlayAsync();
+                await SyncMapFlightOverlayAsync();
                 RenderCurrentStatus();
                 return;
             }
@@ -421,7 +421,7 @@ namespace JetTrack
             // reset before the load, so a failed load still leaves the previous flight's route off
             // the map.
             _flightContextLoading = true;
-            await ResetOptionCMapForNewFlightAsync();
+            await ResetMapForNewFlightAsync();
             _refreshFlightButton.Enabled = false;
             _simbriefStatus = "SimBrief: loading linked OFP from VelraTec database...";
             _simbriefStatusLabel.Text = _simbriefStatus;
@@ -631,8 +631,8 @@ namespace JetTrack
                 _loginStatusLabel.Text = "Flight locked: " + _velratecFlightCode + _velratecFlightNum + " " + _velratecDepIcao + " -> " + _velratecArrIcao;
                 SetFlightPanelLocked(_loginStatusLabel.Text);
                 UpdateFlightSummaryCard(_velratecFlightCode + _velratecFlightNum, _lastSnapshot);
-                await RefreshOptionCMapRouteAsync();
-                await SyncOptionCFlightOverlayAsync();
+                await RefreshMapRouteAsync();
+                await SyncMapFlightOverlayAsync();
                 StartSimulatorPollingAfterLogin();
                 RenderCurrentStatus();
             }

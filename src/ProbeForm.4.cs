@@ -81,7 +81,7 @@ public sealed partial class ProbeForm : Form
             // once a PIREP is being or has been submitted.
             _divertButton.Enabled = hasBid && !_trackingStoppedAndSealed && !_pirepSubmitted && !_pirepSubmitting;
 
-            SyncOptionCFlightOverlayAsync();
+            SyncMapFlightOverlayAsync();
             // The early return keeps the unlocked settings below from re-enabling inputs during
             // tracking. The overlay sync runs on both paths.
             return;
@@ -124,7 +124,7 @@ public sealed partial class ProbeForm : Form
         // Outside tracking, diversion is never offered, which matches the tracking check in
         // DivertActiveFlight.
         _divertButton.Enabled = false;
-        SyncOptionCFlightOverlayAsync();
+        SyncMapFlightOverlayAsync();
     }
 
     private void StartSimulatorPollingAfterLogin()

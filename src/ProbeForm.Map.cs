@@ -9,7 +9,7 @@ namespace JetTrack;
 // route precedence and the overlay's Clear.
 public sealed partial class ProbeForm
 {
-    private async Task InitializeOptionCMapAsync(WebView2 web)
+    private async Task InitializeMapAsync(WebView2 web)
     {
         try
         {
@@ -26,7 +26,7 @@ public sealed partial class ProbeForm
             web.CoreWebView2.WebMessageReceived += WebMessageReceived;
             // The map is pushed again after each navigation completes, so state is
             // resent whenever the page reloads.
-            web.CoreWebView2.NavigationCompleted += (_, _) => PopulateOptionCAircraft(web);
+            web.CoreWebView2.NavigationCompleted += (_, _) => PopulateMapAircraft(web);
             web.CoreWebView2.Navigate(GetVelraTecBaseUrl() + "/action.php/JetTrack/map");
         }
         catch (Exception ex)
@@ -194,7 +194,7 @@ public sealed partial class ProbeForm
         if (_detector.IsTrackingStarted || _trackingStoppedAndSealed)
         {
             _loginStatusLabel.Text = "Tracked flight stays loaded until its PIREP is filed";
-            await SyncOptionCFlightOverlayAsync();
+            await SyncMapFlightOverlayAsync();
             RenderCurrentStatus();
             return;
         }
@@ -211,10 +211,10 @@ public sealed partial class ProbeForm
             {
                 if (_flightCombo.SelectedItem is not FlightOption)
                 {
-                    await ResetOptionCMapForNewFlightAsync();
+                    await ResetMapForNewFlightAsync();
                 }
 
-                await SyncOptionCFlightOverlayAsync();
+                await SyncMapFlightOverlayAsync();
                 RestoreBookedFlightRefreshControls();
                 RenderCurrentStatus();
                 return;
@@ -232,8 +232,8 @@ public sealed partial class ProbeForm
             _loginStatusLabel.Text = "Flight cleared";
         }
 
-        await ResetOptionCMapForNewFlightAsync();
-        await SyncOptionCFlightOverlayAsync();
+        await ResetMapForNewFlightAsync();
+        await SyncMapFlightOverlayAsync();
         RestoreBookedFlightRefreshControls();
         RenderCurrentStatus();
     }

@@ -584,9 +584,9 @@ public partial class ProbeForm
         }
         // The map is reset, reloaded and then overlaid in this order, awaiting each step, so the
         // overlay is drawn on the fresh map.
-        await ResetOptionCMapForNewFlightAsync();
-        await HardReloadOptionCMapAsync();
-        await SyncOptionCFlightOverlayAsync();
+        await ResetMapForNewFlightAsync();
+        await HardReloadMapAsync();
+        await SyncMapFlightOverlayAsync();
         ApplyFlightFieldLockState();
         RestoreBookedFlightRefreshControls();
         UpdateTrackingStrip();

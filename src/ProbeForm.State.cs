@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using JetTrack.Models;
 using JetTrack.Providers;
 using JetTrack.Recording;
-using MapWebView2 = Microsoft.Web.WebView2.WinForms.WebView2;
+using Microsoft.Web.WebView2.WinForms;
 
 namespace JetTrack;
 
@@ -45,7 +45,7 @@ public sealed partial class ProbeForm
     private readonly JetButton _refreshBookedFlightsButton, _refreshFlightButton;
     private readonly Label _loginStatusLabel, _simbriefStatusLabel;
     private readonly Panel _mapHost;
-    private MapWebView2? _optionCMapWebView;
+    private WebView2? _mapWebView;
     private readonly Panel _instrumentPanel;
     private PrimaryFlightDisplayControl _primaryFlightDisplay;
     private readonly Label _summaryRouteSubtextLabel;
@@ -72,8 +72,8 @@ public sealed partial class ProbeForm
     private bool _sayIntentionsSyncInFlight, _sayIntentionsAutoSyncAttemptedThisSession;
 
     // Map.
-    private bool _optionCMapReady, _optionCMapHasValidAircraft, _optionCMapResetPending;
-    private long _optionCMapLastAircraftSequence;
+    private bool _mapReady, _mapHasValidAircraft, _mapResetPending;
+    private long _mapLastAircraftSequence;
 
     // Simulator and tracking.
     private bool _simPollingStarted;

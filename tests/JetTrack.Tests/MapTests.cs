@@ -24,7 +24,7 @@ public class MapTests
         Assert.Equal("EGKK", app.Get<string>("_velratecDepIcao"));
         Assert.Equal("EHAM", app.Get<string>("_velratecArrIcao"));
         Assert.Equal("DVR L9 KONAN UL607 REDFA", app.Get<string>("_velratecRoute"));
-        Assert.Contains("setRoute(51.1537,-0.1821,52.3086,4.7639,'EGKK','EHAM')", app.Get<WebView2>("_optionCMapWebView").Text);
+        Assert.Contains("setRoute(51.1537,-0.1821,52.3086,4.7639,'EGKK','EHAM')", app.Get<WebView2>("_mapWebView").Text);
 
         // Fly This loads the selected flight from the site again.
         app.Set("_velratecArrIcao", "");
@@ -108,21 +108,21 @@ public class MapTests
         Assert.Equal("DVR L9", app.Get<string>("_lockedSessionRoute"));
 
         // A map refresh with no sample yet clears the aircraft.
-        app.Call("RefreshOptionCMapViewOnlyAsync", (object?)null);
-        Assert.False(app.Get<bool>("_optionCMapHasValidAircraft"));
+        app.Call("RefreshMapViewOnlyAsync", (object?)null);
+        Assert.False(app.Get<bool>("_mapHasValidAircraft"));
     }
 
     private static App OpenWithMap()
     {
         var app = new App();
-        App.WaitUntil(() => app.Get<bool>("_optionCMapReady"));
+        App.WaitUntil(() => app.Get<bool>("_mapReady"));
         return app;
     }
 
     /// <summary>Posts the text as the map page's web message, as the stand-in's box does on Enter.</summary>
     private static void Post(App app, string message)
     {
-        var core = app.Get<WebView2>("_optionCMapWebView").CoreWebView2!;
+        var core = app.Get<WebView2>("_mapWebView").CoreWebView2!;
         typeof(CoreWebView2).GetMethod("RaiseWebMessage", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(core, new object[] { message });
         Application.DoEvents();
     }
