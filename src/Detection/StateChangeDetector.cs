@@ -1308,7 +1308,7 @@ public sealed class StateChangeDetector
             // During pitchup/tail-over/power-on rebound they can switch sign or read 0/positive although the overall
             // landing rate was negative. Therefore take the median of the final low-altitude descent samples from the 2s
             // touchdown window instead of trusting a single transition sample. If no such sample exists, keep s.
-            double touchdownVsFpm = RecentTouchdownVerticalSpeedEvidence(s, out var touchdownVsSequence);
+            double ringBufferVsFpm = RecentTouchdownVerticalSpeedEvidence(s, out var ringBufferVsSequence);
             double transitionVsFpm = s.VerticalSpeedFpm;
             var touchdownVsEvidence = SelectTouchdownVerticalSpeedEvidence(s, out var selectedTouchdownVsSequence, out var windowMinVsFpm, out var windowMedian3VsFpm, out var touchdownVsSampleCount, out var lastAirborneVsFpm, out var representativeMedianVsFpm, out var landingRateConfidence, out var landingRateStandard, out var touchdownVsSelectionReason, out var touchdownVsDetectionMethod);
             var msfsTouchdownNormalVelocityFps = s.PlaneTouchdownNormalVelocityFps;
@@ -1326,8 +1326,8 @@ public sealed class StateChangeDetector
                 ["landing_attempt_number"] = _landingAttemptCount,
                 ["touchdown_vs_fpm"] = touchdownVsEvidence,
                 ["transition_vs_fpm"] = transitionVsFpm,
-                ["ring_buffer_vs_fpm"] = touchdownVsFpm,
-                ["ring_buffer_vs_sample_sequence"] = touchdownVsSequence,
+                ["ring_buffer_vs_fpm"] = ringBufferVsFpm,
+                ["ring_buffer_vs_sample_sequence"] = ringBufferVsSequence,
                 ["touchdown_window_min_vs_fpm"] = windowMinVsFpm,
                 ["touchdown_window_median3_vs_fpm"] = windowMedian3VsFpm,
                 ["touchdown_window_sample_count"] = touchdownVsSampleCount,
