@@ -1840,7 +1840,7 @@ public sealed class StateChangeDetector
     {
         if (!ShouldEmitEngineTransition(s, oldValue, newValue, engineIndex)) return;
 
-        events.Add(Make(s, newValue ? trueEvent : falseEvent, phase, newValue ? "info" : "info", confidence, Evidence(s), MergeSnapshotData(s, new Dictionary<string, object?>
+        events.Add(Make(s, newValue ? trueEvent : falseEvent, phase, "info", confidence, Evidence(s), MergeSnapshotData(s, new Dictionary<string, object?>
         {
             ["engine_index"] = engineIndex,
             ["engine1_n1_pct"] = s.Engine1N1Percent,
