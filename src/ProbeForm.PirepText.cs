@@ -208,17 +208,17 @@ public sealed partial class ProbeForm : Form
         }
 
         // Flight time is measured from taxi start, not wheels-up, when taxi start is known.
-        var takeoff = summary.TaxiStartedUtc ?? summary.TakeoffUtc ?? summary.TrackingStartedUtc;
-        var touchdown = ValidPostLandingParkedUtc(summary)
+        var start = summary.TaxiStartedUtc ?? summary.TakeoffUtc ?? summary.TrackingStartedUtc;
+        var end = ValidPostLandingParkedUtc(summary)
             ?? (EffectiveTouchdownUtc(summary, LoadPirepRawSamples()) ?? summary.EndedUtc);
         // A missing end or an end not after the start gives zero time rather than a negative
         // duration.
-        if (takeoff is null || touchdown is null || touchdown.Value <= takeoff.Value)
+        if (start is null || end is null || end.Value <= start.Value)
         {
             return "00:00:00";
         }
 
-        return FormatDuration(touchdown.Value - takeoff.Value);
+        return FormatDuration(end.Value - start.Value);
     }
 
     private static string FormatDuration(TimeSpan value)
