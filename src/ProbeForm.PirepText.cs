@@ -143,7 +143,7 @@ public sealed partial class ProbeForm : Form
             return "";
         }
         var rawLines = log.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n')
-            .Select((Text, Index) => new { Text = Text.Trim(), Index })
+            .Select((text, index) => new { Text = text.Trim(), Index = index })
             .Where(x => x.Text.Length > 0)
             .ToList();
 
