@@ -236,9 +236,8 @@ public sealed partial class ProbeForm : Form
     private static int DisplayRoundedInt(double value)
     {
         // Midpoints round away from zero, so -2.5 becomes -3 and 2.5 becomes 3.
-        int rounded = (int)Math.Round(value, 0, MidpointRounding.AwayFromZero);
         // Converts a rounded result of zero to a plain 0; e.g. -0.4 rounds to 0 and prints as "0".
-        return rounded == 0 ? 0 : rounded;
+        return (int)Math.Round(value, 0, MidpointRounding.AwayFromZero);
     }
 
     private static string FormatDisplayFpm(double value)
