@@ -18,7 +18,7 @@ namespace JetTrack
         private string PilotDisplayName()
         {
             var name = (_velratecFirstName + " " + _velratecLastName).Trim();
-            return name.Length > 0 ? name : _velratecPilotCode!;
+            return name.Length > 0 ? name : _velratecPilotCode;
         }
 
         private string PilotSummaryText()
@@ -166,7 +166,7 @@ namespace JetTrack
         {
             // Guards against refreshing before login; the pilot id must be positive and the
             // session key non-empty.
-            if (_velratecPilotId <= 0 || _velratecSessionKey!.Length == 0)
+            if (_velratecPilotId <= 0 || _velratecSessionKey.Length == 0)
             {
                 _loginStatusLabel.Text = "Login required before refreshing booked flights";
                 RenderCurrentStatus();
@@ -193,8 +193,8 @@ namespace JetTrack
         {
             // A stopped and sealed tracking session still counts as started, so flight selection
             // stays locked after tracking ends.
-            var isTrackingStarted = _detector!.IsTrackingStarted || _trackingStoppedAndSealed;
-            var hasSession = _velratecSessionKey!.Length > 0;
+            var isTrackingStarted = _detector.IsTrackingStarted || _trackingStoppedAndSealed;
+            var hasSession = _velratecSessionKey.Length > 0;
             var hasSelection = _flightCombo.SelectedItem is FlightOption;
 
             _refreshBookedFlightsButton.Visible = true;
@@ -210,7 +210,7 @@ namespace JetTrack
 
         private async Task LoadFlightListAsync(bool preserveSelection = false)
         {
-            if (_velratecPilotId <= 0 || _velratecSessionKey!.Length == 0)
+            if (_velratecPilotId <= 0 || _velratecSessionKey.Length == 0)
             {
                 _loginStatusLabel.Text = "Login required before flight list";
                 RestoreBookedFlightRefreshControls();
@@ -397,7 +397,7 @@ namespace JetTrack
                 return;
             }
 
-            if (_velratecPilotId <= 0 || _velratecSessionKey!.Length == 0)
+            if (_velratecPilotId <= 0 || _velratecSessionKey.Length == 0)
             {
                 _loginStatusLabel.Text = "Login required before flight context";
                 return;
@@ -602,7 +602,7 @@ namespace JetTrack
                             _velratecRoute = _simbriefRoute;
                             SetRouteTextFromContext();
 
-                            var simbriefRoutePath = Path.Combine(_recorder!.SessionDirectory, "simbrief_route.txt");
+                            var simbriefRoutePath = Path.Combine(_recorder.SessionDirectory, "simbrief_route.txt");
                             File.WriteAllText(simbriefRoutePath, _simbriefRoute, Encoding.UTF8);
                         }
 
@@ -610,7 +610,7 @@ namespace JetTrack
                         // even when it did not match the selected flight.
                         var ofp = GetJsonString(simbriefEl, "ofp_id");
                         var context = simbriefEl.GetRawText();
-                        var simbriefContextPath = Path.Combine(_recorder!.SessionDirectory, "simbrief_linked_context.json");
+                        var simbriefContextPath = Path.Combine(_recorder.SessionDirectory, "simbrief_linked_context.json");
                         File.WriteAllText(simbriefContextPath, context, Encoding.UTF8);
 
                         _simbriefStatus = ofp.Length > 0
@@ -626,7 +626,7 @@ namespace JetTrack
                     }
                 }
 
-                var routeSummary = _velratecRoute!.Length > 0 ? " Route: " + _velratecRoute : "";
+                var routeSummary = _velratecRoute.Length > 0 ? " Route: " + _velratecRoute : "";
                 _velratecFlightSummary = $"{_velratecFlightCode}{_velratecFlightNum} {_velratecDepIcao} -> {_velratecArrIcao} Type: {_velratecAircraftType} Aircraft: {_velratecAircraft}{routeSummary}";
                 _loginStatusLabel.Text = "Flight locked: " + _velratecFlightCode + _velratecFlightNum + " " + _velratecDepIcao + " -> " + _velratecArrIcao;
                 SetFlightPanelLocked(_loginStatusLabel.Text);
@@ -649,7 +649,7 @@ namespace JetTrack
                 _refreshBookedFlightsButton.Visible = true;
                 // Recomputed after every outcome so the buttons reflect the session and current
                 // selection rather than the state set at the start.
-                _refreshFlightButton.Enabled = _velratecSessionKey!.Length > 0 && _flightCombo.SelectedItem is FlightOption;
+                _refreshFlightButton.Enabled = _velratecSessionKey.Length > 0 && _flightCombo.SelectedItem is FlightOption;
                 _refreshBookedFlightsButton.Enabled = _velratecSessionKey.Length > 0;
                 _removeBidButton.Enabled = _velratecSessionKey.Length > 0 && _flightCombo.SelectedItem is FlightOption;
             }
@@ -685,7 +685,7 @@ namespace JetTrack
             }
             // Diverting needs tracking under way, a loaded flight number and no PIREP submitted or
             // in progress.
-            _divertButton.Enabled = enabled && _detector!.IsTrackingStarted && _velratecFlightNum!.Length > 0 && !_pirepSubmitted && !_pirepSubmitting;
+            _divertButton.Enabled = enabled && _detector.IsTrackingStarted && _velratecFlightNum.Length > 0 && !_pirepSubmitted && !_pirepSubmitting;
             ApplyFlightFieldLockState();
         }
     }

@@ -419,7 +419,7 @@ public sealed partial class ProbeForm : Form
         // The file is overwritten on each diversion, so it holds only the latest one; previous_arr
         // keeps the destination it replaced.
         File.WriteAllText(
-            Path.Combine(_recorder!.SessionDirectory, "diversion_context.json"),
+            Path.Combine(_recorder.SessionDirectory, "diversion_context.json"),
             JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true }),
             Encoding.UTF8);
 
