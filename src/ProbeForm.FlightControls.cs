@@ -212,7 +212,7 @@ public sealed partial class ProbeForm : Form
         _loginStatusLabel.Text = "Removing booked flight using phpVMS/kACARS bid removal...";
         try
         {
-            var hostUrl = GetVelraTecBaseUrl() + "/index.php/JetTrack/remove_bid";
+            var url = GetVelraTecBaseUrl() + "/index.php/JetTrack/remove_bid";
             var payload = JsonSerializer.Serialize(new
             {
                 pilotid = _velratecPilotId,
@@ -225,7 +225,7 @@ public sealed partial class ProbeForm : Form
                 build_id = BuildId
             });
             using var content = new StringContent(payload, Encoding.UTF8, "application/json");
-            using var response = await Http.PostAsync(hostUrl, content);
+            using var response = await Http.PostAsync(url, content);
             var body = await response.Content.ReadAsStringAsync();
             if (!TryParseJsonDocument(body, out var doc, out var parseError) || doc is null)
             {
