@@ -20,8 +20,7 @@ namespace JetTrack
     {
         private async Task<List<LocalLogbookRecord>> FetchServerLogbookRecordsAsync()
         {
-            string baseUrl = GetVelraTecBaseUrl();
-            string url = baseUrl + "/index.php/JetTrack/logbook";
+            string url = GetVelraTecBaseUrl() + "/index.php/JetTrack/logbook";
             string body = JsonSerializer.Serialize(new
             {
                 pilot_id = _velratecPilotId,
@@ -47,7 +46,7 @@ namespace JetTrack
                 JsonElement root = doc.RootElement;
                 // A missing or non-numeric "status" counts as 0, which is treated as failure even
                 // on HTTP 200.
-                int status = root.TryGetProperty("status", out JsonElement st) && st.ValueKind == JsonValueKind.Number ? st.GetInt32() : 0;
+                int status = root.TryGetProperty("status", out JsonElement statusEl) && statusEl.ValueKind == JsonValueKind.Number ? statusEl.GetInt32() : 0;
                 if (!response.IsSuccessStatusCode || status != 1)
                 {
                     // Uses the server's message when one is present, otherwise falls back to "HTTP
@@ -184,9 +183,8 @@ namespace JetTrack
             string payloadPath = LocalPirepPayloadPath(record);
             string payloadJson = File.ReadAllText(payloadPath, Encoding.UTF8);
             if (string.IsNullOrWhiteSpace(payloadJson)) throw new InvalidOperationException("The local PIREP payload is empty.");
-            string baseUrl = GetVelraTecBaseUrl();
             using HttpResponseMessage response = await Http.PostAsync(
-                baseUrl + "/index.php/JetTrack/pirep_submit",
+                GetVelraTecBaseUrl() + "/index.php/JetTrack/pirep_submit",
                 new StringContent(payloadJson, Encoding.UTF8, "application/json"));
             string body = await response.Content.ReadAsStringAsync();
             try
@@ -200,10 +198,10 @@ namespace JetTrack
             string message = "Local PIREP resend completed";
             string serverScoring = "";
             int pirepId = ExtractPirepIdFromSubmitBody(body);
-            if (IsBlueSkyStylePirepAccepted(response, body, out int blueSkyPirepId, out string blueSkyNormalisedText))
+            if (IsBlueSkyStylePirepAccepted(response, body, out int blueSkyPirepId, out string blueSkyMessage))
             {
                 if (blueSkyPirepId > 0) pirepId = blueSkyPirepId;
-                if (blueSkyNormalisedText.Length > 0) message = blueSkyNormalisedText;
+                if (blueSkyMessage.Length > 0) message = blueSkyMessage;
             }
             // Explicit "message" and "pirepid" or "pirepID" fields in the JSON body override the
             // id and text taken from the looser checks above. "pirepID" is read last, so it wins
@@ -389,8 +387,8 @@ namespace JetTrack
             string lower = (body ?? string.Empty).ToLowerInvariant();
             if (lower.Contains("bad session key") || lower.Contains("invalid session") || lower.Contains("session expired") || lower.Contains("login required") || lower.Contains("not logged in") || lower.Contains("unauthorised") || lower.Contains("unauthorized")) return true;
             if (response == null) return false;
-            int sc = (int)response.StatusCode;
-            return sc == 401 || sc == 403;
+            int statusCode = (int)response.StatusCode;
+            return statusCode == 401 || statusCode == 403;
         }
 
         private static string NormaliseComparableFlightNumber(string? value)
