@@ -84,8 +84,7 @@ public sealed partial class ProbeForm : Form
             File.WriteAllText(payloadPath, payloadJson, Encoding.UTF8);
             _recorder.ProtectExistingFile("pirep_submit_payload.json", "pirep_submit_payload");
 
-            string baseUrl = GetVelraTecBaseUrl();
-            string url = baseUrl + "/index.php/JetTrack/pirep_submit";
+            string url = GetVelraTecBaseUrl() + "/index.php/JetTrack/pirep_submit";
             using var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             using var response = await Http.PostAsync(url, content).ConfigureAwait(true);
             string body = await response.Content.ReadAsStringAsync().ConfigureAwait(true);
