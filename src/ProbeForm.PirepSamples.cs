@@ -154,8 +154,9 @@ public sealed partial class ProbeForm : Form
 
     private static double DistanceNm(double lat1,double lon1,double lat2,double lon2)
     {
-        // Haversine distance with a radius of 6880.13, so the result comes out in nautical miles.
-        double R(double d)=>d*Math.PI/180.0;double a=Math.Sin(R(lat2-lat1)/2)*Math.Sin(R(lat2-lat1)/2)+Math.Cos(R(lat1))*Math.Cos(R(lat2))*Math.Sin(R(lon2-lon1)/2)*Math.Sin(R(lon2-lon1)/2);return 6880.13*Math.Atan2(Math.Sqrt(a),Math.Sqrt(1-a));
+        // Haversine distance; 6880.13 is twice the earth's radius in nautical miles, so the result
+        // comes out in nautical miles.
+        double ToRadians(double d)=>d*Math.PI/180.0;double a=Math.Sin(ToRadians(lat2-lat1)/2)*Math.Sin(ToRadians(lat2-lat1)/2)+Math.Cos(ToRadians(lat1))*Math.Cos(ToRadians(lat2))*Math.Sin(ToRadians(lon2-lon1)/2)*Math.Sin(ToRadians(lon2-lon1)/2);return 6880.13*Math.Atan2(Math.Sqrt(a),Math.Sqrt(1-a));
     }
 
     private bool IsSampleWithinRouteCorridor(SimSnapshot sample)
@@ -363,14 +364,14 @@ public sealed partial class ProbeForm : Form
         DateTime? levelFlightStartedUtc = ValidLifecycleAnchor(summary?.LevelFlightStartedUtc, summary, summary?.TakeoffUtc, touchdownUtc);
         DateTime? climbStartedUtc = ValidLifecycleAnchor(summary?.ClimbStartedUtc, summary, summary?.TakeoffUtc, touchdownUtc);
         DateTime? takeoffRollStartedUtc = ValidLifecycleAnchor(summary?.TakeoffRollStartedUtc, summary, summary?.TaxiStartedUtc, summary?.TakeoffUtc);
-        DateTime? climbingStartedUtc = ValidLifecycleAnchor(summary?.LiftoffUtc ?? summary?.TakeoffUtc, summary, takeoffRollStartedUtc ?? summary?.TaxiStartedUtc, touchdownUtc);
+        DateTime? liftoffUtc = ValidLifecycleAnchor(summary?.LiftoffUtc ?? summary?.TakeoffUtc, summary, takeoffRollStartedUtc ?? summary?.TaxiStartedUtc, touchdownUtc);
 
         // The checks below run in priority order, latest phase first, so a sample takes the first
         // anchor it has passed.
         if (postLandingParkedUtc.HasValue && sampleUtc >= postLandingParkedUtc.Value) return "Parked";
         if (summary?.RejectedTakeoffUtc != null
             && sampleUtc >= summary.RejectedTakeoffUtc.Value
-            && sampleUtc < (climbingStartedUtc ?? summary.TakeoffUtc ?? touchdownUtc ?? summary.RejectedTakeoffUtc.Value.AddSeconds(PostLandingTaxiEnableDelaySeconds)))
+            && sampleUtc < (liftoffUtc ?? summary.TakeoffUtc ?? touchdownUtc ?? summary.RejectedTakeoffUtc.Value.AddSeconds(PostLandingTaxiEnableDelaySeconds)))
             return "Rejected Takeoff";
 
         // After touchdown a sample stays Landing until ground speed, elapsed time and reverse
@@ -419,7 +420,7 @@ public sealed partial class ProbeForm : Form
         if (cruiseStartedUtc.HasValue && sampleUtc >= cruiseStartedUtc.Value) return "Cruise";
         if (levelFlightStartedUtc.HasValue && sampleUtc >= levelFlightStartedUtc.Value) return "Level Flight";
         if (climbStartedUtc.HasValue && sampleUtc >= climbStartedUtc.Value) return "Climb";
-        if (climbingStartedUtc.HasValue && sampleUtc >= climbingStartedUtc.Value) return "Climb";
+        if (liftoffUtc.HasValue && sampleUtc >= liftoffUtc.Value) return "Climb";
         if (takeoffRollStartedUtc.HasValue && sampleUtc >= takeoffRollStartedUtc.Value) return "Takeoff";
         if (summary?.TaxiStartedUtc != null && sampleUtc >= summary.TaxiStartedUtc.Value)
         {
