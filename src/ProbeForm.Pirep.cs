@@ -153,19 +153,19 @@ public partial class ProbeForm
 
         private static void AddDebriefTile(TableLayoutPanel strip, string title, string value, Color accent)
     {
-        var panel = new Panel { Dock = DockStyle.Fill, Margin = new Padding(5), BackColor = Color.FromArgb(15, 23, 42) };
+        var panel = new Panel { Dock = DockStyle.Fill, Margin = new Padding(5), BackColor = JetPanel };
         panel.Paint += (_, e) =>
         {
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using var path = RoundedRect(new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 16);
-            using var bg = new SolidBrush(Color.FromArgb(15, 23, 42));
+            using var bg = new SolidBrush(JetPanel);
             e.Graphics.FillPath(bg, path);
-            using var border = new Pen(Color.FromArgb(51, 65, 85), 1f);
+            using var border = new Pen(JetBorder, 1f);
             e.Graphics.DrawPath(border, path);
             using var line = new Pen(accent, 4f);
             e.Graphics.DrawLine(line, 10, panel.Height - 8, panel.Width - 10, panel.Height - 8);
         };
-        panel.Controls.Add(new Label { Left = 14, Top = 8, Width = 170, Height = 20, Text = title.ToUpperInvariant(), Font = new Font("Segoe UI", 7.8f, FontStyle.Bold), ForeColor = Color.FromArgb(148, 163, 184), BackColor = Color.Transparent });
+        panel.Controls.Add(new Label { Left = 14, Top = 8, Width = 170, Height = 20, Text = title.ToUpperInvariant(), Font = new Font("Segoe UI", 7.8f, FontStyle.Bold), ForeColor = JetMuted, BackColor = Color.Transparent });
         panel.Controls.Add(new Label { Left = 14, Top = 30, Width = 170, Height = 24, Text = value, Font = new Font("Segoe UI", 10.2f, FontStyle.Bold), ForeColor = Color.White, BackColor = Color.Transparent, AutoEllipsis = true });
         strip.Controls.Add(panel);
     }
@@ -279,7 +279,7 @@ public partial class ProbeForm
             var preview = BuildPirepPreviewPayload(_lastSnapshot, summary, arrivalResolution);
             var jsonPath = Path.Combine(_recorder.SessionDirectory, "pirep_preview.json");
             var logPath = Path.Combine(_recorder.SessionDirectory, "pirep_log_bluesky_style.txt");
-            var json = JsonSerializer.Serialize<object>(preview, new JsonSerializerOptions { WriteIndented = true });
+            var json = JsonSerializer.Serialize(preview, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(jsonPath, json, Encoding.UTF8);
             File.WriteAllText(logPath, BuildBlueSkyStylePreviewLog(_lastSnapshot, summary, arrivalResolution), Encoding.UTF8);
             // Both files are written completely before they are protected, and both are protected
