@@ -9,9 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using JetTrack.Models;
 using Microsoft.FlightSimulator.SimConnect;
-using Color = System.Drawing.Color;
-using DrawingColor = System.Drawing.Color;
-using Font = System.Drawing.Font;
 
 namespace JetTrack
 {
