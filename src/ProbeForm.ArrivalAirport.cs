@@ -127,7 +127,7 @@ namespace JetTrack
                 CurrentIcao = currentIcao,
                 LandingIcao = resolvedIcao.Length == 4 ? resolvedIcao : submissionIcao,
                 SubmissionIcao = submissionIcao,
-                DistanceKm = landingResult.DistanceMiles,
+                DistanceKm = landingResult.DistanceKm,
                 Source = landingResult.Source,
                 ResolvedWithinLimit = landingResult.WithinLimit,
                 UsedResolvedLandingAirport = usedResolvedLandingAirport,
@@ -137,7 +137,7 @@ namespace JetTrack
             };
         }
 
-        private (string Icao, double DistanceMiles, string Source, bool WithinLimit, string Note) ResolveActualLandingAirport(
+        private (string Icao, double DistanceKm, string Source, bool WithinLimit, string Note) ResolveActualLandingAirport(
             SimSnapshot snapshot,
             SessionSummary? summary,
             string fallbackIcao)
@@ -149,12 +149,12 @@ namespace JetTrack
 
             // MSFS touchdown coordinates take priority over the snapshot position. Raw samples are
             // read only when neither gives a usable position.
-            if (summary?.MsfsTouchdownLatitudeDeg is double msfsLatOnly &&
-                summary?.MsfsTouchdownLongitudeDeg is double msfsLonOnly &&
-                IsUsableCoordinate(msfsLatOnly, msfsLonOnly))
+            if (summary?.MsfsTouchdownLatitudeDeg is double msfsLat &&
+                summary?.MsfsTouchdownLongitudeDeg is double msfsLon &&
+                IsUsableCoordinate(msfsLat, msfsLon))
             {
-                latitude = msfsLatOnly;
-                longitude = msfsLonOnly;
+                latitude = msfsLat;
+                longitude = msfsLon;
                 coordinateSource = "MSFS touchdown coordinate";
             }
             else if (!IsUsableCoordinate(latitude, longitude))
@@ -200,8 +200,8 @@ namespace JetTrack
                         : string.Format(CultureInfo.InvariantCulture, "No airport resolved within {0:0.00} miles; using planned arrival {1} from schedule",
                             5.0d, fallbackArrivalIcao);
                 }
-                // The server reports miles and this tuple carries kilometres, so the item named
-                // DistanceMiles holds km from here on. Callers print it as "kms".
+                // The server reports miles and this tuple carries kilometres. Callers print it as
+                // "kms".
                 return (
                     resolver.Icao,
                     resolver.DistanceMiles * MilesToKm,
