@@ -390,28 +390,28 @@ public sealed partial class ProbeForm : Form
         }
 
         var best = fallback;
-        var bestKm = double.MaxValue;
+        var bestNm = double.MaxValue;
         foreach (var item in KnownAirportPositions())
         {
-            // This value is still in nautical miles despite the name. It becomes kilometres only
-            // after the loop, so comparisons inside the loop are all in the same unit.
-            var km = DistanceNm(sample.LatitudeDeg, sample.LongitudeDeg, item.lat, item.lon);
-            if (km < bestKm)
+            // This value is in nautical miles. It becomes kilometres only after the loop, so
+            // comparisons inside the loop are all in the same unit.
+            var nm = DistanceNm(sample.LatitudeDeg, sample.LongitudeDeg, item.lat, item.lon);
+            if (nm < bestNm)
             {
-                bestKm = km;
+                bestNm = nm;
                 best = item.icao;
             }
         }
-        // An empty airport table leaves bestKm at MaxValue. In that case the fallback ICAO is
+        // An empty airport table leaves bestNm at MaxValue. In that case the fallback ICAO is
         // returned with a zero distance rather than an overflowed one.
-        if (bestKm == double.MaxValue) return (fallback, 0);
+        if (bestNm == double.MaxValue) return (fallback, 0);
 
-        var bestKmNm = bestKm * 1.852;
+        var bestKm = bestNm * 1.852;
         // If the closest known airport is over 75 km away, the table likely lacks the real field,
         // so the booked ICAO is reported instead. The "----" placeholder is kept out of that
         // branch. For example, 50 nm gives 92.6 km, which is over 75, so the booked origin is
         // used.
-        if (bestKmNm > 75.0 && fallback != "----")
+        if (bestKm > 75.0 && fallback != "----")
         {
             if (TrySelectedFlightAirportPosition(fallback, out var lat, out var lon))
             {
@@ -424,7 +424,7 @@ public sealed partial class ProbeForm : Form
             return (fallback, 0);
         }
 
-        return (best, bestKmNm);
+        return (best, bestKm);
     }
 
     private string BuildDepartureMismatchReviewReason(SessionSummary summary, List<SimSnapshot> samples)
