@@ -63,7 +63,7 @@ public sealed partial class ProbeForm : Form
         tryFixed("takeoff", takeoffUtc, "Takeoff Snapshot", true, 90);
         // Without a valid takeoff there is no airborne window. Leaving touchdown null also
         // suppresses the landing block and lets the phase scans run unbounded.
-        var touchdownUtc = takeoffUtc == null ? (DateTime?)null : EffectiveTouchdownUtc(summary, samples);
+        var touchdownUtc = takeoffUtc == null ? null : EffectiveTouchdownUtc(summary, samples);
 
         // The recorded phase start is preferred when a sample lies within 120 s of it. Otherwise
         // the first sample whose mapped phase matches is used, within takeoff+20 s and touchdown.
