@@ -34,7 +34,7 @@ public sealed partial class ProbeForm : Form
         // still yields a single block.
         var emitted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        void tryFixed(string key, DateTime? anchorUtc, string label, bool includeAirport, double maxGapSeconds)
+        void TryAppendAnchoredSnapshot(string key, DateTime? anchorUtc, string label, bool includeAirport, double maxGapSeconds)
         {
             if (summary == null || !anchorUtc.HasValue || string.IsNullOrWhiteSpace(key)) return;
             var anchor = anchorUtc.Value;
@@ -53,14 +53,14 @@ public sealed partial class ProbeForm : Form
             && (((summary.PushbackCompletedUtc.Value - summary.PushbackStartedUtc.Value).TotalSeconds) >= 6)
             && ((summary.TaxiStartedUtc == null) || (summary.PushbackStartedUtc.Value < summary.TaxiStartedUtc.Value)))
         {
-            tryFixed("pushback", summary?.PushbackStartedUtc, "Pushback Snapshot", false, 90);
+            TryAppendAnchoredSnapshot("pushback", summary?.PushbackStartedUtc, "Pushback Snapshot", false, 90);
         }
 
-        tryFixed("taxi", summary?.TaxiStartedUtc, "Taxi Out Snapshot", false, 90);
-        tryFixed("takeoff_roll", summary?.TakeoffRollStartedUtc, "Takeoff Roll Snapshot", true, 90);
+        TryAppendAnchoredSnapshot("taxi", summary?.TaxiStartedUtc, "Taxi Out Snapshot", false, 90);
+        TryAppendAnchoredSnapshot("takeoff_roll", summary?.TakeoffRollStartedUtc, "Takeoff Roll Snapshot", true, 90);
 
         var takeoffUtc = ValidTakeoffUtcForPilotLog(summary, samples);
-        tryFixed("takeoff", takeoffUtc, "Takeoff Snapshot", true, 90);
+        TryAppendAnchoredSnapshot("takeoff", takeoffUtc, "Takeoff Snapshot", true, 90);
         // Without a valid takeoff there is no airborne window. Leaving touchdown null also
         // suppresses the landing block and lets the phase scans run unbounded.
         var touchdownUtc = takeoffUtc == null ? null : EffectiveTouchdownUtc(summary, samples);
@@ -142,7 +142,7 @@ public sealed partial class ProbeForm : Form
         }
 
         // The parked time may come from the fallback snapshot when samples alone do not yield one.
-        tryFixed("parked", EffectivePostLandingParkedUtcForLog(summary, samples, fallback), "Parked Snapshot", false, 120);
+        TryAppendAnchoredSnapshot("parked", EffectivePostLandingParkedUtcForLog(summary, samples, fallback), "Parked Snapshot", false, 120);
 
         return lines;
     }
