@@ -47,10 +47,9 @@ namespace JetTrack
             // An empty result means the takeoff airport is unknown, which callers get instead of a
             // guess.
             if (best == null || !IsUsableCoordinate(best.LatitudeDeg, best.LongitudeDeg)) return "";
-            // Item1 is the airport code and Item2 its distance in nm.
             var nearest = NearestKnownAirport(best, _velratecDepIcao);
-            // Use the nearest airport only when it lies within 40 nm of the takeoff sample.
-            return nearest.Item2 <= 40 ? nearest.Item1 : "";
+            // Use the nearest airport only when it lies within 40 km of the takeoff sample.
+            return nearest.DistanceKm <= 40 ? nearest.Icao : "";
         }
 
         /// <summary>
