@@ -12,22 +12,22 @@ public sealed partial class ProbeForm : Form
 {
     private IEnumerable<BlueSkyLogItem> BuildBlueSkyPhaseLogLines(SessionSummary summary, DateTime fallbackUtc, List<SimSnapshot>? samplesForParkedFallback = null, SimSnapshot? fallbackSnapshot = null)
     {
-        var l = new List<BlueSkyLogItem>();
+        var result = new List<BlueSkyLogItem>();
         long seq = 0; var samples = SelectScopedPirepSamplesForLog(LoadPirepRawSamples(), summary);
         var emitted = new HashSet<string>();
         void Add(List<BlueSkyLogItem> lines, DateTime? utc, string text, string key) => AddBlueSkyEvent(lines, utc, text, key, emitted, fallbackUtc, ref seq);
         if (IsGenuinePushback(summary, samples))
         {
-            Add(l, summary?.PushbackStartedUtc, "NOTE: Pushback started", "pushback_started");
-            Add(l, summary?.PushbackCompletedUtc, "NOTE: Pushback complete", "pushback_complete");
+            Add(result, summary?.PushbackStartedUtc, "NOTE: Pushback started", "pushback_started");
+            Add(result, summary?.PushbackCompletedUtc, "NOTE: Pushback complete", "pushback_complete");
         }
-        Add(l, summary?.TaxiStartedUtc, "NOTE: Taxi started", "taxi_out");
+        Add(result, summary?.TaxiStartedUtc, "NOTE: Taxi started", "taxi_out");
         // A rejected takeoff is shown only if it happened at or before the valid takeoff time, or
         // when no takeoff is recorded.
         if (summary?.RejectedTakeoffUtc != null && (summary.TakeoffUtc == null || summary.RejectedTakeoffUtc.Value <= summary.TakeoffUtc.Value))
         {
-            Add(l, summary.RejectedTakeoffUtc, "----- REJECTED TAKEOFF -----", "rto_phase");
-            Add(l, summary.RejectedTakeoffUtc, "NOTE: Rejected takeoff detected", "rto_note");
+            Add(result, summary.RejectedTakeoffUtc, "----- REJECTED TAKEOFF -----", "rto_phase");
+            Add(result, summary.RejectedTakeoffUtc, "NOTE: Rejected takeoff detected", "rto_note");
         }
 
         DateTime? takeoff = ValidTakeoffUtcForPilotLog(summary, samples);
@@ -36,10 +36,10 @@ public sealed partial class ProbeForm : Form
         DateTime? landing = takeoff != null ? EffectiveTouchdownUtc(summary, samples) : null;
         SimSnapshot? descentStart = takeoff != null ? FindDescentStartSample(samples, summary) : null;
         var goAroundAnchor = takeoff != null ? ValidGoAroundAnchorWithSampleEvidence(summary, landing, samples) : null;
-        Add(l, takeoff, "----- TAKE OFF -----", "takeoff");
+        Add(result, takeoff, "----- TAKE OFF -----", "takeoff");
         var climbStart = ValidLifecycleAnchor(summary?.ClimbStartedUtc, summary, takeoff, landing);
         // When no valid climb anchor exists, climb is stamped at takeoff time.
-        Add(l, climbStart ?? takeoff, "Climb started", "climb");
+        Add(result, climbStart ?? takeoff, "Climb started", "climb");
         if (takeoff != null && samples.Count > 0)
         {
             var ordered = samples.OrderBy(s => s.Utc).ToList();
@@ -53,24 +53,24 @@ public sealed partial class ProbeForm : Form
                 // The descent-start line is stamped at the detected descent sample's time, even
                 // though it is added while later samples are being processed.
                 if (descentStart != null && s.Utc >= descentStart.Utc)
-                    Add(l, descentStart.Utc, BuildDescentStartedLine(descentStart, summary), "descent");
+                    Add(result, descentStart.Utc, BuildDescentStartedLine(descentStart, summary), "descent");
                 var phase = MapPirepPhase(s, summary, si, ordered.Count);
-                if (phase == "Level Flight") Add(l, s.Utc, "NOTE: Level flight", "level_flight");
-                else if (phase == "Step Climb") Add(l, s.Utc, "NOTE: Step climb", "step_climb");
-                else if (phase == "Cruise") Add(l, s.Utc, "Cruise started", "cruise");
-                else if (phase == "Descent") Add(l, s.Utc, BuildDescentStartedLine(s, summary), "descent");
-                else if (phase == "Approach" && (descentStart == null || s.Utc >= descentStart.Utc)) Add(l, s.Utc, "NOTE: On approach", "approach");
+                if (phase == "Level Flight") Add(result, s.Utc, "NOTE: Level flight", "level_flight");
+                else if (phase == "Step Climb") Add(result, s.Utc, "NOTE: Step climb", "step_climb");
+                else if (phase == "Cruise") Add(result, s.Utc, "Cruise started", "cruise");
+                else if (phase == "Descent") Add(result, s.Utc, BuildDescentStartedLine(s, summary), "descent");
+                else if (phase == "Approach" && (descentStart == null || s.Utc >= descentStart.Utc)) Add(result, s.Utc, "NOTE: On approach", "approach");
                 else if (phase == "Go-Around")
                 {
                     // The go-around block is emitted only if this sample lies no earlier than 5 s
                     // before the anchor.
                     if (goAroundAnchor != null && s.Utc >= goAroundAnchor.Value.AddSeconds(-5))
                     {
-                        Add(l, goAroundAnchor, "----- GO AROUND -----", "go_around_block");
-                        Add(l, goAroundAnchor, "NOTE: Missed approach / go-around detected", "go_around_note");
-                        Add(l, goAroundAnchor, "Go-around type: airborne_no_touchdown", "go_around_type");
-                        Add(l, goAroundAnchor, "No touchdown recorded", "go_around_no_touchdown");
-                        Add(l, goAroundAnchor, "Returned to climb", "go_around_returned_to_climb");
+                        Add(result, goAroundAnchor, "----- GO AROUND -----", "go_around_block");
+                        Add(result, goAroundAnchor, "NOTE: Missed approach / go-around detected", "go_around_note");
+                        Add(result, goAroundAnchor, "Go-around type: airborne_no_touchdown", "go_around_type");
+                        Add(result, goAroundAnchor, "No touchdown recorded", "go_around_no_touchdown");
+                        Add(result, goAroundAnchor, "Returned to climb", "go_around_returned_to_climb");
                     }
                 }
                 else if (phase == "Final Approach")
@@ -79,8 +79,8 @@ public sealed partial class ProbeForm : Form
                     // known, the sample must also be at most 6 min before it.
                     if ((descentStart == null || s.Utc >= descentStart.Utc) && (s.Utc - takeoff.Value).TotalMinutes >= 5 && (landing == null || (landing.Value - s.Utc).TotalMinutes <= 6))
                     {
-                        Add(l, s.Utc, "NOTE: On approach", "approach");
-                        Add(l, s.Utc, "NOTE: Final approach", "final_approach");
+                        Add(result, s.Utc, "NOTE: On approach", "approach");
+                        Add(result, s.Utc, "NOTE: Final approach", "final_approach");
                     }
                 }
             }
@@ -89,21 +89,21 @@ public sealed partial class ProbeForm : Form
         DateTime? parked = EffectivePostLandingParkedUtcForLog(summary, samplesForParkedFallback, fallbackSnapshot);
         if (goAroundAnchor != null)
         {
-            Add(l, goAroundAnchor, "----- GO AROUND -----", "go_around_block");
-            Add(l, goAroundAnchor, "NOTE: Missed approach / go-around detected", "go_around_note");
-            Add(l, goAroundAnchor, "Go-around type: airborne_no_touchdown", "go_around_type");
-            Add(l, goAroundAnchor, "No touchdown recorded", "go_around_no_touchdown");
+            Add(result, goAroundAnchor, "----- GO AROUND -----", "go_around_block");
+            Add(result, goAroundAnchor, "NOTE: Missed approach / go-around detected", "go_around_note");
+            Add(result, goAroundAnchor, "Go-around type: airborne_no_touchdown", "go_around_type");
+            Add(result, goAroundAnchor, "No touchdown recorded", "go_around_no_touchdown");
             var goAroundSnap = FindGoAroundEvidenceSample(samples, goAroundAnchor.Value);
             if (goAroundSnap != null)
             {
-                Add(l, goAroundAnchor, "Go-around Snapshot", "go_around_snapshot_header");
-                Add(l, goAroundAnchor, $"AGL: {Math.Max(0, (int)Math.Round(goAroundSnap.RadioAltitudeFt))} ft", "go_around_agl");
-                Add(l, goAroundAnchor, $"IAS: {Math.Max(0, (int)Math.Round(goAroundSnap.IndicatedAirspeedKt))} knots", "go_around_ias");
-                Add(l, goAroundAnchor, $"VS: {FormatDisplayFpm(goAroundSnap.VerticalSpeedFpm)}", "go_around_vs");
-                Add(l, goAroundAnchor, $"Pitch: {(int)Math.Round(goAroundSnap.PitchDeg)}°", "go_around_pitch");
-                Add(l, goAroundAnchor, $"Bank: {FormatDisplayDeg(goAroundSnap.BankDeg)}", "go_around_bank");
+                Add(result, goAroundAnchor, "Go-around Snapshot", "go_around_snapshot_header");
+                Add(result, goAroundAnchor, $"AGL: {Math.Max(0, (int)Math.Round(goAroundSnap.RadioAltitudeFt))} ft", "go_around_agl");
+                Add(result, goAroundAnchor, $"IAS: {Math.Max(0, (int)Math.Round(goAroundSnap.IndicatedAirspeedKt))} knots", "go_around_ias");
+                Add(result, goAroundAnchor, $"VS: {FormatDisplayFpm(goAroundSnap.VerticalSpeedFpm)}", "go_around_vs");
+                Add(result, goAroundAnchor, $"Pitch: {(int)Math.Round(goAroundSnap.PitchDeg)}°", "go_around_pitch");
+                Add(result, goAroundAnchor, $"Bank: {FormatDisplayDeg(goAroundSnap.BankDeg)}", "go_around_bank");
             }
-            Add(l, goAroundAnchor, "Returned to climb", "go_around_returned_to_climb");
+            Add(result, goAroundAnchor, "Returned to climb", "go_around_returned_to_climb");
         }
 
         // Touchdown attempts are inferred only when a valid takeoff exists; otherwise the list is
@@ -122,36 +122,36 @@ public sealed partial class ProbeForm : Form
                 // unless the aircraft became airborne again after it.
                 if (i < attempts.Count - 1 || separate)
                 {
-                    l.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] ----- LANDING ATTEMPT {(i + 1).ToString(CultureInfo.InvariantCulture)} -----", 10, seq++));
-                    l.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] NOTE: Touch-and-go / go-around after touchdown detected", 10, seq++));
+                    result.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] ----- LANDING ATTEMPT {(i + 1).ToString(CultureInfo.InvariantCulture)} -----", 10, seq++));
+                    result.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] NOTE: Touch-and-go / go-around after touchdown detected", 10, seq++));
                 }
                 else
                 {
-                    l.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] ----- LANDED -----", 10, seq++));
+                    result.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] ----- LANDED -----", 10, seq++));
                     var rate = EstimateLandingRateForAttempt(samples, attempt.Utc);
-                    if (rate != null) l.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] Landing Rate: {rate.Value.ToString("0", CultureInfo.InvariantCulture)} fpm", 10, seq++));
+                    if (rate != null) result.Add(new BlueSkyLogItem(attempt.Utc, $"[{FormatLogStamp(attempt.Utc)}z] Landing Rate: {rate.Value.ToString("0", CultureInfo.InvariantCulture)} fpm", 10, seq++));
                 }
             }
             // The last attempt is the one full stop, unless the aircraft became airborne again
             // after it.
             int fullStops = HasAirborneAgainAfterTouchdown(samples, attempts[^1].Utc, parked) ? 0 : 1;
-            l.Add(new BlueSkyLogItem(attempts[^1].Utc, $"[{FormatLogStamp(attempts[^1].Utc)}z] Landing Count: {attempts.Count.ToString(CultureInfo.InvariantCulture)} touchdown attempts / {fullStops.ToString(CultureInfo.InvariantCulture)} full-stop landing", 10, seq++));
+            result.Add(new BlueSkyLogItem(attempts[^1].Utc, $"[{FormatLogStamp(attempts[^1].Utc)}z] Landing Count: {attempts.Count.ToString(CultureInfo.InvariantCulture)} touchdown attempts / {fullStops.ToString(CultureInfo.InvariantCulture)} full-stop landing", 10, seq++));
         }
         else
         {
             // With zero or one inferred attempt, the single touchdown time is used. No line is
             // written when landing is null.
-            Add(l, landing, "----- LANDED -----", "landing");
+            Add(result, landing, "----- LANDED -----", "landing");
         }
         // The arrival lines need a parked time, which may come from the fallback samples or
         // snapshot when the summary lacks one.
         if (parked != null)
         {
-            Add(l, parked, "NOTE: Arrived", "arrived");
-            Add(l, parked, "Parking Brake: Engaged", "park_brake_after_landing");
-            Add(l, parked, "Flight Completed", "completed");
+            Add(result, parked, "NOTE: Arrived", "arrived");
+            Add(result, parked, "Parking Brake: Engaged", "park_brake_after_landing");
+            Add(result, parked, "Flight Completed", "completed");
         }
-        return l;
+        return result;
     }
 
     private IEnumerable<BlueSkyLogItem> BuildBlueSkyDetailedStateLogLines(List<SimSnapshot> samples, SessionSummary summary, DateTime fallbackUtc)
