@@ -231,8 +231,8 @@ public sealed partial class ProbeForm : Form
 
         bool activeReverse = first.ReverseThrust1Engaged || first.ReverseThrust2Engaged;
         bool landingReverseEmitted = false;
-        DateTime? reverseNullCandidateUtc = null;
-        double reverseNullCandidateKts = 0.0;
+        DateTime? reverseOffCandidateUtc = null;
+        double reverseOffCandidateKts = 0.0;
         DateTime? lastBeaconLightUtc = null;
         DateTime? lastStrobeLightUtc = null;
         DateTime? lastTaxiLightUtc = null;
@@ -325,17 +325,17 @@ public sealed partial class ProbeForm : Form
             if (prev.SeatbeltSign != s.SeatbeltSign) Add(s, "Seatbelts: " + OnOff(s.SeatbeltSign));
             if (prev.NoSmokingSign != s.NoSmokingSign) Add(s, "No Smoking: " + OnOff(s.NoSmokingSign));
             bool reverseNow = s.ReverseThrust1Engaged || s.ReverseThrust2Engaged;
-            bool landingReason = touchdownUtc != null && s.Utc >= touchdownUtc.Value && s.OnGround;
-            bool ignoreAirborneReverseStart = landingReverseEmitted && landingReason;
+            bool onGroundAfterTouchdown = touchdownUtc != null && s.Utc >= touchdownUtc.Value && s.OnGround;
+            bool ignoreRepeatReverseStart = landingReverseEmitted && onGroundAfterTouchdown;
             // A reverse start is logged only after touchdown, on the ground, above 10 kt, and
             // while no reverse is already active. Once a post-touchdown stop has been logged,
             // landingReverseEmitted blocks any later start, so a landing shows at most one reverse
             // start/stop pair.
-            if (activeReverse == false && reverseNow && landingReason && s.GroundSpeedKt > 10.0 && !ignoreAirborneReverseStart)
+            if (activeReverse == false && reverseNow && onGroundAfterTouchdown && s.GroundSpeedKt > 10.0 && !ignoreRepeatReverseStart)
             {
                 activeReverse = true;
-                reverseNullCandidateUtc = null;
-                reverseNullCandidateKts = 0.0;
+                reverseOffCandidateUtc = null;
+                reverseOffCandidateKts = 0.0;
                 Add(s, "Reverse Thrust Started: " + Math.Max(0, (int)Math.Round(s.GroundSpeedKt)).ToString() + " knots");
             }
             else if (activeReverse)
@@ -344,28 +344,28 @@ public sealed partial class ProbeForm : Form
                 {
                     // Reverse came back on, so the pending stop candidate is dropped and the 1 s
                     // timer restarts on the next "off" sample.
-                    reverseNullCandidateUtc = null;
-                    reverseNullCandidateKts = 0.0;
+                    reverseOffCandidateUtc = null;
+                    reverseOffCandidateKts = 0.0;
                 }
-                else if (reverseNullCandidateUtc == null)
+                else if (reverseOffCandidateUtc == null)
                 {
-                    reverseNullCandidateUtc = s.Utc;
-                    reverseNullCandidateKts = Math.Max(0.0, s.GroundSpeedKt);
+                    reverseOffCandidateUtc = s.Utc;
+                    reverseOffCandidateKts = Math.Max(0.0, s.GroundSpeedKt);
                 }
                 // A stop needs reverse to stay off for at least 1 s of sample time. The speed
                 // shown is the ground speed at the first "off" sample, not at the confirming one.
                 // For example, off at 12:00:00.0 at 61.6 kt and still off at 12:00:01.2 gives
                 // "Stopped: 62 knots".
-                bool stable = reverseNullCandidateUtc != null && (s.Utc - reverseNullCandidateUtc.Value).TotalSeconds >= 1.0;
+                bool stable = reverseOffCandidateUtc != null && (s.Utc - reverseOffCandidateUtc.Value).TotalSeconds >= 1.0;
                 // When ground speed has collapsed (now ≤2 kt, previous ≤5 kt), the stop is logged
                 // at once without the 1 s wait, and 0 knots is shown.
-                bool groundSpeedCollapsed = landingReason && s.GroundSpeedKt <= 2.0 && prev.GroundSpeedKt <= 5.0;
+                bool groundSpeedCollapsed = onGroundAfterTouchdown && s.GroundSpeedKt <= 2.0 && prev.GroundSpeedKt <= 5.0;
                 if (groundSpeedCollapsed || stable)
                 {
                     activeReverse = false;
-                    double displayKts = groundSpeedCollapsed ? 0.0 : Math.Max(0.0, reverseNullCandidateKts);
+                    double displayKts = groundSpeedCollapsed ? 0.0 : Math.Max(0.0, reverseOffCandidateKts);
                     Add(s, "Reverse Thrust Stopped: " + Math.Max(0, (int)Math.Round(displayKts)).ToString() + " knots");
-                    if (landingReason)
+                    if (onGroundAfterTouchdown)
                         landingReverseEmitted = true;
                 }
             }
