@@ -15,10 +15,6 @@ using System.Security.Cryptography;
 using Microsoft.FlightSimulator.SimConnect;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using WinFormsTimer = System.Windows.Forms.Timer;
-using DrawingBitmap = System.Drawing.Bitmap;
-using DrawingGraphics = System.Drawing.Graphics;
-using DrawingSizeF = System.Drawing.SizeF;
 
 namespace JetTrack
 {
