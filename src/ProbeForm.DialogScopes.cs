@@ -91,7 +91,7 @@ if(!document.getElementById('velratec-map-legend')){
             internal void PaintHeader(object? sender, PaintEventArgs e)
             {
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                using GraphicsPath path = ProbeForm.RoundedRect(new Rectangle(0, 0, header.Width - 1, header.Height - 1), 24);
+                using GraphicsPath path = RoundedRect(new Rectangle(0, 0, header.Width - 1, header.Height - 1), 24);
                 using LinearGradientBrush brush = new LinearGradientBrush(header.ClientRectangle, Color.FromArgb(30, 41, 59), Color.FromArgb(8, 15, 30), 0f);
                 e.Graphics.FillPath(brush, path);
                 using Pen pen = new Pen(Color.FromArgb(71, 85, 105), 1.2f);
@@ -350,7 +350,7 @@ if(!document.getElementById('velratec-map-legend')){
                     // Only usable coordinates are replayed, capped at 2500 points; at one point
                     // every 650 ms a full replay lasts about 27 minutes (2500 × 0.65 s = 1625 s).
                     var points = stored
-                        .Where(pt => ProbeForm.IsUsableCoordinate(pt.Lat, pt.Lng))
+                        .Where(pt => IsUsableCoordinate(pt.Lat, pt.Lng))
                         .Take(2500)
                         .Select(pt => new
                         {
@@ -377,18 +377,18 @@ if(!document.getElementById('velratec-map-legend')){
                         arrLon = points[^1].lng;
                     }
 
-                    var depName = ProbeForm.FirstNonEmpty(record.Departure, "DEP").Trim().ToUpperInvariant();
-                    var arrName = ProbeForm.FirstNonEmpty(record.Arrival, "ARR").Trim().ToUpperInvariant();
+                    var depName = FirstNonEmpty(record.Departure, "DEP").Trim().ToUpperInvariant();
+                    var arrName = FirstNonEmpty(record.Arrival, "ARR").Trim().ToUpperInvariant();
 
                     // A known airport position overrides the first recorded point, so the planned
                     // route starts at the airport even when logging began away from the gate.
-                    if (ProbeForm.TryKnownAirportPosition(depName, out var knownDepLat, out var knownDepLon))
+                    if (TryKnownAirportPosition(depName, out var knownDepLat, out var knownDepLon))
                     {
                         depLat = knownDepLat;
                         depLon = knownDepLon;
                     }
 
-                    if (ProbeForm.TryKnownAirportPosition(arrName, out var knownArrLat, out var knownArrLon))
+                    if (TryKnownAirportPosition(arrName, out var knownArrLat, out var knownArrLon))
                     {
                         arrLat = knownArrLat;
                         arrLon = knownArrLon;
@@ -396,7 +396,7 @@ if(!document.getElementById('velratec-map-legend')){
 
                     // With no usable points and no known airport, the endpoints stay at 0,0, which
                     // is expected to fail this check, and the map is left untouched.
-                    if (!ProbeForm.IsUsableCoordinate(depLat, depLon) || !ProbeForm.IsUsableCoordinate(arrLat, arrLon))
+                    if (!IsUsableCoordinate(depLat, depLon) || !IsUsableCoordinate(arrLat, arrLon))
                     {
                         return;
                     }
@@ -405,13 +405,13 @@ if(!document.getElementById('velratec-map-legend')){
                     {
                         dep = depName,
                         arr = arrName,
-                        actualArr = ProbeForm.FirstNonEmpty(record.ActualArrival, ""),
+                        actualArr = FirstNonEmpty(record.ActualArrival, ""),
                         depLat = depLat,
                         depLon = depLon,
                         arrLat = arrLat,
                         arrLon = arrLon,
-                        flight = ProbeForm.FirstNonEmpty(record.FlightNumber, "JetTrack"),
-                        status = ProbeForm.FirstNonEmpty(record.ReviewStatus, "Filed"),
+                        flight = FirstNonEmpty(record.FlightNumber, "JetTrack"),
+                        status = FirstNonEmpty(record.ReviewStatus, "Filed"),
                         points = points
                     };
 

@@ -169,9 +169,9 @@ public sealed partial class ProbeForm : Form
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
         var u = raw.Trim().ToUpperInvariant().Replace(",", "");
-        var fl = System.Text.RegularExpressions.Regex.Match(u, @"\bFL\s*([0-9]{2,3})\b");
+        var fl = Regex.Match(u, @"\bFL\s*([0-9]{2,3})\b");
         if (fl.Success && int.TryParse(fl.Groups[1].Value, out var flNum)) return flNum * 100;
-        var num = System.Text.RegularExpressions.Regex.Match(u, @"([0-9]{3,5})");
+        var num = Regex.Match(u, @"([0-9]{3,5})");
         if (!num.Success || !int.TryParse(num.Groups[1].Value, out var n)) return null;
         // Three digits up to 600 are read as a flight level when the text mentions FL or is only
         // the number ("040" is FL 040). "350 FT" stays 350.
@@ -570,7 +570,7 @@ public sealed partial class ProbeForm : Form
     /// within 10 s shows a ground roll of 1.5 to 12 kt with brake off and no engine running. That
     /// pattern fits a tug push rather than a powered taxi.
     /// </summary>
-    private static bool IsGenuinePushback(Models.SessionSummary? summary, List<Models.SimSnapshot> samples)
+    private static bool IsGenuinePushback(SessionSummary? summary, List<SimSnapshot> samples)
     {
         if (summary?.PushbackStartedUtc is null || summary.PushbackCompletedUtc is null) return false;
         if (summary.TaxiStartedUtc is not null && summary.PushbackStartedUtc.Value >= summary.TaxiStartedUtc.Value) return false;
@@ -585,16 +585,16 @@ public sealed partial class ProbeForm : Form
                sample.IndicatedAirspeedKt < 6 && sample.TrueAirspeedKt < 6;
     }
 
-    internal static string FormatSampleClock(Models.SimSnapshot s)
+    internal static string FormatSampleClock(SimSnapshot s)
         => s.Utc.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 
-    private void AddBlueSkyCockpit(List<BlueSkyLogItem> lines, Models.SimSnapshot sample, string? line, ref long sequence)
+    private void AddBlueSkyCockpit(List<BlueSkyLogItem> lines, SimSnapshot sample, string? line, ref long sequence)
     {
         if (string.IsNullOrWhiteSpace(line)) return;
         lines.Add(new BlueSkyLogItem(sample.Utc, $"[{FormatSampleClock(sample)}z] {line}", 20, sequence++));
     }
 
-    private bool IsStableTrackingSample(Models.SimSnapshot s, DateTime trackingStableUtc)
+    private bool IsStableTrackingSample(SimSnapshot s, DateTime trackingStableUtc)
     {
         // Samples up to 5 s before tracking became stable are still accepted, so the first stable
         // position is not lost.
@@ -605,16 +605,16 @@ public sealed partial class ProbeForm : Form
         return true;
     }
 
-    private bool IsApproachOrLandingPhase(Models.SimSnapshot sample, int sampleIndex, Models.SessionSummary? summary, int sampleCount)
+    private bool IsApproachOrLandingPhase(SimSnapshot sample, int sampleIndex, SessionSummary? summary, int sampleCount)
     {
         var phase = MapPirepPhase(sample, summary, sampleIndex, sampleCount);
         return phase is "Approach" or "Final Approach" or "Landing";
     }
 
-    private string GearLabel(Models.SimSnapshot sample, int sampleIndex, Models.SessionSummary? summary, int sampleCount)
+    private string GearLabel(SimSnapshot sample, int sampleIndex, SessionSummary? summary, int sampleCount)
         => IsApproachOrLandingPhase(sample, sampleIndex, summary, sampleCount) ? "Landing Gear" : "Gear Handle";
 
-    private string LandingLightsLabel(Models.SimSnapshot sample, int sampleIndex, Models.SessionSummary? summary, int sampleCount)
+    private string LandingLightsLabel(SimSnapshot sample, int sampleIndex, SessionSummary? summary, int sampleCount)
         => IsApproachOrLandingPhase(sample, sampleIndex, summary, sampleCount) ? "Landing lights" : "LDG lights";
 
     /// <summary>
@@ -623,7 +623,7 @@ public sealed partial class ProbeForm : Form
     /// </summary>
     internal static bool LocalBlueSkyShouldEmitSnapshot(
         ref DateTime? lastLoggedUtc,
-        Models.SimSnapshot sample,
+        SimSnapshot sample,
         bool afterTouchdown)
     {
         if (lastLoggedUtc is not null)
@@ -643,7 +643,7 @@ public sealed partial class ProbeForm : Form
         return true;
     }
 
-    private void AddBlueSkySnapshotEvents(List<BlueSkyLogItem> lines, HashSet<string> emitted, List<Models.SimSnapshot> samples, Models.SessionSummary? summary, string key, DateTime? utc, string label, bool airportBlock, double maxSeconds = 90)
+    private void AddBlueSkySnapshotEvents(List<BlueSkyLogItem> lines, HashSet<string> emitted, List<SimSnapshot> samples, SessionSummary? summary, string key, DateTime? utc, string label, bool airportBlock, double maxSeconds = 90)
     {
         // The key is claimed only once a nearby sample is found, so a missing sample leaves the
         // event open for a later attempt.
@@ -654,7 +654,7 @@ public sealed partial class ProbeForm : Form
         AppendBlueSkySnapshotBlock(lines, sample, summary, label, airportBlock);
     }
 
-    private static void AddBlueSkyRaw(string? text, List<BlueSkyLogItem> lines, DateTime ts, Models.SimSnapshot sample)
+    private static void AddBlueSkyRaw(string? text, List<BlueSkyLogItem> lines, DateTime ts, SimSnapshot sample)
     {
         if (string.IsNullOrWhiteSpace(text)) return;
         // Priority 40 puts raw rows after events and cockpit rows at the same time. Ties are
