@@ -84,10 +84,6 @@ if(!document.getElementById('velratec-map-legend')){
 
             public RichTextBox box;
 
-            public PirepDialogScope()
-            {
-            }
-
             internal void PaintHeader(object? sender, PaintEventArgs e)
             {
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -233,20 +229,16 @@ if(!document.getElementById('velratec-map-legend')){
 
             public Form form;
 
-            public LogbookViewScope()
-            {
-            }
-
             internal void TabsSelectedIndexChanged(object? sender, EventArgs e)
             {
                 // The route tab gives more of the shell to the map row (80 versus 68) and keeps
                 // the split at least 620 pixels high.
-                bool flag = tabs.SelectedTab == routeTab;
-                shell.RowStyles[2].Height = (flag ? 20 : 32);
-                shell.RowStyles[3].Height = (flag ? 80 : 68);
-                routeSplit.Height = ((!flag) ? 620 : Math.Max(620, routePanel.ClientSize.Height - 8));
+                bool routeTabSelected = tabs.SelectedTab == routeTab;
+                shell.RowStyles[2].Height = routeTabSelected ? 20 : 32;
+                shell.RowStyles[3].Height = routeTabSelected ? 80 : 68;
+                routeSplit.Height = !routeTabSelected ? 620 : Math.Max(620, routePanel.ClientSize.Height - 8);
                 shell.PerformLayout();
-                if (flag)
+                if (routeTabSelected)
                 {
                     // Fire-and-forget; ShowRouteOnMapAsync catches its own failures, so no
                     // exception escapes into this UI event.
