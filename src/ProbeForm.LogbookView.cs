@@ -401,16 +401,16 @@ public sealed partial class ProbeForm : Form
         /// Null is ignored, and duplicates are detected by Sequence rather than by reference. The
         /// same sample picked as nearest to two targets is therefore added only once.
         /// </summary>
-        internal void AddUnique(SimSnapshot smp)
+        internal void AddUnique(SimSnapshot sample)
         {
-            if (smp == null)
+            if (sample == null)
             {
                 return;
             }
 
-            if (!selected.Any(s => s.Sequence == smp.Sequence))
+            if (!selected.Any(s => s.Sequence == sample.Sequence))
             {
-                selected.Add(smp);
+                selected.Add(sample);
             }
         }
 
@@ -437,7 +437,7 @@ public sealed partial class ProbeForm : Form
         public DashboardIconKind iconKind;
         public Color accent;
         public Label titleLabel;
-        public Label valueLabelLocal;
+        public Label valueLabel;
 
         /// <summary>
         /// The card is painted by hand as a rounded panel with a 22 px corner radius. The rectangle
@@ -500,8 +500,8 @@ public sealed partial class ProbeForm : Form
         {
             titleLabel.Left = 8;
             titleLabel.Width = Math.Max(20, card.Width - 16);
-            valueLabelLocal.Left = 10;
-            valueLabelLocal.Width = Math.Max(20, card.Width - 20);
+            valueLabel.Left = 10;
+            valueLabel.Width = Math.Max(20, card.Width - 20);
         }
 
         /// <summary>
