@@ -100,8 +100,8 @@ public sealed partial class ProbeForm : Form
 
         var panel = new Panel { Dock = DockStyle.Fill, BackColor = JetBg };
         Controls.Add(panel);
-        _label = new Label { Visible = false, Text = "" };
-        panel.Controls.Add(_label);
+        _mainStatusLabel = new Label { Visible = false, Text = "" };
+        panel.Controls.Add(_mainStatusLabel);
 
         _modeCardValue = MakeHidden();
         _trackingCardValue = MakeHidden();
@@ -149,7 +149,7 @@ public sealed partial class ProbeForm : Form
         };
         panel.Controls.Add(_header);
 
-        var brand = new PictureBox { Left = 20, Top = 13, Width = 44, Height = 36, BackColor = JetBg, SizeMode = PictureBoxSizeMode.Zoom, Image = LoadHeaderBrandImage() ?? LoadSvgIcon("flight.png", 42, 42) };
+        var brand = new PictureBox { Left = 20, Top = 13, Width = 44, Height = 36, BackColor = JetBg, SizeMode = PictureBoxSizeMode.Zoom, Image = LoadHeaderBrandImage() ?? LoadIconImage("flight.png", 42, 42) };
         _header.Controls.Add(brand);
         var title = new Label { Left = 76, Top = 15, Width = 120, Height = 34, Text = "Jet Track", Font = new Font("Segoe UI", 15.5f, FontStyle.Bold), ForeColor = Color.White, BackColor = JetBg, TextAlign = ContentAlignment.MiddleLeft };
         _header.Controls.Add(title);
@@ -642,7 +642,7 @@ public sealed partial class ProbeForm : Form
                     }));
                     // The map is fed the raw sample even when it is rejected, so the aircraft
                     // marker keeps moving while recording waits.
-                    _ = RefreshMapViewOnlyAsync(snapshot);
+                    _ = RefreshMapAircraftAsync(snapshot);
                     return;
                 }
 
@@ -657,7 +657,7 @@ public sealed partial class ProbeForm : Form
                         {
                             RenderWaitingStatus();
                         }));
-                        _ = RefreshMapViewOnlyAsync(snapshot);
+                        _ = RefreshMapAircraftAsync(snapshot);
                         return;
                     }
                 }
@@ -673,7 +673,7 @@ public sealed partial class ProbeForm : Form
                     }));
                     // The map must keep working while the dashboard/provider is still
                     // in preflight, even if the snapshot does not pass the recording gate yet.
-                    _ = RefreshMapViewOnlyAsync(snapshot);
+                    _ = RefreshMapAircraftAsync(snapshot);
                     return;
                 }
 

@@ -17,7 +17,7 @@ namespace JetTrack
     public sealed partial class ProbeForm : Form
     {
 
-        private async void PopulateMapAircraft(WebView2 web)
+        private async void PrepareMapPage(WebView2 web)
         {
             // Set before the script runs, so the flag reads true even if injection later fails
             // inside the swallowed catch.
@@ -66,7 +66,7 @@ if(!document.getElementById('velratec-map-legend')){
                 // snapshot.
                 if (_lastSnapshot != null)
                 {
-                    await RefreshMapViewOnlyAsync(_lastSnapshot);
+                    await RefreshMapAircraftAsync(_lastSnapshot);
                 }
             }
             catch {}

@@ -22,7 +22,7 @@ public sealed partial class ProbeForm : Form
     /// </summary>
     protected override void DefWndProc(ref Message m)
     {
-        if (m.Msg == 0x0402)
+        if (m.Msg == SimConnectProvider.WmUserSimconnect)
         {
             // A failing provider callback must not bring the desktop app down.
             try
@@ -64,7 +64,7 @@ public sealed partial class ProbeForm : Form
 
     private static void AddInfoRow(TableLayoutPanel card, int top, string iconFile, string title, string initialValue, out Label valueLabel)
     {
-        var icon = LoadSvgIcon(iconFile, 28, 28);
+        var icon = LoadIconImage(iconFile, 28, 28);
         if (icon is not null)
         {
             card.Controls.Add(new PictureBox

@@ -462,7 +462,7 @@ public sealed partial class ProbeForm : Form
             // edge. On a 70 px card, (70-64)/2 = 3, which is raised to 8.
             var iconLeft = Math.Max(8, (card.Width - iconSize) / 2);
             var iconTop = 8;
-            var icon = LoadSvgIcon(DashboardIconFile(iconKind), iconSize, iconSize);
+            var icon = LoadIconImage(DashboardIconFile(iconKind), iconSize, iconSize);
             if (icon != null)
             {
                 e.Graphics.DrawImage(icon, iconLeft, iconTop, iconSize, iconSize);

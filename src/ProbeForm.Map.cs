@@ -26,7 +26,7 @@ public sealed partial class ProbeForm
             web.CoreWebView2.WebMessageReceived += WebMessageReceived;
             // The map is pushed again after each navigation completes, so state is
             // resent whenever the page reloads.
-            web.CoreWebView2.NavigationCompleted += (_, _) => PopulateMapAircraft(web);
+            web.CoreWebView2.NavigationCompleted += (_, _) => PrepareMapPage(web);
             web.CoreWebView2.Navigate(GetVelraTecBaseUrl() + "/action.php/JetTrack/map");
         }
         catch (Exception ex)

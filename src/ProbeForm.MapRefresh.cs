@@ -31,7 +31,7 @@ public sealed partial class ProbeForm : Form
         }
         catch { }
     }
-    private async Task RefreshMapViewOnlyAsync(SimSnapshot? snapshot)
+    private async Task RefreshMapAircraftAsync(SimSnapshot? snapshot)
     {
         if (!_mapReady || _mapWebView?.CoreWebView2 == null) return;
 

@@ -375,8 +375,8 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
 
         private void SetMainStatusText(string text)
         {
-            if (_label.Text == text) return;
-            _label.Text = text;
+            if (_mainStatusLabel.Text == text) return;
+            _mainStatusLabel.Text = text;
         }
 
         private void RenderWaitingStatus()
@@ -438,7 +438,7 @@ private string BuildTimerEtaDisplayText(SimSnapshot snapshot)
 
             SetMainStatusText(BuildStatusPanel(snapshot, _lastStatus, note));
 
-            RefreshMapViewOnlyAsync(snapshot);
+            RefreshMapAircraftAsync(snapshot);
         }
 
         private async Task CollapseMapFlightCardAsync()

@@ -27,7 +27,7 @@ public sealed partial class ProbeForm
     private SimSnapshot? _lastSnapshot;
 
     // Header, dashboard and action bar.
-    private readonly Label _label;
+    private readonly Label _mainStatusLabel;
     private readonly Label _modeCardValue, _trackingCardValue, _flightCardValue, _aircraftCardValue, _liveCardValue, _weatherCardValue, _acarsCardValue, _simbriefCardValue;
     private readonly TableLayoutPanel _flightPanel;
     private readonly Panel _header;

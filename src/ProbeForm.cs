@@ -18,7 +18,7 @@ namespace JetTrack
         /// </summary>
         private void BuildModeCard(TableLayoutPanel card)
         {
-            var statusIcon = LoadSvgIcon("mode.png", 30, 30);
+            var statusIcon = LoadIconImage("mode.png", 30, 30);
             // When the icon cannot be loaded, a green dot label is drawn in its place. It is a few
             // pixels larger and offset so it covers the same spot.
             if (statusIcon is not null)

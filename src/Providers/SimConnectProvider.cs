@@ -15,7 +15,7 @@ public sealed class SimConnectProvider : ISimDataProvider, IDisposable
     /// The window message that SimConnect posts to _windowHandle when data is waiting. The host
     /// window must call ReceiveMessage when it sees this message, or no events are raised.
     /// </summary>
-    private const int WmUserSimconnect = 0x0402;
+    internal const int WmUserSimconnect = 0x0402;
     private readonly nint _windowHandle;
     private SimConnect? _simConnect;
     private long _sequence;

@@ -108,7 +108,7 @@ public class MapTests
         Assert.Equal("DVR L9", app.Get<string>("_lockedSessionRoute"));
 
         // A map refresh with no sample yet clears the aircraft.
-        app.Call("RefreshMapViewOnlyAsync", (object?)null);
+        app.Call("RefreshMapAircraftAsync", (object?)null);
         Assert.False(app.Get<bool>("_mapHasValidAircraft"));
     }
 
